@@ -1,0 +1,74 @@
+// Stand-in for remotyd: the engine's state and its command table. Each part of the stand-in adds
+// its commands in its own file (Register* below); a command nobody registered answers ok with null.
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using Obletia.Core;
+
+namespace Remotyd;
+
+delegate Task<object?> Command(Conn from, JsonObject args);
+
+sealed partial class Engine {
+    private readonly Dictionary<string, Command> _commands = new();
+    private readonly ConcurrentDictionary<Conn, bool> _control = new();
+    public readonly object Gate = new();
+    public Options Opt { get; }
+
+    /// <summary>This computer's host side: what subscribe and host.status answer.</summary>
+    public HostStatus Host { get; } = new();
+
+    public Engine(Options o) {
+        Opt = o;
+        Host.HostOff = o.HostOff;
+        Host.ScreenPermission = Host.InputPermission = true;
+        Host.EndpointId = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        Host.PublicKey = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        Register("subscribe", (_, _) => Task.FromResult<object?>(Host));
+        Register("host.status", (_, _) => Task.FromResult<object?>(Host));
+        Register("version", (_, _) => Task.FromResult<object?>(new { api = "1", engine = "remotyd stand-in" }));
+        Register("host.set_allow", (_, a) => Task.FromResult<object?>(SetAllow((bool?)a["on"] == true)));
+        RegisterParts();
+    }
+
+    partial void RegisterParts();
+
+    public void Register(string name, Command c) => _commands[name] = c;
+
+    public Task<object?> Run(Conn from, string cmd, JsonObject args) =>
+        _commands.TryGetValue(cmd, out Command? c) ? c(from, args) : Task.FromResult<object?>(null);
+
+    /// <summary>A control connection hears every event from its first command on.</summary>
+    public void Join(Conn c) => _control[c] = true;
+    public void Leave(Conn c) => _control.TryRemove(c, out _);
+
+    public void Broadcast(string name, object? data) {
+        foreach (Conn c in _control.Keys) _ = c.Event(name, data);
+    }
+
+    /// <summary>Pushes the whole status, as every change must.</summary>
+    public void StatusChanged() => Broadcast("host.status", Host);
+
+    /// <summary>The remote-access switch. ON gives this computer its Dorbenor ID and, with -lan,
+    /// its LAN address; policy text (-host-off) keeps it off.</summary>
+    public HostStatus SetAllow(bool on) {
+        if (on && Host.HostOff != null) throw new Fail(Host.HostOff, "host_off");
+        lock (Gate) {
+            Host.AllowIncoming = on;
+            if (on) {
+                Host.DorbenorId ??= DorbenorId;
+                if (Opt.Lan is { } lan) Host.LanAddr = "0.0.0.0:" + lan.Split(':')[^1];
+            }
+        }
+        if (!on) AccessOff();
+        StatusChanged();
+        return Host;
+    }
+
+    /// <summary>Stays the same for the engine's life, so a technician can dial it again.</summary>
+    public readonly string DorbenorId = (100_000_000 + Random.Shared.Next(900_000_000)).ToString();
+
+    /// <summary>Turning access off ends every session on this computer (sessions part).</summary>
+    partial void AccessOff();
+
+    public void Shutdown() { }
+}
