@@ -2,6 +2,7 @@
 // its commands in its own file (Register* below); a command nobody registered answers ok with null.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Obletia.Core;
 
 namespace Remotyd;
@@ -27,10 +28,23 @@ sealed partial class Engine {
         Register("host.status", (_, _) => Task.FromResult<object?>(Host));
         Register("version", (_, _) => Task.FromResult<object?>(new { api = "1", engine = "remotyd stand-in" }));
         Register("host.set_allow", (_, a) => Task.FromResult<object?>(SetAllow((bool?)a["on"] == true)));
-        RegisterParts();
+        RegisterMedia();
+        RegisterSessions();
+        RegisterPages();
     }
 
-    partial void RegisterParts();
+    // The parts: the picture stream (Media.cs), sessions between the two sides (Sessions.cs), and
+    // the technician's pages and settings (Pages.cs).
+    partial void RegisterMedia();
+    partial void RegisterSessions();
+    partial void RegisterPages();
+
+    /// <summary>The technician's account (the sign-in service's stand-in sets it); a guest while
+    /// signed out.</summary>
+    public AccountStatus Account { get; set; } = new();
+
+    /// <summary>The sessions of this run, for history.list; the sessions part adds and closes them.</summary>
+    public List<HistoryItem> History { get; } = new();
 
     public void Register(string name, Command c) => _commands[name] = c;
 
@@ -71,4 +85,29 @@ sealed partial class Engine {
     partial void AccessOff();
 
     public void Shutdown() { }
+}
+
+/// <summary>One session of this run as history.list reports it (the only snake_case reply).</summary>
+sealed class HistoryItem {
+    [JsonPropertyName("sid")] public string Sid { get; set; } = "";
+    [JsonPropertyName("dorbenor_id")] public string? DorbenorId { get; set; }
+    [JsonPropertyName("hostname")] public string? Hostname { get; set; }
+    [JsonPropertyName("path")] public string? Path { get; set; }
+    [JsonPropertyName("started")] public long Started { get; set; }
+    [JsonPropertyName("ended")] public long? Ended { get; set; }
+    [JsonPropertyName("duration")] public long Duration { get; set; }
+    [JsonPropertyName("perms")] public List<string> Perms { get; set; } = new();
+    [JsonPropertyName("files")] public List<FileMoved> Files { get; set; } = new();
+    [JsonPropertyName("files_total")] public int FilesTotal => Files.Count;
+    [JsonPropertyName("bytes_total")] public long BytesTotal => Files.Sum(f => f.Size);
+    [JsonPropertyName("restarts")] public int Restarts { get; set; }
+    [JsonPropertyName("end_reason")] public string? EndReason { get; set; }
+    [JsonPropertyName("confirmed")] public string Confirmed { get; set; } = "both";
+}
+
+sealed class FileMoved {
+    [JsonPropertyName("dir")] public string Dir { get; set; } = "down";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
 }
