@@ -39,7 +39,7 @@ public sealed class AccountPanel : Border
     public string? Error => _error.IsVisible ? _error.Text : null;
     public bool Busy { get; private set; }
 
-    public AccountPanel(EngineClient engine, Action<AccountStatus> changed, bool compact)
+    public AccountPanel(EngineClient engine, Action<AccountStatus> changed, bool compact = false)
     {
         _engine = engine;
         _changed = changed;

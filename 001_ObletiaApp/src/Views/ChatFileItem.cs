@@ -109,7 +109,7 @@ public sealed class ChatFileItem : Border
     /// LocalPath is overwritten here, so a null local clears it. With null, the card shows no
     /// buttons.
     /// </summary>
-    public void Done(string status, string? local)
+    public void Done(string status, string? local = null)
     {
         Now = State.Done; LocalPath = local;
         _bar.IsVisible = false; _status.Text = status;

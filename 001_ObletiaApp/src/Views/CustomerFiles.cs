@@ -49,7 +49,7 @@ public static class CustomerFiles
                 // actually in the folder.
                 var stored = Path.GetFileName(dest);
                 SharedFolder.MarkOurs(stored);
-                await engine.CallAsync("host.chat", new { sessionId = s.Id,
+                await engine.CallAsync("host.chat", new { session = s.Id,
                     text = FileNotice.Shared(stored, size) });
                 // LocalPath is the customer's original file, not the copy in the shared folder.
                 item.Done("Shared ✓ — your technician can download it during this session", p);

@@ -54,7 +54,7 @@ public sealed class DevicesView : ScrollViewer
     {
         _engine = engine;
         _connect = connect;
-        Background = Ui.Brush("Page");
+        Background = Ui.Brush("PageBg");
         var wrap = new StackPanel { MaxWidth = 920, Margin = new Thickness(0, 22, 0, 10), HorizontalAlignment = HorizontalAlignment.Stretch };
         wrap.Children.Add(Ui.Title("Devices"));
 

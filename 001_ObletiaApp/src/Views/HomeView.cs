@@ -148,7 +148,7 @@ public sealed class HomeView : Grid
                 sub.Children.Add(new TextBlock { Text = me.Company, FontSize = 11,
                     Foreground = Ui.Brush("NavFg") });
             if (me.Verified)
-                sub.Children.Add(VerifiedSeal.Line("Verified", 13, 11.5, light: false));
+                sub.Children.Add(VerifiedSeal.Line("Verified", 13, 11.5, onDark: false));
             else
                 sub.Children.Add(new TextBlock { Text = "· not verified", FontSize = 11.5, FontWeight = FontWeight.Bold,
                     Foreground = Ui.Brush("WarnOnDark") });
@@ -179,7 +179,7 @@ public sealed class HomeView : Grid
             // A verified technician gets the seal; otherwise a plain green check. The Verified
             // test uses == true so a null Tech counts as not verified.
             var dot = st.Tech?.Verified == true
-                ? (Control)new VerifiedSeal(14, light: false) { Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center }
+                ? (Control)new VerifiedSeal(14, onDark: false) { Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center }
                 : (Control)new TextBlock { Text = "✓ ", Foreground = Ui.Brush("Good"), FontWeight = FontWeight.Bold, FontSize = 12.5 };
             DockPanel.SetDock(dot, Dock.Left);
             if (st.Tech?.Verified == true)

@@ -27,7 +27,7 @@ public sealed class MonitorsView : Panel
         foreach (var m in _monitors)
         {
             // RemoteIsWindows is false when the OS string is null.
-            var screen = new RemoteScreen(engine, info.Id, info.Codec, m.Id, host: true)
+            var screen = new RemoteScreen(engine, info.Id, info.Codec, m.Id, only: true)
             {
                 ControlAllowed = info.Granted.Control,
                 RemoteIsWindows = info.Os?.Contains("windows", StringComparison.OrdinalIgnoreCase) ?? false,

@@ -32,7 +32,7 @@ public sealed class ScreenWaitOverlay : Border
 
     public ScreenWait Model => _model;
 
-    public ScreenWaitView Shown { get; private set; } = ScreenWaitView.Hidden;
+    public ScreenWaitView Shown { get; private set; } = ScreenWaitView.None;
 
     public Button RetryButton { get; }
 

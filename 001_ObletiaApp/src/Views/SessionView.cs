@@ -98,7 +98,7 @@ public sealed class SessionView : Grid
         Screen.Status += SetStatus;
 
         // Light switched off: the canvas keeps its last frame but says what's really going on.
-        ScreenWait = new ScreenWaitOverlay(info.Label, () => Screen.Frames, () => _engine.CallAsync("view.keyframe", new { session = info.Id }), End);
+        ScreenWait = new ScreenWaitOverlay(new ScreenWait(info.Label, DateTime.UtcNow), () => Screen.Frames, () => _engine.CallAsync("view.keyframe", new { session = info.Id }), End);
         AdornerLayer.SetAdorner(Screen, new Panel { Children = { ScreenWait } });
 
         ScreenHost.Children.Add(Screen);
@@ -124,7 +124,7 @@ public sealed class SessionView : Grid
         Add(Ui.IconBtn("IconKeyboard", "Ctrl+Alt+Del", "float", Screen.SendCtrlAltDel));
 
         // Recording is wired up by the owner; this returns a badge to add to the bar.
-        Add(RecordingsView.SessionBadge(engine, info, above: true));
+        Add(RecordingsView.SessionBadge(engine, info, floating: true));
         Add(Ui.IconBtn("IconRestart", "Restart & reconnect", "float", () => _ = Restart()));
         Space(bar);
 
@@ -749,7 +749,7 @@ public sealed class SessionView : Grid
             // The size is read before sending so the chat item and the notice line show the same
             // number.
             var size = new FileInfo(path).Length;
-            var item = Chat.AddFile(name, size, outgoing: true);
+            var item = Chat.AddFile(name, size, mine: true);
             item.Progress(null, "Sending…");
             try
             {
@@ -776,7 +776,7 @@ public sealed class SessionView : Grid
 
     private ChatFileItem OfferDownload(FileNotice.Info n)
     {
-        var item = new ChatFileItem(n.Name, n.Size, outgoing: false);
+        var item = new ChatFileItem(n.Name, n.Size, mine: false);
         item.Offer("Shared with you", "Download", () => DownloadFile(item, n.Name));
         return item;
     }

@@ -45,10 +45,10 @@ public static class Ui
         return sp;
     }
 
-    public static Button IconBtn(string icon, string text, string cls, System.Action click)
+    public static Button IconBtn(string icon, string text, string cls = "", System.Action? onClick = null)
     {
         // The text is replaced by icon content at once; the empty string only satisfies Btn.
-        var b = Btn("", cls, click);
+        var b = Btn("", cls, onClick);
         b.Content = IconText(icon, text, 13);
         return b;
     }
@@ -61,20 +61,73 @@ public static class Ui
         catch { return null; }
     }
 
-    public static TextBlock Text(string s, double size = 13.5, FontWeight w = FontWeight.Normal, IBrush? fg = null)
-        => new() { Text = s, FontSize = size, FontWeight = w, Foreground = fg ?? Brush("Ink"), TextWrapping = TextWrapping.Wrap };
+    public static TextBlock Text(string s, double size = 13.5, FontWeight w = FontWeight.Normal, IBrush? fg = null,
+        IBrush? foreground = null, VerticalAlignment? valign = null)
+    {
+        var t = new TextBlock { Text = s, FontSize = size, FontWeight = w, Foreground = fg ?? foreground ?? Brush("Ink"), TextWrapping = TextWrapping.Wrap };
+        if (valign is { } v) t.VerticalAlignment = v;
+        return t;
+    }
 
     public static Border Card(Control child) => new() { Classes = { "card" }, Child = child };
 
     public static TextBlock PageTitle(string text)
         => new() { Text = text, Classes = { "h1" }, Foreground = Brush("Heading"), TextWrapping = TextWrapping.Wrap };
 
-    public static Button Btn(string text, string cls = "", System.Action? click = null)
+    public static TextBlock Title(string text) => PageTitle(text);
+
+    public static Button Btn(string text, string cls = "", System.Action? onClick = null)
     {
         var b = new Button { Content = text };
         // An empty class name is skipped because Classes would reject it.
         if (cls != "") b.Classes.Add(cls);
-        if (click != null) b.Click += (_, _) => click();
+        if (onClick != null) b.Click += (_, _) => onClick();
+        return b;
+    }
+
+    /// <summary>Gives the control the name a screen reader reads out.</summary>
+    public static T Ax<T>(T c, string name) where T : Control
+    {
+        AutomationProperties.SetName(c, name);
+        return c;
+    }
+
+    /// <summary>A text box; inner is the hint shown while it is empty.</summary>
+    public static TextBox Entry(string? text = null, string? inner = null) => new() { Text = text, Watermark = inner };
+
+    public static TextBlock Lbl(string text, bool muted = false)
+    {
+        var t = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
+        if (muted) t.Classes.Add("muted");
+        return t;
+    }
+
+    public static StackPanel Stack(double spacing = 8, params Control[] children)
+    {
+        var sp = new StackPanel { Spacing = spacing };
+        sp.Children.AddRange(children);
+        return sp;
+    }
+
+    /// <summary>system = the gap between the sections of a card.</summary>
+    public static StackPanel Stack(bool system, params Control[] children) => Stack(system ? 12 : 8, children);
+
+    public static StackPanel StackH(double spacing = 8, params Control[] children)
+    {
+        var sp = Stack(spacing, children);
+        sp.Orientation = Orientation.Horizontal;
+        return sp;
+    }
+
+    public static TextBlock Muted(this TextBlock t)
+    {
+        t.Classes.Add("muted");
+        return t;
+    }
+
+    public static Button Flat(this Button b)
+    {
+        b.Classes.Add("flat");
         return b;
     }
 }

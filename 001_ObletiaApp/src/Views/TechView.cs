@@ -108,7 +108,7 @@ public sealed class TechView : Grid
     public void ApplyBusinessInfo(BusinessInfo bi) => ApplyBusiness(bi);
 
     /// <summary>An icon button shortcut to Settings: a section can be named.</summary>
-    public static Button SettingsButton(bool dark, string? section = null)
+    public static Button SettingsButton(bool dark = true, string? section = null, bool above = false)
     {
         var b = new Button
         {
@@ -1221,7 +1221,7 @@ public sealed class TechView : Grid
         }
     }
 
-    internal void Closed(string id, string? reason)
+    internal void Closed(string id, string? reason = null)
     {
         // The id is removed first, so a second close of the same session (a view.ended event after
         // a local close, say) returns here. Its screen and features are then never stopped twice,
