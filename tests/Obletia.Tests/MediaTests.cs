@@ -6,9 +6,10 @@ public class MediaTests {
     [Fact]
     public async Task The_stream_decodes_to_the_primary_monitor_and_echoes_the_pointer() {
         await using StandIn e = new();
-        await (await e.ConnectAsync()).DisposeAsync(); // the engine is listening
+        await using EngineClient tech = await e.ConnectAsync(), customer = await e.ConnectAsync();
+        ViewSession vs = await StandIn.OpenSessionAsync(tech, customer);
         using CancellationTokenSource cts = new(TimeSpan.FromSeconds(30));
-        await using MediaClient m = await MediaClient.AttachAsync("s1", e.Socket, cts.Token, input: true);
+        await using MediaClient m = await MediaClient.AttachAsync(vs.Id, e.Socket, cts.Token, input: true);
         Assert.True(m.HasInput);
 
         using NativeDecoder dec = new("h264");

@@ -28,6 +28,15 @@ public sealed class StandIn : IAsyncDisposable {
         }
     }
 
+    /// <summary>A session on this computer: the technician dials its ID and the customer accepts.</summary>
+    public static async Task<ViewSession> OpenSessionAsync(EngineClient tech, EngineClient customer) {
+        HostStatus st = (await customer.CallAsync<HostStatus>("host.set_allow", new { on = true }))!;
+        customer.Event += (n, d) => {
+            if (n == "prompt") _ = customer.CallAsync("prompt.answer", new { id = d!["id"]!.ToString(), accept = true, perms = Perms.All, always = false });
+        };
+        return (await tech.CallAsync<ViewSession>("view.connect", new { id = st.DorbenorId, want = Perms.All, name = "Tech" }))!;
+    }
+
     public async ValueTask DisposeAsync() {
         try { Process.Kill(true); await Process.WaitForExitAsync(); } catch { }
         try { Directory.Delete(Dir, true); } catch { }
