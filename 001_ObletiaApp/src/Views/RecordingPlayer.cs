@@ -46,6 +46,38 @@ public sealed class RecordingPlayer : Control
 
     public Control View { get; }
 
+    /// <summary>
+    /// View holds the title on top, Play, the seek bar and the time at the bottom, the event list
+    /// on the right and this picture in the rest.
+    /// </summary>
+    public RecordingPlayer(EngineClient engine)
+    {
+        _engine = engine;
+        _title = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, Text = "Open a recording to play it.", Margin = new Thickness(0, 0, 0, 8) };
+        _time = new TextBlock { Classes = { "muted" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+        _seek = new Slider { Minimum = 0, Maximum = 1, Margin = new Thickness(12, 0, 0, 0) };
+        _seek.PropertyChanged += OnSeekPropertyChanged;
+        _events = new ListBox { Width = 260, Margin = new Thickness(12, 0, 0, 0) };
+        _play = Ui.Btn("▶ Play", "", TogglePlay);
+        _play.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+
+        var bar = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
+        DockPanel.SetDock(_play, Dock.Left);
+        DockPanel.SetDock(_time, Dock.Right);
+        bar.Children.Add(_play);
+        bar.Children.Add(_time);
+        bar.Children.Add(_seek);
+        var view = new DockPanel();
+        DockPanel.SetDock(_title, Dock.Top);
+        DockPanel.SetDock(bar, Dock.Bottom);
+        DockPanel.SetDock(_events, Dock.Right);
+        view.Children.Add(_title);
+        view.Children.Add(bar);
+        view.Children.Add(_events);
+        view.Children.Add(new Border { Background = Ui.Brush("ScreenBg"), Child = this });
+        View = view;
+    }
+
     public async Task<string?> OpenAsync(string file)
     {
         // The current run is stopped before the old handle is closed, so it cannot read chunks

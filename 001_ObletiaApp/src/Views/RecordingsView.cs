@@ -86,6 +86,41 @@ public sealed class RecordingsView : DockPanel
     /// <summary>The screen's current status line (the same one the buttons report into).</summary>
     public string Status => _status.Text ?? "";
 
+    /// <summary>
+    /// The policy and key lines and the buttons on top, this company's recordings on the left and
+    /// the player in the rest. A row opens when it is selected, if this computer's key can open it.
+    /// </summary>
+    public RecordingsView(EngineClient engine)
+    {
+        _engine = engine;
+        Margin = Ui.PageMargin;
+        _policy = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "Checking…" };
+        _keyLine = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
+        _status = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
+        _pubBox = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        _list = new ListBox { Width = 320, Margin = new Avalonia.Thickness(0, 0, 16, 0) };
+        _list.SelectionChanged += (_, _) => { if (_list.SelectedItem is RecFile { CanOpen: true } f) _ = Open(f.File); };
+        Player = new RecordingPlayer(engine);
+
+        var buttons = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+        buttons.Children.Add(Ui.Btn("Open a recording…", "primary", () => _ = PickFile()));
+        buttons.Children.Add(Ui.Btn("Import the company key…", "", () => _ = PickKey()));
+        buttons.Children.Add(Ui.Btn("Create a company key…", "", () => _ = CreateKey()));
+        buttons.Children.Add(Ui.Btn("Remove the key", "", () => _ = ForgetKey()));
+        var top = new StackPanel { Spacing = 8, Margin = new Avalonia.Thickness(0, 0, 0, 16) };
+        top.Children.Add(Ui.PageTitle("Recordings"));
+        top.Children.Add(_policy);
+        top.Children.Add(_keyLine);
+        top.Children.Add(buttons);
+        top.Children.Add(_pubBox);
+        top.Children.Add(_status);
+        SetDock(top, Dock.Top);
+        Children.Add(top);
+        SetDock(_list, Dock.Left);
+        Children.Add(_list);
+        Children.Add(Player.View);
+    }
+
     public async Task Refresh()
     {
         try

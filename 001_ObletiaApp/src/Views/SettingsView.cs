@@ -39,13 +39,62 @@ public sealed class SettingsView : Grid
     readonly List<Action> _cleanup = [];
     readonly Border _card;
     public string Current { get; private set; } = "Account";
-    StackPanel _allowRows = null!;
-    TextBlock _allowStatus = null!;
+    StackPanel _allowRows = new();
+    TextBlock _allowStatus = new();
     public IReadOnlyList<AllowEntry> AllowList { get; private set; } = [];
     public AccountPanel AccountPanel { get; private set; } = null!;
     public Control CurrentContent => (Control)_content.Content!;
     public Border Card => _card;
     public event Action? CloseRequested;
+
+    /// <summary>
+    /// The settings card on a scrim: the section list on the left, the close button and the
+    /// scrolling page on the right. Without the technician view (QuickSupport) tech is null.
+    /// </summary>
+    public SettingsView(EngineClient engine, PrivacyView? privacy, TechView? tech)
+    {
+        _engine = engine;
+        _privacy = privacy;
+        _tech = tech;
+        Background = Ui.Brush("Scrim");
+        Focusable = true;
+
+        var nav = new StackPanel { Spacing = 2, Width = 210, Margin = new(0, 0, 16, 0) };
+        nav.Children.Add(Ui.Text("Settings", 18, FontWeight.SemiBold, Ui.Brush("Heading")));
+        for (int i = 0; i < SectionNames.Length; i++)
+        {
+            var name = SectionNames[i];
+            var b = Ui.Btn("", "", () => Show(name));
+            b.Content = Ui.IconText(SectionIcons[i], name, 15);
+            b.Tag = name;
+            b.HorizontalAlignment = HorizontalAlignment.Stretch;
+            b.HorizontalContentAlignment = HorizontalAlignment.Left;
+            AutomationProperties.SetName(b, name);
+            _navButtons.Add(b);
+            nav.Children.Add(b);
+        }
+
+        var close = new Button { Content = Ui.Icon("IconClose", 14), Classes = { "flat" }, HorizontalAlignment = HorizontalAlignment.Right };
+        AutomationProperties.SetName(close, "Close settings");
+        close.Click += OnCloseClick;
+        _content = new ContentControl();
+        _scroll = new ScrollViewer { Content = _content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        var right = new DockPanel();
+        DockPanel.SetDock(close, Dock.Top);
+        right.Children.Add(close);
+        right.Children.Add(_scroll);
+        var body = new Grid { ColumnDefinitions = new("Auto,*") };
+        body.Children.Add(nav);
+        Grid.SetColumn(right, 1);
+        body.Children.Add(right);
+        _card = new Border { Classes = { "card", "modal" }, MaxWidth = 920, MaxHeight = 680, Margin = new(24), Child = body };
+        Children.Add(_card);
+
+        AutomationProperties.SetName(this, "Settings");
+        PointerPressed += OnBackdropPressed;
+        KeyDown += OnKeyDown;
+        DetachedFromVisualTree += OnDetached;
+    }
 
     /// <summary>
     /// Runs every registered unsubscribe or stop action once, then empties the list so a second
