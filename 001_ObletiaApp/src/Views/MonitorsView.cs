@@ -32,6 +32,7 @@ public sealed class MonitorsView : Panel
                 ControlAllowed = info.Granted.Control,
                 RemoteIsWindows = info.Os?.Contains("windows", StringComparison.OrdinalIgnoreCase) ?? false,
             };
+            screen.ShowBlank(m.W, m.H);
             _screens.Add(screen);
             Children.Add(screen);
         }

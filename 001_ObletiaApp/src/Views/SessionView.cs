@@ -96,6 +96,7 @@ public sealed class SessionView : Grid
             RemoteIsWindows = info.Os?.Contains("windows", StringComparison.OrdinalIgnoreCase) == true,
         };
         Screen.Status += SetStatus;
+        if (mon is not null) Screen.ShowBlank(mon.W, mon.H);
 
         // Light switched off: the canvas keeps its last frame but says what's really going on.
         ScreenWait = new ScreenWaitOverlay(new ScreenWait(info.Label, DateTime.UtcNow), () => Screen.Frames, () => _engine.CallAsync("view.keyframe", new { session = info.Id }), End);
