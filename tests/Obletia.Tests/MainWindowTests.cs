@@ -1,5 +1,8 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Obletia.App;
+using Obletia.App.Views;
 using Obletia.Core;
 
 namespace Obletia.Tests;
@@ -22,6 +25,28 @@ public class MainWindowTests {
         Assert.Matches("^[0-9]{3} [0-9]{3} [0-9]{3}$", privacy.IdText);
         HostStatus? st = await app.Window.Engine!.CallAsync<HostStatus>("host.status");
         Assert.True(st!.AllowIncoming);
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_B_reaches_the_technician_view_through_the_window() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        TechView tech = app.Window.Tech!;
+        app.Window.ShowTech();
+        bool before = tech.MenuCollapsed;
+        app.Window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
+        Assert.NotEqual(before, tech.MenuCollapsed);
+        tech.MenuCollapsed = before;
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_keeps_the_window_size_and_stops_the_engine_it_started() {
+        AppWindow app = await AppWindow.OpenAsync();
+        using var engine = System.Diagnostics.Process.GetProcessById(EngineHost.ChildPid!.Value);
+        app.Window.Width = 1111;
+        await AppWindow.Until(() => app.Window.ClientSize.Width == 1111);
+        await app.DisposeAsync();
+        Assert.Equal(1111, AppPrefs.Load().WindowWidth);
+        Assert.True(engine.WaitForExit(5000));
     }
 
     [Fact]
