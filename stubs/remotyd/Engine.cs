@@ -62,12 +62,13 @@ sealed partial class Engine {
     /// <summary>Pushes the whole status, as every change must.</summary>
     public void StatusChanged() => Broadcast("host.status", Host);
 
-    /// <summary>The remote-access switch. ON gives this computer its Dorbenor ID and, with -lan,
+    /// <summary>The remote-access switch. ON gives this computer its Dorbenor ID, a relay and, with -lan,
     /// its LAN address; policy text (-host-off) keeps it off.</summary>
     public HostStatus SetAllow(bool on) {
         if (on && Host.HostOff != null) throw new Fail(Host.HostOff, "host_off");
         lock (Gate) {
             Host.AllowIncoming = on;
+            Host.Relay = on ? "the stand-in's relay on this computer" : "";
             if (on) {
                 Host.DorbenorId ??= DorbenorId;
                 if (Opt.Lan is { } lan) Host.LanAddr = "0.0.0.0:" + lan.Split(':')[^1];

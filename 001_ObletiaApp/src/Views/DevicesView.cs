@@ -58,7 +58,7 @@ public sealed class DevicesView : ScrollViewer
         var wrap = new StackPanel { MaxWidth = 920, Margin = new Thickness(0, 22, 0, 10), HorizontalAlignment = HorizontalAlignment.Stretch };
         wrap.Children.Add(Ui.Title("Devices"));
 
-        var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto,Auto"), Margin = new Thickness(0, 12, 0, 6) };
+        var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto,Auto,Auto,Auto"), Margin = new Thickness(0, 12, 0, 6) };
         _company = Ui.Text("", 12.5, foreground: Ui.Brush("Muted"), valign: VerticalAlignment.Center);
         Grid.SetColumn(_company, 0);
         top.Children.Add(_company);
