@@ -1,0 +1,45 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Obletia.Core;
+
+namespace Obletia.Tests;
+
+/// <summary>What the pages tests share: a signed-in technician, this computer's side accepting
+/// requests, and the words a view shows.</summary>
+static class Pages {
+    /// <summary>AppWindow.OpenAsync makes each window's temp folder inside the last one's; started
+    /// from the first folder again, the engine's socket path stays short enough.</summary>
+    public static Task<AppWindow> OpenAsync() {
+        string tmp = Path.GetTempPath().TrimEnd('/');
+        while (Path.GetFileName(tmp).StartsWith("obletia-t")) tmp = Path.GetDirectoryName(tmp)!;
+        Environment.SetEnvironmentVariable("TMPDIR", tmp);
+        return AppWindow.OpenAsync();
+    }
+
+    public static async Task SignInAsync(AppWindow app) {
+        await app.Window.Engine!.CallAsync("account.signin", new { email = "ada@example.com", password = "correct-horse-7" });
+        await AppWindow.Until(() => app.Window.Tech!.Account.SignedIn);
+    }
+
+    /// <summary>Remote access ON, and every request accepted (Always allow ticked when asked).</summary>
+    public static async Task AcceptRequestsAsync(AppWindow app, bool always = false) {
+        var privacy = app.Window.Privacy!;
+        privacy.PromptShown += p => {
+            if (always) privacy.GetLogicalDescendants().OfType<CheckBox>().First(c => $"{c.Content}".StartsWith("Always allow")).IsChecked = true;
+            _ = privacy.Answer(true, Perms.All);
+        };
+        await privacy.SetAllow(true);
+        await AppWindow.Until(() => privacy.Status.DorbenorId != null);
+    }
+
+    public static List<string> Texts(Control c) =>
+        c.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").Where(t => t != "").ToList();
+
+    public static Button Button(Control c, string text) =>
+        c.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text || Texts(b).Contains(text));
+
+    /// <summary>The rail's account item reads the signed-in name, or Sign in.</summary>
+    public static string RailAccount(AppWindow app) =>
+        Texts(app.Window.Tech!.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("nav") && AutomationProperties.GetName(b) == "Sign in"))[^1];
+}
