@@ -15,7 +15,7 @@ public sealed class AppWindow : IAsyncDisposable {
     private AppWindow(MainWindow w) => Window = w;
 
     public static async Task<AppWindow> OpenAsync() {
-        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("obletia-t").FullName);
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(TestApp.Home, "tmp", Guid.NewGuid().ToString("N")[..8])).FullName);
         MainWindow w = new() { Width = 1280, Height = 800 };
         w.Show();
         await w.Started;

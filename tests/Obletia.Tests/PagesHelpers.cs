@@ -8,15 +8,6 @@ namespace Obletia.Tests;
 /// <summary>What the pages tests share: a signed-in technician, this computer's side accepting
 /// requests, and the words a view shows.</summary>
 static class Pages {
-    /// <summary>AppWindow.OpenAsync makes each window's temp folder inside the last one's; started
-    /// from the first folder again, the engine's socket path stays short enough.</summary>
-    public static Task<AppWindow> OpenAsync() {
-        string tmp = Path.GetTempPath().TrimEnd('/');
-        while (Path.GetFileName(tmp).StartsWith("obletia-t")) tmp = Path.GetDirectoryName(tmp)!;
-        Environment.SetEnvironmentVariable("TMPDIR", tmp);
-        return AppWindow.OpenAsync();
-    }
-
     public static async Task SignInAsync(AppWindow app) {
         await app.Window.Engine!.CallAsync("account.signin", new { email = "ada@example.com", password = "correct-horse-7" });
         await AppWindow.Until(() => app.Window.Tech!.Account.SignedIn);

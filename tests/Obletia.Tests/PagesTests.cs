@@ -17,7 +17,7 @@ namespace Obletia.Tests;
 public class PagesTests {
     [AvaloniaFact]
     public async Task Signing_in_names_the_technician_in_the_rail_the_home_chip_and_the_help_card() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         MainWindow w = app.Window;
         w.OpenSettings("Account");
         AccountPanel panel = w.Settings!.AccountPanel;
@@ -41,7 +41,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task My_devices_lists_this_computer_grouped_and_searchable_and_connect_opens_a_session() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         await Pages.SignInAsync(app);
         await Pages.AcceptRequestsAsync(app);
         TechView tech = app.Window.Tech!;
@@ -63,7 +63,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task History_shows_the_runs_sessions_with_time_permissions_and_files() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         await Pages.SignInAsync(app);
         await Pages.AcceptRequestsAsync(app);
         TechView tech = app.Window.Tech!;
@@ -84,7 +84,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task Recordings_are_refused_while_the_company_key_is_made_imported_and_forgotten() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         TechView tech = app.Window.Tech!;
         EngineClient engine = app.Window.Engine!;
         app.Window.ShowTech();
@@ -113,7 +113,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task The_business_panel_and_the_network_card_show_the_refused_licence() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         TechView tech = app.Window.Tech!;
         await AppWindow.Until(() => tech.Business.Status != null);
         BusinessStatus st = tech.Business.Status!;
@@ -126,7 +126,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task Settings_saves_the_preferences_and_runs_every_section_on_the_engine() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         MainWindow w = app.Window;
         w.OpenSettings("Video and input");
         SettingsView s = w.Settings!;
@@ -173,7 +173,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task The_network_check_shows_each_check_and_copies_the_report() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         app.Window.OpenSettings("Network check");
         DiagWindow diag = app.Window.Settings!.OpenDiagnostics();
         await AppWindow.Until(() => diag.Report.Contains("Disk space"), 30);
@@ -190,7 +190,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task Signed_out_the_pages_say_so() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         TechView tech = app.Window.Tech!;
         tech.ShowDevices();
         await AppWindow.Until(() => tech.DevicesPage.StatusText != "");
@@ -206,7 +206,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task The_one_time_code_is_asked_for_and_a_wrong_password_or_code_told_apart() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         AccountPanel panel = app.Window.Tech!.AccountPage;
         panel.Email.Text = "sam@example.com";
         panel.Password.Text = "staple-battery-9";
@@ -227,7 +227,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task The_refused_licence_stays_refused_everywhere_and_lists_nothing() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         MainWindow w = app.Window;
         TechView tech = w.Tech!;
         await AppWindow.Until(() => tech.Business.Status != null);
@@ -250,7 +250,7 @@ public class PagesTests {
 
     [AvaloniaFact]
     public async Task A_file_that_is_not_a_recording_says_so() {
-        await using AppWindow app = await Pages.OpenAsync();
+        await using AppWindow app = await AppWindow.OpenAsync();
         RecordingsView page = app.Window.Tech!.RecordingsPage;
         string fake = Path.Combine(Path.GetTempPath(), "call.r365");
         File.WriteAllText(fake, "not a recording");
@@ -271,7 +271,7 @@ public class PagesTests {
         Manifest(sha);
         Environment.SetEnvironmentVariable("DORBENOR_ENGINE_ARGS", "-feed " + feed);
         AppWindow app;
-        try { app = await Pages.OpenAsync(); }
+        try { app = await AppWindow.OpenAsync(); }
         finally { Environment.SetEnvironmentVariable("DORBENOR_ENGINE_ARGS", null); }
         await using (app) {
             UpdateService updates = UpdateService.Shared!;
