@@ -109,7 +109,7 @@ public sealed class MainWindow : Window
         }
         else
         {
-            var tech = _tech = new TechView(engine);
+            var tech = _tech = new TechView(engine) { Owner = this };
             _home = new HomeView(engine, privacy, tech, ShowTech);
             tech.ThisComputer += ShowHome;
             tech.SessionOpened += _ => { ShowTech(); RefreshTabs(); };

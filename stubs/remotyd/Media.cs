@@ -1,10 +1,12 @@
 // Stand-in for remotyd: the picture stream. Each media.attach gets its own Debian `ffmpeg` that
 // encodes a testsrc2 picture of the monitor it shows with libx264 (Annex B, about 10 frames a
-// second); every access unit goes out as an 'F' record, and pointer moves that arrive as input
-// records come back as 'C' (cursor) records.
+// second); every access unit goes out as an 'F' record. Pointer moves that arrive as input come
+// back as 'C' (cursor) records; the other input, and each fresh picture asked for, is written to
+// the log.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Obletia.Core;
 
@@ -16,6 +18,12 @@ sealed partial class Engine {
 
     /// <summary>Whether a session may have pictures; the sessions part says which ones exist.</summary>
     public Func<string, bool> IsViewSession { get; set; } = _ => true;
+
+    /// <summary>Whether the customer lets the session use the mouse and keyboard (sessions part).</summary>
+    public Func<string, bool> MayControl { get; set; } = _ => true;
+
+    /// <summary>The path a session runs on, for view.stats (sessions part).</summary>
+    public Func<string, string> PathOf { get; set; } = _ => "lan";
 
     private readonly ConcurrentDictionary<MediaStream, bool> _mediaStreams = new();
     private readonly ConcurrentDictionary<string, int> _mediaShown = new();
@@ -37,13 +45,22 @@ sealed partial class Engine {
         Register("view.keyframe", (_, a) => {
             bool single = (bool?)a["single"] == true;
             int? mon = (int?)a["monitor"];
+            Console.Error.WriteLine($"keyframe {MediaSession(a)}{(single ? " monitor " + mon : "")}");
             foreach (MediaStream s in MediaStreamsOf(MediaSession(a))) if (!single || s.Shown == mon) s.Restart();
             return Task.FromResult<object?>(null);
         });
         Register("view.stats", (_, a) => {
             string sid = MediaSession(a);
             if (!IsViewSession(sid)) throw new Fail("There's no such session.", "not_found");
-            return Task.FromResult<object?>(_mediaCounters.GetOrAdd(sid, _ => new()).Sample());
+            return Task.FromResult<object?>(_mediaCounters.GetOrAdd(sid, _ => new()).Sample(PathOf(sid)));
+        });
+        // Input that came as JSON because the stream took none: the same as its records.
+        Register("view.input", async (_, a) => {
+            string sid = MediaSession(a);
+            if (!MayControl(sid)) return null;
+            foreach (InputEvent? e in a["events"].Deserialize<List<InputEvent>>(Json.Options) ?? new())
+                if (e != null) await HostInput(sid, MediaClient.EncodeInput(e), MediaStreamsOf(sid).ToList());
+            return null;
         });
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { foreach (MediaStream s in _mediaStreams.Keys) s.Stop(); };
     }
@@ -59,7 +76,8 @@ sealed partial class Engine {
     /// until either side ends the stream.</summary>
     public async Task AttachMedia(Conn c, int id, JsonObject args) {
         string sid = args["session"]?.ToString() ?? "";
-        bool only = (bool?)args["only"] == true, input = (bool?)args["input"] == true;
+        // The stream takes input only while the customer allows control; later input comes as view.input.
+        bool only = (bool?)args["only"] == true, input = (bool?)args["input"] == true && MayControl(sid);
         int? mon = (int?)args["monitor"];
         if (!IsViewSession(sid)) { await c.Reply(id, new Fail("There's no such session.", "not_found")); return; }
         if (only && !Monitors.Any(m => m.Id == mon)) { await c.Reply(id, new Fail("There's no such monitor.", "not_found")); return; }
@@ -122,23 +140,34 @@ sealed partial class Engine {
         }
     }
 
-    /// <summary>Input records (32 bytes and their text): a pointer move is answered with a cursor
-    /// record at that spot; the rest is consumed.</summary>
-    private static async Task ReadMediaInput(MediaStream s) {
+    /// <summary>Input records (32 bytes and their text) while the customer allows control.</summary>
+    private async Task ReadMediaInput(MediaStream s) {
         byte[] rec = new byte[MediaClient.InputRecord];
         while (true) {
             await s.Conn.Stream.ReadExactlyAsync(rec, s.End.Token);
             int text = BinaryPrimitives.ReadUInt16BigEndian(rec.AsSpan(6));
             if (text > 0) await s.Conn.Stream.ReadExactlyAsync(new byte[text], s.End.Token);
-            if (rec[1] != 1) continue;
-            byte[] cur = new byte[MediaClient.Header + 9];
-            cur[0] = (byte)'C';
-            rec.AsSpan(4, 2).CopyTo(cur.AsSpan(2));
-            BinaryPrimitives.WriteInt32BigEndian(cur.AsSpan(8), 9);
-            rec.AsSpan(8, 8).CopyTo(cur.AsSpan(MediaClient.Header));
-            cur[MediaClient.Header + 8] = 1;
-            if (!await s.Conn.SendRaw(cur, s.End.Token)) return;
+            if (MayControl(s.Session) && !await HostInput(s.Session, rec, [s])) return;
         }
+    }
+
+    private static readonly string[] InputKinds = ["unknown", "move", "button", "scroll", "key", "sas", "text"];
+
+    /// <summary>The host takes one input record: a pointer move is answered with a cursor record
+    /// at that spot on the given streams; anything else goes to the log.</summary>
+    private static async Task<bool> HostInput(string sid, byte[] rec, IEnumerable<MediaStream> to) {
+        if (rec[1] != 1) {
+            Console.Error.WriteLine($"input {sid}: {InputKinds[Math.Min(rec[1], (byte)6)]} down={rec[2]} btn={rec[3]} code={BinaryPrimitives.ReadUInt32BigEndian(rec.AsSpan(24))}");
+            return true;
+        }
+        byte[] cur = new byte[MediaClient.Header + 9];
+        cur[0] = (byte)'C';
+        rec.AsSpan(4, 2).CopyTo(cur.AsSpan(2));
+        BinaryPrimitives.WriteInt32BigEndian(cur.AsSpan(8), 9);
+        rec.AsSpan(8, 8).CopyTo(cur.AsSpan(MediaClient.Header));
+        cur[MediaClient.Header + 8] = 1;
+        foreach (MediaStream s in to) if (!await s.Conn.SendRaw(cur, s.End.Token)) return false;
+        return true;
     }
 }
 
@@ -214,14 +243,14 @@ sealed class MediaCounters {
     public long Frames, Bytes, Keyframes;
     private long _frames, _bytes, _at = Stopwatch.GetTimestamp();
 
-    public ViewStats Sample() {
+    public ViewStats Sample(string path) {
         lock (this) {
             long f = Interlocked.Read(ref Frames), b = Interlocked.Read(ref Bytes);
             double dt = Math.Max(Stopwatch.GetElapsedTime(_at).TotalSeconds, 0.001);
             double fps = (f - _frames) / dt, kbps = (b - _bytes) * 8 / 1000.0 / dt;
             _frames = f; _bytes = b; _at = Stopwatch.GetTimestamp();
             return new ViewStats {
-                Path = "lan", Codec = "h264", FpsIn = fps, FpsOut = fps, KbpsIn = kbps,
+                Path = path, Codec = "h264", FpsIn = fps, FpsOut = fps, KbpsIn = kbps,
                 FramesIn = f, Delivered = f, Keyframes = Interlocked.Read(ref Keyframes),
                 Host = new HostVideoStats { Encoder = "libx264", Fps = (int)Math.Round(fps), Kbps = (int)Math.Round(kbps) }
             };

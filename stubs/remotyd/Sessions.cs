@@ -80,6 +80,8 @@ sealed partial class Engine {
 
     partial void RegisterSessions() {
         IsViewSession = id => { lock (Gate) return _sessions.ContainsKey(id); };
+        MayControl = id => { lock (Gate) return _sessions.TryGetValue(id, out LiveSession? s) && s.Host.Granted.Control; };
+        PathOf = id => { lock (Gate) return _sessions.TryGetValue(id, out LiveSession? s) ? s.View.Path : "lan"; };
 
         // Technician side: reaching this computer.
         Register("view.connect", async (_, a) => await ConnectToHost(a));
@@ -102,9 +104,11 @@ sealed partial class Engine {
 
         // Customer side: codes, prompts, the always-allowed list.
         Register("host.join", (_, a) => Task.FromResult<object?>(JoinWithCode(a["code"]?.ToString() ?? "")));
+        // The answer takes effect just after its reply, as a session set up between two computers
+        // does: the caller rebuilds its switches from the host.status that follows its answer.
         Register("prompt.answer", (_, a) => {
-            AnswerPrompt(a["id"]?.ToString() ?? "", (bool?)a["accept"] == true, a["perms"].Deserialize<Perms>(Json.Options) ?? new(),
-                (bool?)a["always"] == true, "The person at the computer declined.");
+            Task.Delay(50).ContinueWith(t => AnswerPrompt(a["id"]?.ToString() ?? "", (bool?)a["accept"] == true,
+                a["perms"].Deserialize<Perms>(Json.Options) ?? new(), (bool?)a["always"] == true, "The person at the computer declined."));
             return NoResult;
         });
         Register("host.allowlist", (_, _) => { lock (Gate) return Task.FromResult<object?>(new Dictionary<string, AllowRow>(_alwaysAllowed)); });
@@ -162,7 +166,7 @@ sealed partial class Engine {
 
     partial void RegisterFiles();
 
-    /// <summary>view.connect: this computer by its ID, its LAN address or its endpoint; nothing else.</summary>
+    /// <summary>view.connect: this computer by its ID, its LAN address, its endpoint or its key; nothing else.</summary>
     private Task<ViewSession> ConnectToHost(JsonObject a) {
         string? key = a["hostKey"]?.ToString();
         if (a["id"]?.ToString() is { } id) {
@@ -173,6 +177,9 @@ sealed partial class Engine {
         } else if (a["endpoint"]?.ToString() is { } endpoint) {
             if (endpoint != Host.EndpointId) throw new Fail("No computer answers at that address.", "not_found");
             if (key != Host.PublicKey) throw new Fail("That computer isn't the one you know: its key doesn't match.", "bad_key");
+        } else if (key != null) {
+            // No endpoint: the computer is found from its key alone.
+            if (key != Host.PublicKey) throw new Fail("No computer with that key answers.", "not_found");
         } else throw new Fail("Say which computer: a Dorbenor ID, an address or an endpoint.", "bad_args");
         if (!Host.AllowIncoming) throw new Fail("That computer isn't taking connections: remote access is off there.", "off");
         return AskCustomer(TechOf(a), a["direct"] != null ? "lan" : "relay", false);
@@ -369,7 +376,7 @@ sealed partial class Engine {
 
     // ——— Presence ———
 
-    /// <summary>presence: "on"/"off" for this computer as the entry names it, "unknown" for anything else.</summary>
+    /// <summary>presence: "online"/"offline" for this computer as the entry names it, "unknown" for anything else.</summary>
     private List<object> Presence(JsonObject a) {
         long now = UnixNow;
         List<object> answers = new();
@@ -382,8 +389,8 @@ sealed partial class Engine {
                 "endpoint" => target == Host.EndpointId && key == Host.PublicKey,
                 _ => false,
             };
-            string state = !mine ? "unknown" : Host.AllowIncoming ? "on" : "off";
-            answers.Add(new { kind, target, state, why = state == "off" ? "Remote access is off on that computer." : null, @checked = now });
+            string state = !mine ? "unknown" : Host.AllowIncoming ? "online" : "offline";
+            answers.Add(new { kind, target, state, why = state == "offline" ? "Remote access is off on that computer." : null, @checked = now });
         }
         return answers;
     }

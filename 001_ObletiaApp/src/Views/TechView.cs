@@ -96,6 +96,8 @@ public sealed class TechView : Grid
     private bool _formatting;
 
     public event Action? ThisComputer;
+    /// <summary>The window, also while home is showing instead of this view (MainWindow sets it).</summary>
+    public MainWindow? Owner { get; set; }
     public event Action<ViewSession>? SessionOpened;
     /// <summary>A session ended; carries the status line that was shown for it.</summary>
     public event Action<string>? SessionEnded;
@@ -917,7 +919,7 @@ public sealed class TechView : Grid
             };
             // This opens the plans screen on top of the status line already set. The status text
             // still records the failure.
-            if (ex.Code == "free_time_used") (TopLevel.GetTopLevel(this) as MainWindow)?.ShowUpgrade(ex.Offer);   // the plans screen, in place
+            if (ex.Code == "free_time_used") Owner?.ShowUpgrade(ex.Offer);   // the plans screen, in place
             // The failure framing is kept for dialogs that closed before the call finished, and
             // ConnStatus-style readers can query it afterwards.
             LastConnectError = _ridStatus.Text;
@@ -1251,7 +1253,7 @@ public sealed class TechView : Grid
             // The session ended at its free-time limit.
             _connStatus.Text = "Your free session with " + v.Info.Label + " has ended: today's free 15 minutes are up.";
             // The plans screen in place of whatever was up.
-            (TopLevel.GetTopLevel(this) as MainWindow)?.ShowUpgrade();
+            Owner?.ShowUpgrade();
         }
         SessionEnded?.Invoke(_connStatus.Text);
         // The last tab closing sends the page back to Help someone, so the page area never rests

@@ -1,0 +1,396 @@
+using System.Security.Cryptography;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Obletia.App.Views;
+using Obletia.Core;
+
+namespace Obletia.Tests;
+
+/// <summary>Remote sessions from both sides, driven through the main window's views against the
+/// stand-in engine, where this computer is the one being helped: one test a job, then the
+/// branches the jobs rest on.</summary>
+public class SessionTests {
+    private static readonly Perms ControlOnly = new() { Control = true };
+
+    // AppWindow.OpenAsync makes each window's temp folder inside the current one; starting each
+    // test from the run's own keeps the engine's socket path within its length limit.
+    public SessionTests() => Environment.SetEnvironmentVariable("TMPDIR", SessionHelpers.RunTmp);
+
+    // ——— Technician side ———
+
+    [AvaloniaFact]
+    public async Task Connecting_by_ID_from_home_and_from_Help_someone_asks_the_customer_and_opens_the_picture() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        PrivacyView privacy = app.Window.Privacy!;
+        string id = await app.SwitchOnAsync();
+
+        app.Window.Home!.DorbenorIdBox.Text = id;
+        app.Click(app.Window.Home.ConnectButton);
+        Prompt p = await app.PromptAsync();
+        Assert.True(p is { Verified: false, Guest: true, Want.Control: true });
+        Assert.StartsWith("⚠ Not verified", privacy.PromptBadge);
+        app.Click(privacy.ButtonOf("Accept"));
+        SessionView v = await app.SessionAsync();
+        await AppWindow.Until(() => v.Screen.PictureSize == new PixelSize(1280, 720));
+        Assert.True(privacy.InSession);
+
+        // Signed in, the Help someone card connects as a verified technician.
+        await app.SignInAsync();
+        TechView tech = app.Window.Tech!;
+        tech.ShowHelp();
+        tech.DorbenorIdBox.Text = id;
+        await AppWindow.Until(() => tech.DorbenorIdConnect.IsEnabled);
+        tech.DorbenorIdConnect.Press();
+        p = await app.PromptAsync();
+        Assert.True(p is { Verified: true, Name: "Ada Palmer" });
+        Assert.True(privacy.PromptHasSeal);
+        await privacy.Answer(true, ControlOnly);
+        await app.SessionAsync(2);
+    }
+
+    [AvaloniaFact]
+    public async Task Address_and_endpoint_connects_are_remembered_with_picture_and_presence_reconnect_and_wake() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        await app.SwitchOnAsync();
+        TechView tech = app.Window.Tech!;
+        HomeView home = app.Window.Home!;
+        // The address as this computer's screen shows it, and its key as the console does.
+        string lan = app.Window.Privacy!.IdLanText["On your network: ".Length..];
+        HostStatus st = (await app.Window.Engine!.CallAsync<HostStatus>("host.status"))!;
+
+        app.Click(home.ButtonOf("More ways to connect…"));
+        Assert.True(tech.Advanced.IsExpanded);
+        TextBox Box(string watermark) => tech.Advanced.GetLogicalDescendants().OfType<TextBox>().First(b => b.Watermark == watermark);
+        Button[] connects = tech.Advanced.GetLogicalDescendants().OfType<Button>().Where(b => b.Text() == "Connect").ToArray();
+        Box("10.1.4.23:7365").Text = lan;
+        Box("The computer's public key (from its Obletia screen or the console)").Text = st.PublicKey;
+        connects[0].Press();
+        Assert.Equal("lan", (await app.PromptAsync()).Path);
+        await app.Window.Privacy.Answer(true, ControlOnly);
+        SessionView v = await app.SessionAsync();
+        await AppWindow.Until(() => v.Screen.Frames > 0);
+        await app.EndAsync(v);
+
+        Box("Endpoint id (32 hex) — or leave empty to use the key").Text = st.EndpointId;
+        Box("The computer's public key").Text = st.PublicKey;
+        connects[1].Press();
+        Assert.Equal("relay", (await app.PromptAsync()).Path);
+        await app.Window.Privacy.Answer(true, ControlOnly);
+        v = await app.SessionAsync();
+        await AppWindow.Until(() => v.Screen.Frames > 0);
+        await app.EndAsync(v);
+
+        // Home's recent computers: both, with the closing picture and this computer's presence.
+        int Card(string target) => home.Recent.Entries.ToList().FindIndex(e => e.Target == target);
+        await AppWindow.Until(() => Card(lan) >= 0 && home.Recent.ShownThumb(Card(lan)) != null
+            && Card(st.EndpointId) >= 0 && home.Recent.ShownThumb(Card(st.EndpointId)) != null);
+        await home.Recent.RefreshPresence();
+        Assert.Equal("online", home.Recent.State(Card(lan)));
+        Assert.Equal("online", home.Recent.State(Card(st.EndpointId)));
+
+        home.Recent.OpenButton(Card(lan)).Press();
+        Assert.Equal("lan", (await app.PromptAsync()).Path);
+        await app.Window.Privacy.Answer(true, ControlOnly);
+        await app.EndAsync(await app.SessionAsync());
+
+        home.Recent.GetLogicalDescendants().OfType<Button>().Where(b => b.Text() == "Wake").ElementAt(Card(lan)).Press();
+        await AppWindow.Until(() => tech.ConnStatus.StartsWith("Wake-up sent through"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_support_code_typed_by_the_customer_opens_the_technicians_session() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        await app.SignInAsync();
+        TechView tech = app.Window.Tech!;
+        PrivacyView privacy = app.Window.Privacy!;
+        Assert.False(privacy.Status.AllowIncoming);
+
+        app.Click(app.Window.Home!.SupportCodeButton);
+        await AppWindow.Until(() => tech.SupportCode != null);
+        privacy.CodeBox.Text = tech.SupportCode;
+        privacy.ConnectButton!.Press();
+        Prompt p = await app.PromptAsync();
+        Assert.True(p is { SupportCode: true, Name: "Ada Palmer" });
+        Assert.True(privacy.Status.AllowIncoming);
+        Assert.Equal("Ada Palmer", privacy.Expecting?.Name);
+        await privacy.Answer(true, ControlOnly);
+        await app.SessionAsync();
+        Assert.Contains("joined with code", tech.CodeStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task In_a_session_each_monitor_the_input_the_display_menu_stats_a_fresh_picture_and_restart_reach_the_host() {
+        using EngineLog log = new();
+        await using AppWindow app = await AppWindow.OpenAsync();
+        string id = await app.SwitchOnAsync();
+        SessionView v = await app.OpenSessionAsync(id, ControlOnly);
+        RemoteScreen screen = v.Screen;
+        v.ToolbarShown = true;
+        await AppWindow.Until(() => screen.PictureSize == new PixelSize(1280, 720));
+
+        // The monitor picker shows the second monitor; All monitors shows both at once.
+        v.Toolbar.GetLogicalDescendants().OfType<Button>().Select(b => b.Flyout).OfType<MenuFlyout>()
+            .SelectMany(f => f.Items.OfType<MenuItem>()).First(m => (m.Header as string)?.StartsWith("Display 2") == true).Press();
+        await AppWindow.Until(() => screen.PictureSize == new PixelSize(1024, 768));
+        v.Features.AllButton.Press();
+        await AppWindow.Until(() => v.Features.All is { Screens.Count: 2 } all && all.Screens.All(s => s.Frames > 0));
+        v.Features.AllButton.Press();
+        await AppWindow.Until(() => !v.Features.AllShown);
+
+        // The pointer comes back as the host's cursor; keys and Ctrl+Alt+Del reach the host.
+        app.Window.CaptureRenderedFrame();
+        app.Window.MouseMove(screen.TranslatePoint(new Point(screen.Bounds.Width / 2, screen.Bounds.Height / 2), app.Window)!.Value);
+        await AppWindow.Until(() => screen.Pointer is { RemoteVisible: true } c && Math.Abs(c.X - 0.5) < 0.01 && Math.Abs(c.Y - 0.5) < 0.01);
+        screen.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.None);
+        app.Window.KeyReleaseQwerty(PhysicalKey.A, RawInputModifiers.None);
+        v.Toolbar.ButtonOf("Ctrl+Alt+Del").Press();
+        await AppWindow.Until(() => log.Has($"input {v.Info.Id}: key down=1 btn=0 code=4") && log.Has($"input {v.Info.Id}: sas"));
+
+        // The display menu lists the monitor's modes and changes it.
+        MenuFlyout display = (MenuFlyout)v.Display.Button.Flyout!;
+        display.ShowAt(v.Display.Button);
+        MenuItem? Item(string start) => display.Items.OfType<MenuItem>().FirstOrDefault(m => (m.Header as string)?.StartsWith(start) == true);
+        await AppWindow.Until(() => Item("Current resolution: 1024×768") != null);
+        Item("Lower resolution (800×600)")!.Press();
+        await AppWindow.Until(() => v.StatusText == "Remote screen: 800×600");
+        display.Hide();
+
+        // The stats overlay reads the session's numbers.
+        v.Toolbar.ButtonOf("Stats").Press();
+        await AppWindow.Until(() => v.Stats.Rows.TryGetValue("Codec", out var c) && c.value.Contains("libx264"));
+
+        // A fresh picture, and Restart & reconnect.
+        v.ScreenWait.RetryButton.Press();
+        await AppWindow.Until(() => log.Has("keyframe " + v.Info.Id));
+        v.Toolbar.ButtonOf("Restart & reconnect").Press();
+        await AppWindow.Until(() => v.StatusText.StartsWith("↻ Restarting"));
+    }
+
+    [AvaloniaFact]
+    public async Task In_a_session_blank_chat_and_files_go_across_and_End_closes_it() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        string id = await app.SwitchOnAsync();
+        PrivacyView privacy = app.Window.Privacy!;
+        SessionView v = await app.OpenSessionAsync(id, new Perms { Control = true, Files = true, Blank = true });
+
+        // Blank screen and back: the button follows, and the customer is told each time.
+        v.Features.BlankButton.Press();
+        await AppWindow.Until(() => v.Features.Blanked && privacy.BlankNotice == Environment.UserName + " has blanked your screen while they work.");
+        v.Features.BlankButton.Press();
+        await AppWindow.Until(() => !v.Features.Blanked && privacy.BlankNotice?.StartsWith(Environment.UserName + " has given your screen back") == true);
+
+        v.Chat.Say("Can you see my pointer?");
+        await AppWindow.Until(() => privacy.Chat.LastReceived == (Environment.UserName, "Can you see my pointer?"));
+
+        // A file sent from the chat lands in the customer's shared folder, with a card in their chat.
+        string name = "notes-" + Guid.NewGuid().ToString("N")[..8] + ".txt", path = Path.Combine(TestApp.Home, name);
+        File.WriteAllText(path, "from the technician");
+        await v.SendFiles([path]);
+        Assert.Equal("from the technician", File.ReadAllText(Path.Combine(SharedFolder.Default, name)));
+        await AppWindow.Until(() => privacy.Chat.LastReceived.Text.StartsWith("📎 Sent you a file: " + name));
+
+        // The Files pane lists the shared folder and downloads a file with its SHA-256.
+        ListBox list = v.GetLogicalDescendants().OfType<ListBox>().First();
+        Control pane = (Control)list.Parent!;
+        pane.ButtonOf("Refresh").Press();
+        await AppWindow.Until(() => list.Items.OfType<ListBoxItem>().Any(i => (i.Tag as RemoteEntry)?.Name == name));
+        list.SelectedItem = list.Items.OfType<ListBoxItem>().First(i => (i.Tag as RemoteEntry)?.Name == name);
+        pane.ButtonOf("Download").Press();
+        string sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
+        await AppWindow.Until(() => pane.Text().Contains("Saved to Downloads ✓ (SHA-256 " + sha[..12] + "…)"));
+
+        await app.EndAsync(v);
+    }
+
+    [AvaloniaFact]
+    public async Task A_guest_session_ends_with_its_free_time_and_the_next_connect_is_refused_with_the_plans() {
+        AppWindow app;
+        Environment.SetEnvironmentVariable("DORBENOR_GUEST_SECONDS", "3");
+        try { app = await AppWindow.OpenAsync(); } finally { Environment.SetEnvironmentVariable("DORBENOR_GUEST_SECONDS", null); }
+        await using (app) {
+            string id = await app.SwitchOnAsync();
+            SessionView v = await app.OpenSessionAsync(id, ControlOnly);
+            Assert.True(v.Info is { Guest: true, LimitSeconds: 3, EndsAt: > 0, FreeTime.AllowanceSeconds: 3 });
+            Assert.Equal(v.Info.EndsAt, v.GuestTimer.EndsAt);
+
+            // The countdown ends it (view.ended) and the plans open.
+            await AppWindow.Until(() => app.Window.Tech!.Sessions.Count == 0);
+            Assert.Contains("free session", app.Window.Home!.Status);
+            UpgradeSheet sheet = Plans(app)!;
+            sheet.Close();
+
+            app.ConnectFromHome(id);
+            await AppWindow.Until(() => Plans(app) != null);
+            Assert.StartsWith("Today's free time is used up.", app.Window.Home.Status);
+            Assert.Null(app.Window.Privacy!.CurrentPrompt);
+        }
+
+        static UpgradeSheet? Plans(AppWindow app) => app.Window.GetLogicalDescendants().OfType<UpgradeSheet>().FirstOrDefault();
+    }
+
+    // ——— Customer side ———
+
+    [AvaloniaFact]
+    public async Task An_always_allowed_technician_comes_in_unasked_until_forgotten_and_an_unanswered_prompt_declines_itself() {
+        AppWindow app;
+        Environment.SetEnvironmentVariable("DORBENOR_PROMPT_SECONDS", "2");
+        try { app = await AppWindow.OpenAsync(); } finally { Environment.SetEnvironmentVariable("DORBENOR_PROMPT_SECONDS", null); }
+        await using (app) {
+            string id = await app.SwitchOnAsync();
+            await app.SignInAsync();
+            PrivacyView privacy = app.Window.Privacy!;
+            TechView tech = app.Window.Tech!;
+
+            app.ConnectFromHome(id);
+            await app.PromptAsync();
+            Assert.True(privacy.AlwaysAllowOffered);
+            privacy.GetLogicalDescendants().OfType<CheckBox>().First(c => c.Content as string == "Always allow Ada Palmer on this computer").IsChecked = true;
+            app.Click(privacy.ButtonOf("Accept"));
+            await app.EndAsync(await app.SessionAsync());
+
+            app.ConnectFromHome(id);
+            SessionView v = await app.SessionAsync();
+            Assert.Null(privacy.CurrentPrompt);
+            await app.EndAsync(v);
+
+            // Settings › This computer lists them; Remove forgets them.
+            app.Window.OpenSettings("This computer");
+            SettingsView settings = app.Window.Settings!;
+            await AppWindow.Until(() => settings.AllowList.Count == 1);
+            Assert.Equal("Ada Palmer", settings.AllowList[0].Name);
+            settings.ButtonOf("Remove").Press();
+            await AppWindow.Until(() => settings.AllowList.Count == 0);
+            settings.GetLogicalDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Close settings").Press();
+
+            // Asked again; nobody answers, and the prompt declines by itself.
+            app.ConnectFromHome(id);
+            await app.PromptAsync();
+            await AppWindow.Until(() => privacy.CurrentPrompt == null && app.Window.Home!.Status == "Nobody answered at that computer in time.");
+            Assert.Empty(tech.Sessions);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task During_a_session_the_customer_sets_permissions_chats_shares_a_file_ends_it_and_turning_off_ends_them_all() {
+        using EngineLog log = new();
+        await using AppWindow app = await AppWindow.OpenAsync();
+        string id = await app.SwitchOnAsync();
+        PrivacyView privacy = app.Window.Privacy!;
+        TechView tech = app.Window.Tech!;
+        SessionView v = await app.OpenSessionAsync(id, new Perms());
+
+        // The switches reach the technician (view.perms); the stream was opened without control,
+        // so keys now go as view.input.
+        privacy.SwitchOf("Use mouse and keyboard").IsChecked = true;
+        privacy.SwitchOf("Files").IsChecked = true;
+        await AppWindow.Until(() => v.Info.Granted is { Control: true, Files: true } && v.Screen.ControlAllowed);
+        Assert.False(v.Screen.FastInput);
+        v.Screen.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.None);
+        await AppWindow.Until(() => log.Has($"input {v.Info.Id}: key down=1 btn=0 code=5"));
+
+        privacy.Chat.Say("It's the printer again");
+        await AppWindow.Until(() => v.Chat.LastReceived.Text == "It's the printer again");
+
+        // A file the customer shares goes to the shared folder and is offered to the technician.
+        string name = "scan-" + Guid.NewGuid().ToString("N")[..8] + ".txt", path = Path.Combine(TestApp.Home, name);
+        File.WriteAllText(path, "from the customer");
+        await privacy.Chat.SendFiles!([path]);
+        ChatFileItem offer = null!;
+        await AppWindow.Until(() => (offer = v.Chat.GetLogicalDescendants().OfType<ChatFileItem>().FirstOrDefault(f => f.FileName == name)!) != null);
+        offer.Actions.First(b => b.Text() == "Download").Press();
+        await AppWindow.Until(() => offer.Now == ChatFileItem.State.Done);
+        Assert.Equal("from the customer", File.ReadAllText(offer.LocalPath!));
+
+        // End session ends it on the technician's side too.
+        privacy.ButtonOf("End session").Press();
+        await AppWindow.Until(() => tech.Sessions.Count == 0 && !privacy.InSession);
+        Assert.EndsWith("ended by the customer.", app.Window.Home!.Status);
+
+        // Two sessions; turning remote access off ends both.
+        await app.OpenSessionAsync(id, ControlOnly);
+        app.ConnectFromHome(id);
+        await app.PromptAsync();
+        await privacy.Answer(true, ControlOnly);
+        await app.SessionAsync(2);
+        privacy.GetLogicalDescendants().OfType<ToggleSwitch>().First(s => s.OnContent as string == "Remote access on").IsChecked = false;
+        await AppWindow.Until(() => tech.Sessions.Count == 0 && !privacy.Status.AllowIncoming);
+        Assert.Contains("turned remote access off", app.Window.Home.Status);
+    }
+
+    // ——— Where it can break ———
+
+    [AvaloniaFact]
+    public async Task A_short_or_unknown_ID_or_a_declined_prompt_ends_the_attempt_with_a_message() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        HomeView home = app.Window.Home!;
+        string id = await app.SwitchOnAsync();
+
+        home.DorbenorIdBox.Text = id[..8];
+        Assert.False(home.ConnectButton.IsEnabled);
+        Assert.Null(await home.ConnectById());
+        Assert.Equal("A Dorbenor ID is 9 digits.", home.Status);
+        Assert.Null(app.Window.Privacy!.CurrentPrompt);
+
+        Assert.Null(await home.ConnectById(id == "123456789" ? "987654321" : "123456789"));
+        Assert.Equal("No computer has that Dorbenor ID. Check the number with the customer.", home.Status);
+
+        Task<ViewSession?> attempt = home.ConnectById(id);
+        await app.PromptAsync();
+        app.Click(app.Window.Privacy.ButtonOf("Decline"));
+        Assert.Null(await attempt);
+        Assert.Equal("The person at the computer declined.", home.Status);
+        Assert.Empty(app.Window.Tech!.Sessions);
+    }
+
+    [AvaloniaFact]
+    public async Task Files_stay_closed_while_the_customer_has_not_allowed_them() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        string id = await app.SwitchOnAsync();
+        PrivacyView privacy = app.Window.Privacy!;
+        SessionView v = await app.OpenSessionAsync(id, ControlOnly);
+        string name = "blocked-" + Guid.NewGuid().ToString("N")[..8] + ".txt", path = Path.Combine(TestApp.Home, name);
+        File.WriteAllText(path, "not to be sent");
+
+        await v.SendFiles([path]);
+        Assert.Contains("Not sent: the customer hasn't allowed file transfer", v.Chat.Text());
+        Assert.False(File.Exists(Path.Combine(SharedFolder.Default, name)));
+        ListBox list = v.GetLogicalDescendants().OfType<ListBox>().First();
+        ((Control)list.Parent!).ButtonOf("Refresh").Press();
+        Assert.Contains("File transfer isn't allowed in this session.", ((Control)list.Parent!).Text());
+
+        await privacy.Chat.SendFiles!([path]);
+        Assert.Contains("Not shared: file transfer is off for this session.", privacy.Chat.Text());
+        Assert.False(File.Exists(Path.Combine(SharedFolder.Default, name)));
+    }
+
+    [AvaloniaFact]
+    public async Task A_wrong_or_cancelled_support_code_lets_nobody_in() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        await app.SignInAsync();
+        TechView tech = app.Window.Tech!;
+        PrivacyView privacy = app.Window.Privacy!;
+        app.Window.ShowTech();
+        tech.ShowHelp();
+        tech.CodeCreateButton.Press();
+        await AppWindow.Until(() => tech.SupportCode != null);
+        string code = tech.SupportCode!;
+
+        Assert.Null(await privacy.JoinWithCode(((int.Parse(code) + 1) % 1_000_000).ToString("D6")));
+        Assert.StartsWith("That code didn't work.", privacy.JoinError);
+
+        tech.CodeCancelButton.Press();
+        await tech.LastCancel!;
+        Assert.Equal($"Code {TechView.Group3(code)} cancelled. It no longer works.", tech.CodeStatus);
+        Assert.Null(await privacy.JoinWithCode(code));
+        Assert.StartsWith("That code didn't work.", privacy.JoinError);
+        Assert.False(privacy.Status.AllowIncoming);
+        Assert.Null(privacy.CurrentPrompt);
+    }
+}
