@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -11,12 +10,6 @@ namespace Obletia.Tests;
 /// <summary>What the session tests share: this computer switched on, a session opened the way a
 /// user opens one, buttons found by what they read and pressed.</summary>
 static class SessionHelpers {
-    /// <summary>The run's own temp folder, read as the test assembly loads.</summary>
-    public static string? RunTmp { get; private set; }
-
-    [ModuleInitializer]
-    internal static void KeepRunTmp() => RunTmp = Environment.GetEnvironmentVariable("TMPDIR");
-
     /// <summary>Turns remote access on with the big switch; this computer's Dorbenor ID.</summary>
     public static async Task<string> SwitchOnAsync(this AppWindow app) {
         PrivacyView p = app.Window.Privacy!;

@@ -17,10 +17,6 @@ namespace Obletia.Tests;
 public class SessionTests {
     private static readonly Perms ControlOnly = new() { Control = true };
 
-    // AppWindow.OpenAsync makes each window's temp folder inside the current one; starting each
-    // test from the run's own keeps the engine's socket path within its length limit.
-    public SessionTests() => Environment.SetEnvironmentVariable("TMPDIR", SessionHelpers.RunTmp);
-
     // ——— Technician side ———
 
     [AvaloniaFact]
