@@ -43,7 +43,9 @@ static class SessionHelpers {
         app.ConnectFromHome(id);
         await app.PromptAsync();
         await app.Window.Privacy!.Answer(true, perms);
-        return await app.SessionAsync();
+        SessionView v = await app.SessionAsync();
+        await AppWindow.Until(() => app.Window.Privacy.InSession);
+        return v;
     }
 
     /// <summary>The technician's End, until both sides are out of the session.</summary>
