@@ -20,6 +20,9 @@ public partial class App : Application
         {
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             desktop.MainWindow = new MainWindow();
+            // A restart that shouldn't bring the app up (UnattendedSetup.Restart with showApp false).
+            if (desktop.Args?.Contains(Views.UnattendedSetup.BackgroundFlag) == true)
+                desktop.MainWindow.WindowState = WindowState.Minimized;
             // Only an engine this app started is stopped (and a QuickSupport state folder removed).
             desktop.Exit += (_, _) => EngineHost.StopChild();
         }
