@@ -8,11 +8,6 @@ namespace Obletia.Tests;
 /// <summary>What the pages tests share: a signed-in technician, this computer's side accepting
 /// requests, and the words a view shows.</summary>
 static class Pages {
-    public static async Task SignInAsync(AppWindow app) {
-        await app.Window.Engine!.CallAsync("account.signin", new { email = "ada@example.com", password = "correct-horse-7" });
-        await AppWindow.Until(() => app.Window.Tech!.Account.SignedIn);
-    }
-
     /// <summary>Remote access ON, and every request accepted (Always allow ticked when asked).</summary>
     public static async Task AcceptRequestsAsync(AppWindow app, bool always = false) {
         var privacy = app.Window.Privacy!;

@@ -42,7 +42,7 @@ public class PagesTests {
     [AvaloniaFact]
     public async Task My_devices_lists_this_computer_grouped_and_searchable_and_connect_opens_a_session() {
         await using AppWindow app = await AppWindow.OpenAsync();
-        await Pages.SignInAsync(app);
+        await app.SignInAsync();
         await Pages.AcceptRequestsAsync(app);
         TechView tech = app.Window.Tech!;
         tech.ShowDevices();
@@ -64,7 +64,7 @@ public class PagesTests {
     [AvaloniaFact]
     public async Task History_shows_the_runs_sessions_with_time_permissions_and_files() {
         await using AppWindow app = await AppWindow.OpenAsync();
-        await Pages.SignInAsync(app);
+        await app.SignInAsync();
         await Pages.AcceptRequestsAsync(app);
         TechView tech = app.Window.Tech!;
         EngineClient engine = app.Window.Engine!;
@@ -142,7 +142,7 @@ public class PagesTests {
         }
 
         // This computer: someone always allowed, then removed.
-        await Pages.SignInAsync(app);
+        await app.SignInAsync();
         await Pages.AcceptRequestsAsync(app, always: true);
         ViewSession vs = (await w.Tech!.ConnectById(w.Privacy!.Status.DorbenorId))!;
         await w.Tech.Sessions[vs.Id].End();

@@ -10,6 +10,12 @@ namespace Obletia.Tests;
 /// <summary>What the session tests share: this computer switched on, a session opened the way a
 /// user opens one, buttons found by what they read and pressed.</summary>
 static class SessionHelpers {
+    /// <summary>A window whose engine starts with one of the stand-in's settings.</summary>
+    public static async Task<AppWindow> OpenWithAsync(string variable, string value) {
+        Environment.SetEnvironmentVariable(variable, value);
+        try { return await AppWindow.OpenAsync(); } finally { Environment.SetEnvironmentVariable(variable, null); }
+    }
+
     /// <summary>Turns remote access on with the big switch; this computer's Dorbenor ID.</summary>
     public static async Task<string> SwitchOnAsync(this AppWindow app) {
         PrivacyView p = app.Window.Privacy!;

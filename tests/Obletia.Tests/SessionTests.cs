@@ -206,9 +206,7 @@ public class SessionTests {
 
     [AvaloniaFact]
     public async Task A_guest_session_ends_with_its_free_time_and_the_next_connect_is_refused_with_the_plans() {
-        AppWindow app;
-        Environment.SetEnvironmentVariable("DORBENOR_GUEST_SECONDS", "3");
-        try { app = await AppWindow.OpenAsync(); } finally { Environment.SetEnvironmentVariable("DORBENOR_GUEST_SECONDS", null); }
+        AppWindow app = await SessionHelpers.OpenWithAsync("DORBENOR_GUEST_SECONDS", "3");
         await using (app) {
             string id = await app.SwitchOnAsync();
             SessionView v = await app.OpenSessionAsync(id, ControlOnly);
@@ -234,9 +232,7 @@ public class SessionTests {
 
     [AvaloniaFact]
     public async Task An_always_allowed_technician_comes_in_unasked_until_forgotten_and_an_unanswered_prompt_declines_itself() {
-        AppWindow app;
-        Environment.SetEnvironmentVariable("DORBENOR_PROMPT_SECONDS", "2");
-        try { app = await AppWindow.OpenAsync(); } finally { Environment.SetEnvironmentVariable("DORBENOR_PROMPT_SECONDS", null); }
+        AppWindow app = await SessionHelpers.OpenWithAsync("DORBENOR_PROMPT_SECONDS", "2");
         await using (app) {
             string id = await app.SwitchOnAsync();
             await app.SignInAsync();
