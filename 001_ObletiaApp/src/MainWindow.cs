@@ -37,6 +37,7 @@ public sealed class MainWindow : Window
     public TechView? Tech => _tech;
     public HomeView? Home => _home;
     public SettingsView? Settings => _settings;
+    public DrawOverlay? Draw => _draw;
 
     /// <summary>The start: the engine reached and the views built (or the failure shown).</summary>
     public Task Started { get; private set; } = Task.CompletedTask;

@@ -24,20 +24,22 @@ sealed partial class Engine {
         Host.ScreenPermission = Host.InputPermission = true;
         Host.EndpointId = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         Host.PublicKey = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-        Register("subscribe", (_, _) => Task.FromResult<object?>(Host));
+        Register("subscribe", (from, _) => { _atComputer[from] = true; return Task.FromResult<object?>(Host); });
         Register("host.status", (_, _) => Task.FromResult<object?>(Host));
         Register("version", (_, _) => Task.FromResult<object?>(new { api = "1", engine = "remotyd stand-in" }));
         Register("host.set_allow", (_, a) => Task.FromResult<object?>(SetAllow((bool?)a["on"] == true)));
         RegisterMedia();
         RegisterSessions();
         RegisterPages();
+        RegisterPassword();
     }
 
-    // The parts: the picture stream (Media.cs), sessions between the two sides (Sessions.cs), and
-    // the technician's pages and settings (Pages.cs).
+    // The parts: the picture stream (Media.cs), sessions between the two sides (Sessions.cs), the
+    // technician's pages and settings (Pages.cs), and access with a password (Password.cs).
     partial void RegisterMedia();
     partial void RegisterSessions();
     partial void RegisterPages();
+    partial void RegisterPassword();
 
     /// <summary>The technician's account (the sign-in service's stand-in sets it); a guest while
     /// signed out.</summary>
@@ -53,7 +55,12 @@ sealed partial class Engine {
 
     /// <summary>A control connection hears every event from its first command on.</summary>
     public void Join(Conn c) => _control[c] = true;
-    public void Leave(Conn c) => _control.TryRemove(c, out _);
+    public void Leave(Conn c) { _control.TryRemove(c, out _); _atComputer.TryRemove(c, out _); }
+
+    /// <summary>The windows on this computer that show its host side (they subscribed): someone
+    /// is at the computer while there is one.</summary>
+    private readonly ConcurrentDictionary<Conn, bool> _atComputer = new();
+    public bool SomeoneHere => !_atComputer.IsEmpty;
 
     public void Broadcast(string name, object? data) {
         foreach (Conn c in _control.Keys) _ = c.Event(name, data);

@@ -2,7 +2,7 @@
 // encodes a testsrc2 picture of the monitor it shows with libx264 (Annex B, about 10 frames a
 // second); every access unit goes out as an 'F' record. Pointer moves that arrive as input come
 // back as 'C' (cursor) records; the other input, and each fresh picture asked for, is written to
-// the log.
+// the log. While a restarted computer is away, its session's streams stay open with no pictures.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -28,6 +28,7 @@ sealed partial class Engine {
     private readonly ConcurrentDictionary<MediaStream, bool> _mediaStreams = new();
     private readonly ConcurrentDictionary<string, int> _mediaShown = new();
     private readonly ConcurrentDictionary<string, MediaCounters> _mediaCounters = new();
+    private readonly ConcurrentDictionary<string, bool> _mediaPaused = new();
 
     partial void RegisterMedia() {
         Register("host.monitors", (_, _) => Task.FromResult<object?>(Monitors));
@@ -69,6 +70,7 @@ sealed partial class Engine {
     public void EndMedia(string session) {
         foreach (MediaStream s in MediaStreamsOf(session)) s.Stop();
         _mediaShown.TryRemove(session, out _);
+        _mediaPaused.TryRemove(session, out _);
         _mediaCounters.TryRemove(session, out _);
     }
 
@@ -93,6 +95,14 @@ sealed partial class Engine {
         }
     }
 
+    /// <summary>Stops a session's pictures while its computer is away, and lets them go on; the
+    /// streams stay open.</summary>
+    public void PauseMedia(string session, bool paused) {
+        if (!paused) { _mediaPaused.TryRemove(session, out _); return; }
+        _mediaPaused[session] = true;
+        foreach (MediaStream s in MediaStreamsOf(session)) s.Restart();
+    }
+
     private static string MediaSession(JsonObject a) => (a["session"] ?? a["id"] ?? a["sid"])?.ToString() ?? "";
 
     private IEnumerable<MediaStream> MediaStreamsOf(string sid) => _mediaStreams.Keys.Where(s => s.Session == sid);
@@ -104,6 +114,7 @@ sealed partial class Engine {
         try {
             while (!s.End.IsCancellationRequested) {
                 s.Again = false;
+                while (_mediaPaused.ContainsKey(s.Session)) await Task.Delay(100, s.End.Token);
                 int id = s.Only ?? _mediaShown.GetValueOrDefault(s.Session, Monitors.First(m => m.Primary).Id);
                 Monitor m = Monitors.First(x => x.Id == id);
                 s.Shown = m.Id;

@@ -24,8 +24,8 @@ sealed partial class Engine {
 sealed class Pages(Engine e) {
     private const string NoLicence = "No Business licence: the licence server turned this computer down.";
 
-    /// <summary>Access with a password: never set up in the stand-in.</summary>
-    private readonly UnattendedInfo _unattended = new();
+    /// <summary>Access with a password: set up only by the -password start option (Password.cs).</summary>
+    private UnattendedInfo _unattended => e.Unattended;
 
     /// <summary>One account of the sign-in service's stand-in.</summary>
     private sealed class SignInAccount {
@@ -55,10 +55,8 @@ sealed class Pages(Engine e) {
             return Task.FromResult<object?>(_unattended);
         });
         e.Register("unattended.untrust", (_, a) => {
-            lock (e.Gate) {
-                if ((bool?)a["all"] == true) _unattended.Trusted.Clear();
-                else _unattended.Trusted.RemoveAll(t => t.Key == a["key"]?.ToString());
-            }
+            // A new list, never a changed one: host.status may be writing the old one out.
+            lock (e.Gate) _unattended.Trusted = (bool?)a["all"] == true ? new() : _unattended.Trusted.Where(t => t.Key != a["key"]?.ToString()).ToList();
             return Task.FromResult<object?>(null);
         });
         e.Register("unattended.verifier", (_, a) => Task.FromResult<object?>(Verifier(a["password"]?.ToString() ?? "")));
@@ -136,7 +134,7 @@ sealed class Pages(Engine e) {
     }
 
     /// <summary>What the background service keeps instead of the password: a PBKDF2 hash and its salt.</summary>
-    private static object Verifier(string password) {
+    public static object Verifier(string password) {
         const int iterations = 210_000;
         byte[] salt = RandomNumberGenerator.GetBytes(16);
         byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, 32);

@@ -18,7 +18,8 @@ sealed class Fail(string message, string? code = null, string? offer = null) : E
 }
 
 /// <summary>The process contract: -socket, -draw, -lan, -host-off, -files, the QuickSupport state
-/// folder, exit code 3 when the address is already served.</summary>
+/// folder, exit code 3 when the address is already served; the stand-in's own -feed, -accounts
+/// and -password.</summary>
 static class Program {
     public static async Task<int> Main(string[] args) {
         Options o = new();
@@ -32,12 +33,13 @@ static class Program {
                 case "-files": o.Files = Next(); break;
                 case "-feed": o.Feed = Next(); break;
                 case "-accounts": o.Accounts = Next(); break;
+                case "-password": o.Password = Next(); break;
             }
         }
         string? stateDir = Environment.GetEnvironmentVariable(TokenFile.StateDirEnv);
         string? token = null;
         if (o.Socket == null) {
-            if (string.IsNullOrEmpty(stateDir)) { Console.Error.WriteLine("usage: remotyd -socket PATH [-draw] [-lan :PORT] [-host-off TEXT] [-files DIR] [-feed DIR] [-accounts FILE]"); return 2; }
+            if (string.IsNullOrEmpty(stateDir)) { Console.Error.WriteLine("usage: remotyd -socket PATH [-draw] [-lan :PORT] [-host-off TEXT] [-files DIR] [-feed DIR] [-accounts FILE] [-password TEXT]"); return 2; }
             // QuickSupport: the engine picks its own endpoint inside the state folder, guarded by a token.
             Directory.CreateDirectory(Path.Combine(stateDir, "state"));
             o.Socket = Path.Combine(stateDir, "control.sock");
@@ -87,6 +89,8 @@ sealed class Options {
     public string? Files;
     public string? Feed;
     public string? Accounts;
+    /// <summary>Read once at the start for its verifier, then dropped (Password.cs).</summary>
+    public string? Password;
 }
 
 /// <summary>One connection: the control wire (a JSON object a line), or, after media.attach, a

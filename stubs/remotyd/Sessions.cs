@@ -2,7 +2,9 @@
 // dials this computer (its Dorbenor ID, its -lan address, its endpoint, or a support code the
 // customer types here) reaches its own host side: the customer is asked (the prompt event), and on
 // yes one session opens that both sides see. Chat, permissions, blank, end and close pass between
-// the sides as events; files go to and from the shared folder (Files.cs).
+// the sides as events; files go to and from the shared folder (Files.cs). A browser viewer's ink
+// comes in as view.draw and goes to the app as host.draw. A restart (view.restart) is played: the
+// computer is away for DORBENOR_RESTART_SECONDS, then lets the technician back in.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -66,6 +68,8 @@ sealed partial class Engine {
     private static readonly int FreeSeconds = EnvSeconds("DORBENOR_GUEST_SECONDS", 900);
     private static readonly int PromptSeconds = EnvSeconds("DORBENOR_PROMPT_SECONDS", 30);
     private static readonly int CodeSeconds = EnvSeconds("DORBENOR_CODE_SECONDS", 600);
+    // How long the helped computer is away when a technician restarts it.
+    private static readonly int RestartSeconds = EnvSeconds("DORBENOR_RESTART_SECONDS", 5);
     private static readonly string FreeOffer = "guest-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
     private static readonly string[] Words = ["amber", "harbour", "maple", "orbit", "pepper", "quartz", "ripple", "saffron", "tundra", "velvet", "willow", "zephyr"];
 
@@ -84,7 +88,7 @@ sealed partial class Engine {
         PathOf = id => { lock (Gate) return _sessions.TryGetValue(id, out LiveSession? s) ? s.View.Path : "lan"; };
 
         // Technician side: reaching this computer.
-        Register("view.connect", async (_, a) => await ConnectToHost(a));
+        Register("view.connect", async (from, a) => await ConnectToHost(from, a));
         Register("presence", (_, a) => Task.FromResult<object?>(Presence(a)));
         Register("wake", (_, a) => {
             if (a["id"]?.ToString() == DorbenorId || a["hostKey"]?.ToString() == Host.PublicKey)
@@ -130,6 +134,12 @@ sealed partial class Engine {
             Broadcast("view.chat", new { session = s.Host.Id, text = a["text"]?.ToString() ?? "" });
             return NoResult;
         });
+        // Cancel and turn off, on the card of a technician let back in after a restart.
+        Register("host.resume_cancel", (_, _) => {
+            lock (Gate) Host.Resume = null;
+            SetAllow(false);
+            return NoResult;
+        });
         Register("host.end", (_, a) => {
             EndSession(SessionOf(a).Host.Id, "ended by the customer", "customer");
             return NoResult;
@@ -148,6 +158,7 @@ sealed partial class Engine {
         Register("view.restart", (_, a) => {
             LiveSession s = SessionOf(a);
             lock (Gate) s.History.Restarts++;
+            Task.Run(() => Restart(s));
             return NoResult;
         });
         Register("view.blank", (_, a) => {
@@ -161,13 +172,21 @@ sealed partial class Engine {
             Broadcast("host.blank", new { session = s.Host.Id, name = s.Tech.Name, screen });
             return NoResult;
         });
+        // A browser viewer's stroke (with -draw): its args are host.draw's payload, handed to the app as they are.
+        Register("view.draw", (_, a) => {
+            if (!Opt.Draw) throw new Fail("Drawing on the customer's screen is off: the engine was started without -draw.", "draw_off");
+            SessionOf(a);
+            Broadcast("host.draw", a);
+            return NoResult;
+        });
         RegisterFiles();
     }
 
     partial void RegisterFiles();
 
-    /// <summary>view.connect: this computer by its ID, its LAN address, its endpoint or its key; nothing else.</summary>
-    private Task<ViewSession> ConnectToHost(JsonObject a) {
+    /// <summary>view.connect: this computer by its ID, its LAN address, its endpoint or its key; nothing else.
+    /// By ID, a computer with a password asks the technician for it instead of asking the customer.</summary>
+    private Task<ViewSession> ConnectToHost(Conn from, JsonObject a) {
         string? key = a["hostKey"]?.ToString();
         if (a["id"]?.ToString() is { } id) {
             if (id != DorbenorId) throw new Fail("No computer has that Dorbenor ID.", "not_found");
@@ -182,6 +201,7 @@ sealed partial class Engine {
             if (key != Host.PublicKey) throw new Fail("No computer with that key answers.", "not_found");
         } else throw new Fail("Say which computer: a Dorbenor ID, an address or an endpoint.", "bad_args");
         if (!Host.AllowIncoming) throw new Fail("That computer isn't taking connections: remote access is off there.", "off");
+        if (a["id"] != null && HasPassword) return WithPassword(from, TechOf(a));
         return AskCustomer(TechOf(a), a["direct"] != null ? "lan" : "relay", false);
     }
 
@@ -200,8 +220,7 @@ sealed partial class Engine {
 
     /// <summary>Asks the customer (or not, for an always-allowed technician); the session once they say yes.</summary>
     private async Task<ViewSession> AskCustomer(Technician tech, string path, bool supportCode) {
-        int limit = tech.Guest ? FreeLeft() : 0;
-        if (tech.Guest && limit <= 0) throw new Fail("Today's free time is used up. Sign in to keep going, or come back tomorrow.", "free_time_used", FreeOffer);
+        int limit = FreeLimit(tech);
         AllowRow? always;
         lock (Gate) _alwaysAllowed.TryGetValue(tech.Key, out always);
         if (always != null) return OpenSession(tech, path, always.Perms);
@@ -228,9 +247,16 @@ sealed partial class Engine {
         q.Done.TrySetResult(OpenSession(q.Tech, q.Prompt.Path, perms));
     }
 
+    /// <summary>A guest's free seconds left today; none left refuses the connect.</summary>
+    private int FreeLimit(Technician tech) {
+        int limit = tech.Guest ? FreeLeft() : 0;
+        if (tech.Guest && limit <= 0) throw new Fail("Today's free time is used up. Sign in to keep going, or come back tomorrow.", "free_time_used", FreeOffer);
+        return limit;
+    }
+
     /// <summary>One session that both sides see: the host side's entry (host.status), the technician's
     /// ViewSession, a history row, and for a guest the clock that ends it.</summary>
-    private ViewSession OpenSession(Technician tech, string path, Perms perms) {
+    private ViewSession OpenSession(Technician tech, string path, Perms perms, bool password = false) {
         long now = UnixNow;
         int limit = tech.Guest ? Math.Max(1, FreeLeft()) : 0;
         string sid = NewId("s");
@@ -239,7 +265,7 @@ sealed partial class Engine {
             Tech = tech,
             Host = new HostSession {
                 Id = sid, Name = tech.Name, Path = path, Granted = perms, SafetyWords = words, Company = tech.Company, Verified = tech.Verified,
-                Since = now, Guest = tech.Guest, LimitSeconds = limit, EndsAt = tech.Guest ? now + limit : 0,
+                Since = now, Guest = tech.Guest, LimitSeconds = limit, EndsAt = tech.Guest ? now + limit : 0, Password = password,
             },
             View = new ViewSession {
                 Id = sid, Label = tech.Label ?? Environment.MachineName, Host = Environment.MachineName, Path = path,
@@ -263,7 +289,33 @@ sealed partial class Engine {
         return s.View;
     }
 
-    /// <summary>Ends a session on both sides; reason (when not null) goes to the technician as view.ended.</summary>
+    /// <summary>view.restart, played without restarting this computer: the picture stops while the
+    /// computer is away; back, it lets that technician in again for 20 minutes (Resume), the same
+    /// session goes on marked resumed, and the picture returns.</summary>
+    private async Task Restart(LiveSession s) {
+        string sid = s.Host.Id;
+        PauseMedia(sid, true);
+        // Told once the pictures already on their way have landed: a later picture would clear it.
+        await Task.Delay(500);
+        Broadcast("view.screen", new { session = sid, state = ScreenWait.Waiting, text = "It is restarting. You'll see it again as soon as it is back." });
+        await Task.Delay(TimeSpan.FromSeconds(RestartSeconds));
+        ResumeInfo resume = new() { Name = s.Tech.Name, Expires = UnixNow + 20 * 60 };
+        lock (Gate) {
+            if (!_sessions.ContainsKey(sid)) return;
+            Host.Resume = resume;
+            s.Host.Resumed = true;
+        }
+        PauseMedia(sid, false);
+        Broadcast("view.screen", new { session = sid, state = ScreenWait.Live });
+        StatusChanged();
+        _ = Task.Delay(TimeSpan.FromMinutes(20)).ContinueWith(_ => {
+            lock (Gate) if (Host.Resume == resume) Host.Resume = null;
+            StatusChanged();
+        });
+    }
+
+    /// <summary>Ends a session on both sides; reason (when not null) goes to the technician as view.ended.
+    /// A session let back in after a restart takes its Resume with it and turns remote access off.</summary>
     private void EndSession(string sid, string? reason, string why) {
         LiveSession? s;
         lock (Gate) {
@@ -275,12 +327,14 @@ sealed partial class Engine {
             s.History.EndReason = why;
             // FreeLeft first, so a new day starts its count before this session is charged.
             if (s.Tech.Guest) { FreeLeft(); _freeUsed += Math.Min(now - s.Host.Since, s.Host.LimitSeconds); }
+            if (s.Host.Resumed) Host.Resume = null;
         }
         EndMedia(sid);
         if (s.Screen || s.Input) Broadcast("host.blank.ended", new { session = sid, text = BackText(s) });
         Broadcast("host.session.ended", new { session = sid });
         if (reason != null) Broadcast("view.ended", new { session = sid, reason });
         StatusChanged();
+        if (s.Host.Resumed && Host.AllowIncoming) SetAllow(false);
     }
 
     /// <summary>Turning access off ends every session and declines every prompt.</summary>

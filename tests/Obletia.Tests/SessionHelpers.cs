@@ -37,6 +37,21 @@ static class SessionHelpers {
         app.Window.Home.ConnectButton.Press();
     }
 
+    /// <summary>The technician's password prompt once it shows; a new one after <paramref name="old"/>.</summary>
+    public static async Task<PasswordPromptView> PasswordAsync(this AppWindow app, PasswordPromptView? old = null) {
+        PasswordPromptView? p = null;
+        await AppWindow.Until(() => (p = app.Window.GetLogicalDescendants().OfType<PasswordPromptView>().FirstOrDefault()) != null && p != old);
+        return p!;
+    }
+
+    /// <summary>Settings › Unattended access: its password card, once it has read the engine.</summary>
+    public static async Task<PasswordAccessCard> PasswordCardAsync(this AppWindow app) {
+        app.Window.OpenSettings("Unattended access");
+        PasswordAccessCard card = app.Window.Settings!.UnattendedPanel.GetLogicalDescendants().OfType<PasswordAccessCard>().First();
+        await AppWindow.Until(() => card.Info.Enabled);
+        return card;
+    }
+
     /// <summary>The technician's session tab once the customer accepted: the tab showing.</summary>
     public static async Task<SessionView> SessionAsync(this AppWindow app, int count = 1) {
         TechView tech = app.Window.Tech!;

@@ -16,6 +16,7 @@ namespace Obletia.Tests;
 /// branches the jobs rest on.</summary>
 public class SessionTests {
     private static readonly Perms ControlOnly = new() { Control = true };
+    private const string Password = "correct-staple-8";
 
     // ——— Technician side ———
 
@@ -169,6 +170,66 @@ public class SessionTests {
     }
 
     [AvaloniaFact]
+    public async Task A_computer_with_a_password_asks_the_technician_again_after_a_wrong_one_and_lets_them_in_unprompted() {
+        AppWindow app = await SessionHelpers.OpenWithAsync("DORBENOR_ENGINE_ARGS", "-password " + Password);
+        await using (app) {
+            PrivacyView privacy = app.Window.Privacy!;
+            int prompts = 0;
+            privacy.PromptShown += _ => prompts++;
+            await AppWindow.Until(() => privacy.Status.DorbenorId != null);
+            Assert.Equal("ON · unattended", privacy.SwitchLabel);
+            string id = privacy.Status.DorbenorId!;
+
+            app.ConnectFromHome(id);
+            PasswordPromptView ask = await app.PasswordAsync();
+            await ask.Cancel();
+            await AppWindow.Until(() => app.Window.Home!.Status == "Cancelled.");
+
+            app.ConnectFromHome(id);
+            ask = await app.PasswordAsync();
+            Assert.Equal("", ask.Warning);
+            ask.PasswordBox.Text = "not-the-password";
+            await ask.Submit();
+            ask = await app.PasswordAsync(ask);
+            Assert.Equal("That password was wrong. 4 more wrong passwords lock this app out for 15 minutes.", ask.Warning);
+            ask.PasswordBox.Text = Password;
+            await ask.Submit();
+            await app.SessionAsync();
+            await AppWindow.Until(() => privacy.InSession);
+            Assert.Contains("● " + Environment.UserName + " is connected with your password", privacy.Text());
+            Assert.Equal(0, prompts);
+
+            PasswordAccessCard card = await app.PasswordCardAsync();
+            await AppWindow.Until(() => card.RecentLines.Count() == 3);
+            Assert.StartsWith("✓ " + Environment.UserName + " connected with the password", card.RecentLines.ElementAt(1));
+            Assert.StartsWith("✗ Wrong password from " + Environment.UserName, card.RecentLines.ElementAt(2));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Restart_and_reconnect_lets_the_technician_back_in_with_the_customers_card_and_cancel_turns_access_off() {
+        AppWindow app = await SessionHelpers.OpenWithAsync("DORBENOR_RESTART_SECONDS", "1");
+        await using (app) {
+            string id = await app.SwitchOnAsync();
+            PrivacyView privacy = app.Window.Privacy!;
+            SessionView v = await app.OpenSessionAsync(id, ControlOnly);
+            await AppWindow.Until(() => v.Screen.Frames > 0);
+
+            v.Toolbar.ButtonOf("Restart & reconnect").Press();
+            await AppWindow.Until(() => v.ScreenWait.Model.State == ScreenWait.Waiting);
+            await AppWindow.Until(() => privacy.Status.Resume?.Name == Environment.UserName && v.ScreenWait.Model.State == ScreenWait.Live);
+            int frames = v.Screen.Frames;
+            await AppWindow.Until(() => v.Screen.Frames > frames);
+            Assert.Contains("↻ Reconnecting " + Environment.UserName + " after the restart they started.", privacy.Text());
+            Assert.Contains("● " + Environment.UserName + " reconnected after the restart", privacy.Text());
+
+            privacy.ButtonOf("Cancel and turn off").Press();
+            await AppWindow.Until(() => app.Window.Tech!.Sessions.Count == 0 && !privacy.Status.AllowIncoming);
+            Assert.Null(privacy.Status.Resume);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task In_a_session_blank_chat_and_files_go_across_and_End_closes_it() {
         await using AppWindow app = await AppWindow.OpenAsync();
         string id = await app.SwitchOnAsync();
@@ -316,7 +377,84 @@ public class SessionTests {
         Assert.Contains("turned remote access off", app.Window.Home.Status);
     }
 
+    [AvaloniaFact]
+    public async Task A_browser_viewers_ink_is_held_on_the_customers_screen_until_cleared_or_the_session_ends() {
+        await using AppWindow app = await AppWindow.OpenAsync();
+        string id = await app.SwitchOnAsync();
+        SessionView v = await app.OpenSessionAsync(id, ControlOnly);
+        DrawMarks marks = app.Window.Draw!.Marks;
+        await using EngineClient viewer = await EngineClient.ConnectAsync(app.Window.Engine!.Address);
+        object Pen(uint n) => new { session = v.Info.Id, id = n, op = "stroke", tool = "pen", mon = 1, color = 2, pts = new[] { new[] { 0.2, 0.3 }, new[] { 0.6, 0.5 } }, end = false };
+
+        await viewer.CallAsync("view.draw", Pen(1));
+        await AppWindow.Until(() => marks.All.Any(m => m is { Id: 1, Tool: "pen", Monitor: 1, Points.Count: 2 }));
+        await viewer.CallAsync("view.draw", new { session = v.Info.Id, id = 1, op = "clear" });
+        await AppWindow.Until(() => marks.Count == 0);
+        await viewer.CallAsync("view.draw", Pen(2));
+        await AppWindow.Until(() => marks.Count == 1);
+        await app.EndAsync(v);
+        await AppWindow.Until(() => marks.Count == 0);
+
+        EngineException ended = await Assert.ThrowsAsync<EngineException>(() => viewer.CallAsync("view.draw", Pen(3)));
+        Assert.Equal("no_session", ended.Code);
+    }
+
     // ——— Where it can break ———
+
+    [AvaloniaFact]
+    public async Task Five_wrong_passwords_lock_the_technician_out_and_a_trusted_device_needs_none_until_forgotten() {
+        AppWindow app = await SessionHelpers.OpenWithAsync("DORBENOR_ENGINE_ARGS", "-password " + Password);
+        await using (app) {
+            PrivacyView privacy = app.Window.Privacy!;
+            HomeView home = app.Window.Home!;
+            await AppWindow.Until(() => privacy.Status.DorbenorId != null);
+            string id = privacy.Status.DorbenorId!;
+
+            // Signed in, Ada trusts this device; her next connect needs no password.
+            await app.SignInAsync();
+            app.ConnectFromHome(id);
+            PasswordPromptView ask = await app.PasswordAsync();
+            ask.TrustBox.IsChecked = true;
+            ask.PasswordBox.Text = Password;
+            await ask.Submit();
+            await app.EndAsync(await app.SessionAsync());
+            app.ConnectFromHome(id);
+            await app.EndAsync(await app.SessionAsync());
+            Assert.Empty(app.Window.GetLogicalDescendants().OfType<PasswordPromptView>());
+
+            PasswordAccessCard card = await app.PasswordCardAsync();
+            await AppWindow.Until(() => card.TrustedLines.Any(l => l.StartsWith("Ada Palmer (verified) · last used")));
+            Assert.StartsWith("✓ Ada Palmer (verified) connected from a trusted device", card.RecentLines.ElementAt(1));
+            card.ButtonOf("Remove all").Press();
+            await AppWindow.Until(() => !card.TrustedLines.Any());
+            app.Window.Settings!.GetLogicalDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Close settings").Press();
+
+            // Forgotten, she is asked again; five wrong passwords lock her out.
+            app.ConnectFromHome(id);
+            ask = null!;
+            for (int i = 0; i < 5; i++) {
+                ask = await app.PasswordAsync(ask);
+                ask.PasswordBox.Text = "guess-" + i;
+                await ask.Submit();
+            }
+            await AppWindow.Until(() => home.Status == "Too many wrong passwords: this app is locked out for 15 minutes.");
+            Assert.Empty(app.Window.Tech!.Sessions);
+
+            // Locked out, there is no password box; the person at the computer can still let her in.
+            app.ConnectFromHome(id);
+            ask = await app.PasswordAsync(ask);
+            Assert.False(ask.PasswordBox.IsVisible);
+            Assert.StartsWith("Too many wrong passwords from this app: try again in 15 minutes.", ask.Text);
+            Assert.True(ask.AskButton.IsVisible);
+            await ask.AskInstead();
+            await app.PromptAsync();
+            await privacy.Answer(true, ControlOnly);
+            await app.SessionAsync();
+
+            card = await app.PasswordCardAsync();
+            await AppWindow.Until(() => card.RecentLines.ElementAtOrDefault(1)?.StartsWith("⏸ Ada Palmer (verified) was locked out after wrong passwords") == true);
+        }
+    }
 
     [AvaloniaFact]
     public async Task A_short_or_unknown_ID_or_a_declined_prompt_ends_the_attempt_with_a_message() {

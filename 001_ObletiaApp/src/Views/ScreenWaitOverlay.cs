@@ -90,7 +90,9 @@ public sealed class ScreenWaitOverlay : Border
     public void OnScreen(JsonNode d)
     {
         // Each field is passed as text or null when missing; the model decides what those mean.
-        // The time is taken here so the model and the later refresh see one clock.
+        // The time is taken here so the model and the later refresh see one clock. Pictures that
+        // came before the event are counted first, so they don't clear it as if they came after.
+        _frames = _pictures();
         _model.OnHost(d["state"]?.ToString(), d["text"]?.ToString(),
             d["hint"]?.ToString(), Now());
         Refresh();
