@@ -4,7 +4,7 @@
 // yes one session opens that both sides see. Chat, permissions, blank, end and close pass between
 // the sides as events; files go to and from the shared folder (Files.cs). A browser viewer's ink
 // comes in as view.draw and goes to the app as host.draw. A restart (view.restart) is played: the
-// computer is away for DORBENOR_RESTART_SECONDS, then lets the technician back in.
+// computer is away for DORBENOR_RESTART_SECONDS, letting that technician back in, then the session goes on.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,6 +30,8 @@ sealed class LiveSession {
     public required Technician Tech;
     public bool Screen, Input;
     public readonly Dictionary<int, (int W, int H)> Resolution = new();
+    /// <summary>Set by a restart: the session lets its technician back in, and turns access off when it ends.</summary>
+    public ResumeInfo? Resume;
 }
 
 /// <summary>A prompt on the customer's screen and the connect call waiting for its answer.</summary>
@@ -289,21 +291,27 @@ sealed partial class Engine {
         return s.View;
     }
 
-    /// <summary>view.restart, played without restarting this computer: the picture stops while the
-    /// computer is away; back, it lets that technician in again for 20 minutes (Resume), the same
-    /// session goes on marked resumed, and the picture returns.</summary>
+    /// <summary>view.restart, played without restarting this computer: the picture stops and the
+    /// session leaves the host side while the computer is away, which lets that technician back in
+    /// for 20 minutes (Resume, the customer's card); after the pause the same session goes on
+    /// marked resumed, and the picture returns.</summary>
     private async Task Restart(LiveSession s) {
         string sid = s.Host.Id;
+        ResumeInfo resume = new() { Name = s.Tech.Name, Expires = UnixNow + 20 * 60 };
         PauseMedia(sid, true);
+        lock (Gate) {
+            Host.Sessions = Host.Sessions.Where(h => h.Id != sid).ToList();
+            Host.Resume = s.Resume = resume;
+        }
+        StatusChanged();
         // Told once the pictures already on their way have landed: a later picture would clear it.
         await Task.Delay(500);
         Broadcast("view.screen", new { session = sid, state = ScreenWait.Waiting, text = "It is restarting. You'll see it again as soon as it is back." });
         await Task.Delay(TimeSpan.FromSeconds(RestartSeconds));
-        ResumeInfo resume = new() { Name = s.Tech.Name, Expires = UnixNow + 20 * 60 };
         lock (Gate) {
             if (!_sessions.ContainsKey(sid)) return;
-            Host.Resume = resume;
             s.Host.Resumed = true;
+            Host.Sessions = [.. Host.Sessions, s.Host];
         }
         PauseMedia(sid, false);
         Broadcast("view.screen", new { session = sid, state = ScreenWait.Live });
@@ -327,14 +335,14 @@ sealed partial class Engine {
             s.History.EndReason = why;
             // FreeLeft first, so a new day starts its count before this session is charged.
             if (s.Tech.Guest) { FreeLeft(); _freeUsed += Math.Min(now - s.Host.Since, s.Host.LimitSeconds); }
-            if (s.Host.Resumed) Host.Resume = null;
+            if (s.Resume != null && Host.Resume == s.Resume) Host.Resume = null;
         }
         EndMedia(sid);
         if (s.Screen || s.Input) Broadcast("host.blank.ended", new { session = sid, text = BackText(s) });
         Broadcast("host.session.ended", new { session = sid });
         if (reason != null) Broadcast("view.ended", new { session = sid, reason });
         StatusChanged();
-        if (s.Host.Resumed && Host.AllowIncoming) SetAllow(false);
+        if (s.Resume != null && Host.AllowIncoming) SetAllow(false);
     }
 
     /// <summary>Turning access off ends every session and declines every prompt.</summary>

@@ -215,15 +215,21 @@ public class SessionTests {
             SessionView v = await app.OpenSessionAsync(id, ControlOnly);
             await AppWindow.Until(() => v.Screen.Frames > 0);
 
+            // Away, the picture waits and the customer sees the card; back, the same session goes on.
+            Button card = privacy.ButtonOf("Cancel and turn off");
             v.Toolbar.ButtonOf("Restart & reconnect").Press();
-            await AppWindow.Until(() => v.ScreenWait.Model.State == ScreenWait.Waiting);
-            await AppWindow.Until(() => privacy.Status.Resume?.Name == Environment.UserName && v.ScreenWait.Model.State == ScreenWait.Live);
+            await AppWindow.Until(() => card.IsEffectivelyVisible && v.ScreenWait.Model.State == ScreenWait.Waiting);
+            Assert.Contains("↻ Reconnecting " + Environment.UserName + " after the restart they started.", privacy.Text());
+            await AppWindow.Until(() => privacy.InSession && v.ScreenWait.Model.State == ScreenWait.Live);
             int frames = v.Screen.Frames;
             await AppWindow.Until(() => v.Screen.Frames > frames);
-            Assert.Contains("↻ Reconnecting " + Environment.UserName + " after the restart they started.", privacy.Text());
             Assert.Contains("● " + Environment.UserName + " reconnected after the restart", privacy.Text());
+            Assert.Same(v, app.Window.Tech!.ShowingSession);
 
-            privacy.ButtonOf("Cancel and turn off").Press();
+            v.Toolbar.ButtonOf("Restart & reconnect").Press();
+            await AppWindow.Until(() => card.IsEffectivelyVisible);
+            app.Window.ShowHome();
+            app.Click(card);
             await AppWindow.Until(() => app.Window.Tech!.Sessions.Count == 0 && !privacy.Status.AllowIncoming);
             Assert.Null(privacy.Status.Resume);
         }
