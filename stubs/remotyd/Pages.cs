@@ -24,9 +24,6 @@ sealed partial class Engine {
 sealed class Pages(Engine e) {
     private const string NoLicence = "No Business licence: the licence server turned this computer down.";
 
-    /// <summary>Access with a password: set up only by the -password start option (Password.cs).</summary>
-    private UnattendedInfo _unattended => e.Unattended;
-
     /// <summary>One account of the sign-in service's stand-in.</summary>
     private sealed class SignInAccount {
         public string Email { get; set; } = "";
@@ -51,12 +48,12 @@ sealed class Pages(Engine e) {
         }));
         e.Register("lan.list", (_, _) => throw new Fail(NoLicence, "no_licence"));
         e.Register("unattended.status", (_, _) => {
-            _unattended.SwitchOn = e.Host.AllowIncoming;
-            return Task.FromResult<object?>(_unattended);
+            e.Unattended.SwitchOn = e.Host.AllowIncoming;
+            return Task.FromResult<object?>(e.Unattended);
         });
         e.Register("unattended.untrust", (_, a) => {
             // A new list, never a changed one: host.status may be writing the old one out.
-            lock (e.Gate) _unattended.Trusted = (bool?)a["all"] == true ? new() : _unattended.Trusted.Where(t => t.Key != a["key"]?.ToString()).ToList();
+            lock (e.Gate) e.Unattended.Trusted = (bool?)a["all"] == true ? new() : e.Unattended.Trusted.Where(t => t.Key != a["key"]?.ToString()).ToList();
             return Task.FromResult<object?>(null);
         });
         e.Register("unattended.verifier", (_, a) => Task.FromResult<object?>(Verifier(a["password"]?.ToString() ?? "")));

@@ -90,10 +90,7 @@ sealed partial class Engine {
         if ((bool?)a["cancel"] == true) { q.Done.TrySetException(new Fail("cancelled", "cancelled")); return; }
         if ((bool?)a["ask"] == true) {
             if (!SomeoneHere) { q.Done.TrySetException(new Fail("Nobody is at that computer to accept you.", "declined")); return; }
-            _ = AskCustomer(tech, "relay", false).ContinueWith(t => {
-                if (t.IsFaulted) q.Done.TrySetException(t.Exception!.InnerException!);
-                else q.Done.TrySetResult(t.Result);
-            });
+            PassOn(AskCustomer(tech, "relay", false), q.Done);
             return;
         }
         (int left, int locked) = TriesOf(tech.Key);

@@ -249,6 +249,10 @@ sealed partial class Engine {
         q.Done.TrySetResult(OpenSession(q.Tech, q.Prompt.Path, perms));
     }
 
+    /// <summary>Hands the customer's answer (the session, or the refusal) to a connect that waits elsewhere.</summary>
+    private static void PassOn(Task<ViewSession> answer, TaskCompletionSource<ViewSession> to) =>
+        answer.ContinueWith(t => { if (t.IsFaulted) to.TrySetException(t.Exception!.InnerException!); else to.TrySetResult(t.Result); });
+
     /// <summary>A guest's free seconds left today; none left refuses the connect.</summary>
     private int FreeLimit(Technician tech) {
         int limit = tech.Guest ? FreeLeft() : 0;
@@ -429,10 +433,7 @@ sealed partial class Engine {
         }
         SetAllow(true);
         Technician tech = c.Tech ?? TechOf(new JsonObject());
-        _ = AskCustomer(tech, "relay", true).ContinueWith(t => {
-            if (t.IsFaulted) c.Done.TrySetException(t.Exception!.InnerException!);
-            else c.Done.TrySetResult(t.Result);
-        });
+        PassOn(AskCustomer(tech, "relay", true), c.Done);
         return new JoinInfo { Name = tech.Name, Company = tech.Company, Verified = tech.Verified, Status = Host };
     }
 
