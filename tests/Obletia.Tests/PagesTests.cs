@@ -90,9 +90,9 @@ public class PagesTests {
         app.Window.ShowTech();
         tech.ShowRecordings();
         RecordingsView page = tech.RecordingsPage;
-        await AppWindow.Until(() => page.Policy.Reason != null);
+        // The reason shows once the list has come too, after the policy.
+        await AppWindow.Until(() => page.Policy.Reason != null && Pages.Texts(page).Contains(page.Policy.Reason));
         Assert.False(page.Policy.Available);
-        Assert.Contains(page.Policy.Reason, Pages.Texts(page));
 
         JsonNode key = (await engine.CallAsync("rec.keygen"))!;
         Assert.True(await page.ImportKey($"# public {key["public"]}\n{key["private"]}\n"));
