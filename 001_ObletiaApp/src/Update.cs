@@ -211,8 +211,10 @@ public sealed class UpdateService
         install.IsVisible = false;
         install.Click += async (_, _) =>
         {
+            // A refused elevation or an installer another writer still holds fails the install in
+            // the card, as an engine error does.
             try { await InstallAsync(TopLevel.GetTopLevel(install) as Window); }
-            catch (EngineException e) { line.Text = e.Message; }
+            catch (Exception e) when (e is EngineException or IOException or System.ComponentModel.Win32Exception) { line.Text = e.Message; }
         };
         check.Click += async (_, _) => { line.Text = "Checking…"; Paint(await CheckAsync()); };
 
@@ -228,11 +230,13 @@ public sealed class UpdateService
             UpdateLine = line.Text;
         }
 
-        // The handler is never removed, so every card built stays subscribed for the service's
-        // lifetime.
-        Changed += Paint;
         if (Last is not null) Paint(Last); else line.Text = "Checking for updates…";
         var buttons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { install, check } };
-        return Ui.Card(new StackPanel { Spacing = 8, Children = { heading, line, buttons } });
+        var card = Ui.Card(new StackPanel { Spacing = 8, Children = { heading, line, buttons } });
+        // The card follows the service only while it is on screen, and catches up with the last
+        // check when it comes back.
+        card.AttachedToVisualTree += (_, _) => { Changed += Paint; if (Last is not null) Paint(Last); };
+        card.DetachedFromVisualTree += (_, _) => Changed -= Paint;
+        return card;
     }
 }

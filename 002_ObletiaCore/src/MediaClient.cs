@@ -79,7 +79,10 @@ public sealed class MediaClient : IAsyncDisposable {
                 await _s.WriteAsync(buf.GetBuffer().AsMemory(0, (int)buf.Length));
                 await _s.FlushAsync();
             }
-        } catch { /* socket gone: input stops with the session */ }
+        } catch {
+            // Socket gone: input stops with the session, and the queue takes no more events.
+            _input.Writer.TryComplete();
+        }
     }
 
     private void Encode(MemoryStream buf, InputEvent ev) {
@@ -119,27 +122,34 @@ public sealed class MediaClient : IAsyncDisposable {
     public static async Task<MediaClient> AttachAsync(string session, string? address = null, CancellationToken ct = default,
         int? onlyMonitor = null, bool input = false) {
         Stream s = await EngineClient.OpenStreamAsync(address ?? EngineClient.DefaultAddress, ct);
-        // With onlyMonitor 2 and input, opts is ,"monitor":2,"only":true,"input":true.
-        string opts = (onlyMonitor is int m ? $",\"monitor\":{m},\"only\":true" : "") + (input ? ",\"input\":true" : "");
-        // The session is JSON-escaped so quotes in it cannot break the request line.
-        byte[] hello = Encoding.UTF8.GetBytes($"{{\"id\":1,\"cmd\":\"media.attach\",\"args\":{{\"session\":\"{JsonEncodedText.Encode(session ?? "")}\"{opts}}}}}\n");
-        await s.WriteAsync(hello, ct);
-        // The answer line is tiny; read it byte by byte up to the newline.
-        List<byte> line = new();
-        byte[] one = new byte[1];
-        do {
-            if (await s.ReadAsync(one, ct) == 0) throw new EngineException("The engine closed the video stream.", code: null);
-            if (one[0] == '\n') break;
-            line.Add(one[0]);
-        } while (line.Count <= 4096);
-        // Reached on overflow, since the last byte read was not a newline.
-        if (one[0] != '\n') throw new EngineException("Bad answer from the engine.", code: null);
-        string j = Encoding.UTF8.GetString(line.ToArray());
-        // Any reply without "ok":true fails; the stream is closed before throwing.
-        if (!j.Contains("\"ok\":true")) { await s.DisposeAsync(); throw new EngineException(j.Contains("\"error\"") ? JsonNode.Parse(j)?["error"]?.ToString() ?? j : j, code: null); }
+        // Whatever fails before the client takes the stream (an early close, an overlong or refused
+        // answer, a cancelled or failed read or write) closes the stream before it is thrown.
+        try {
+            // With onlyMonitor 2 and input, opts is ,"monitor":2,"only":true,"input":true.
+            string opts = (onlyMonitor is int m ? $",\"monitor\":{m},\"only\":true" : "") + (input ? ",\"input\":true" : "");
+            // The session is JSON-escaped so quotes in it cannot break the request line.
+            byte[] hello = Encoding.UTF8.GetBytes($"{{\"id\":1,\"cmd\":\"media.attach\",\"args\":{{\"session\":\"{JsonEncodedText.Encode(session ?? "")}\"{opts}}}}}\n");
+            await s.WriteAsync(hello, ct);
+            // The answer line is tiny; read it byte by byte up to the newline.
+            List<byte> line = new();
+            byte[] one = new byte[1];
+            do {
+                if (await s.ReadAsync(one, ct) == 0) throw new EngineException("The engine closed the video stream.", code: null);
+                if (one[0] == '\n') break;
+                line.Add(one[0]);
+            } while (line.Count <= 4096);
+            // Reached on overflow, since the last byte read was not a newline.
+            if (one[0] != '\n') throw new EngineException("Bad answer from the engine.", code: null);
+            string j = Encoding.UTF8.GetString(line.ToArray());
+            // Any reply without "ok":true fails; the stream is closed before throwing.
+            if (!j.Contains("\"ok\":true")) throw new EngineException(j.Contains("\"error\"") ? JsonNode.Parse(j)?["error"]?.ToString() ?? j : j, code: null);
 
-        // Input is on only if both asked for and confirmed by the engine.
-        return new MediaClient(s, input && j.Contains("\"input\":true"));
+            // Input is on only if both asked for and confirmed by the engine.
+            return new MediaClient(s, input && j.Contains("\"input\":true"));
+        } catch {
+            await s.DisposeAsync();
+            throw;
+        }
     }
 
     public async Task<MediaRecord?> ReadAsync(CancellationToken ct = default) {

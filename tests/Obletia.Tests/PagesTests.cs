@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Obletia.App;
 using Obletia.App.Views;
 using Obletia.Core;
@@ -280,6 +281,14 @@ public class PagesTests {
             Assert.Contains(Pages.Texts(app.Window.Settings!), t => t.StartsWith("Update available: Obletia 99.0.0 (you have "));
             string file = (await updates.DownloadAsync())!;
             UpdateService.LockAndVerify(file, sha).Dispose();
+
+            // Installing from the card, asked and said yes to: the installer can't start on this
+            // computer, and the card says so (once the check's own repaint has run).
+            Dispatcher.UIThread.RunJobs();
+            Pages.Button(app.Window.Settings!, "Install update…").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await AppWindow.Until(() => app.Window.OwnedWindows.Count == 1);
+            Pages.Button(app.Window.OwnedWindows[0], "Install").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await AppWindow.Until(() => Pages.Texts(app.Window.Settings!).Any(t => t.Contains("/usr/bin/open")));
 
             Manifest(new string('0', 64));
             EngineException changed = await Assert.ThrowsAsync<EngineException>(() => updates.InstallAsync(null));

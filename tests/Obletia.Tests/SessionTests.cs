@@ -134,10 +134,13 @@ public class SessionTests {
         v.Toolbar.GetLogicalDescendants().OfType<Button>().Select(b => b.Flyout).OfType<MenuFlyout>()
             .SelectMany(f => f.Items.OfType<MenuItem>()).First(m => (m.Header as string)?.StartsWith("Display 2") == true).Press();
         await AppWindow.Until(() => screen.PictureSize == new PixelSize(1024, 768));
+        // A second click while the combined view starts starts no other, and one click takes it away.
+        v.Features.AllButton.Press();
         v.Features.AllButton.Press();
         await AppWindow.Until(() => v.Features.All is { Screens.Count: 2 } all && all.Screens.All(s => s.Frames > 0));
         v.Features.AllButton.Press();
         await AppWindow.Until(() => !v.Features.AllShown);
+        Assert.DoesNotContain(v.ScreenHost.Children, c => c is MonitorsView);
 
         // The pointer comes back as the host's cursor; keys and Ctrl+Alt+Del reach the host.
         app.Window.CaptureRenderedFrame();
@@ -156,6 +159,14 @@ public class SessionTests {
         await AppWindow.Until(() => Item("Current resolution: 1024×768") != null);
         Item("Lower resolution (800×600)")!.Press();
         await AppWindow.Until(() => v.StatusText == "Remote screen: 800×600");
+        // The window's size is asked for again after a step away from it.
+        Item("Set resolution to this window's size")!.Press();
+        await AppWindow.Until(() => v.StatusText != "Remote screen: 800×600");
+        string windowSize = v.StatusText;
+        Item("Lower resolution")!.Press();
+        await AppWindow.Until(() => v.StatusText != windowSize);
+        Item("Set resolution to this window's size")!.Press();
+        await AppWindow.Until(() => v.StatusText == windowSize);
         display.Hide();
 
         // The stats overlay reads the session's numbers.

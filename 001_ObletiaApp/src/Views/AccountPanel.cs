@@ -96,6 +96,8 @@ public sealed class AccountPanel : Border
                 break;
             case Step.SignedIn:
                 RenderSignedIn();
+                // The signed-in step shows a failed sign-out's message too.
+                _body.Children.Add(_error);
                 return;
             default:
                 _body.Children.Add(Ui.Text(_compact ? "Sign in to connect by Dorbenor ID" : "Sign in", 15, FontWeight.SemiBold, Ui.Brush("Heading")));

@@ -119,7 +119,9 @@ public sealed class ChatBubble : Window
         // Closes when the user comes back to the owner window; the handler takes itself off again.
         owner.Activated -= LetGoOfIt;
         owner.Activated += LetGoOfIt;
-        owner.Closed += (_, _) => CloseCurrent();
+        // One close handler per owner, however many messages come.
+        owner.Closed -= OwnerClosed;
+        owner.Closed += OwnerClosed;
         return win;
         void LetGoOfIt(object? _, EventArgs __)
         {
@@ -141,4 +143,6 @@ public sealed class ChatBubble : Window
     /// Does nothing when no card is showing.
     /// </summary>
     public static void CloseCurrent() => Current?.CloseBubble();
+
+    static void OwnerClosed(object? sender, EventArgs e) => CloseCurrent();
 }

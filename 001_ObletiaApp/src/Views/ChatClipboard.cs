@@ -59,9 +59,11 @@ public static class ChatClipboard
             // PNG bytes are written as they are, with no decoding.
             if (IsPng(bytes)) return new List<string> { SavePng(bytes) };
             using var ms = new MemoryStream(bytes);
-            var decoded = new Bitmap(ms);
+            Bitmap decoded;
+            // Bytes the decoder can't read leave the next candidate format to try.
+            try { decoded = new Bitmap(ms); } catch (Exception) { continue; }
             // Everything else re-encodes to PNG, so a pasted picture always lands as .png.
-            return new List<string> { SavePng(decoded) };
+            using (decoded) return new List<string> { SavePng(decoded) };
         }
         return new List<string>();
     }

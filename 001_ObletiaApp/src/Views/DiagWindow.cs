@@ -77,9 +77,9 @@ public sealed class DiagWindow : Window {
             // Give diag its own deadline.
             var res = await _engine.CallAsync("diag", null, TimeSpan.FromSeconds(70));
             // A null or non-array result gives an empty list, so only the header and last error
-            // are shown.
-            foreach (var c in res?.AsArray() ?? new JsonArray())
-                sb.AppendLine($"{(c?["ok"]?.GetValue<bool>() == true ? "✓" : "✗")} " +
+            // are shown; an ok that isn't true, or isn't a boolean, shows as ✗.
+            foreach (var c in res as JsonArray ?? new JsonArray())
+                sb.AppendLine($"{(c?["ok"] is JsonValue ok && ok.TryGetValue(out bool passed) && passed ? "✓" : "✗")} " +
                               $"{c?["check"]}: {c?["detail"]}");
         } catch (EngineException e) {
             // Only EngineException is caught; any other failure leaves Run disabled and the

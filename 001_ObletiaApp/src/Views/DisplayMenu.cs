@@ -244,14 +244,14 @@ public sealed class DisplayMenu {
             // The engine's reply, not the requested size, becomes the current mode, since the
             // remote may pick a different one.
             _current = Size(res);
-            // Asking for 0×0 restores the original resolution; clearing the last size lets the
-            // next window match be sent even if it equals an earlier one.
-            if (w == 0) _lastAsked = default;
+            // Any other size asked for (a mode, a step, or 0×0 for the original resolution) clears
+            // the last size, so the next window match is sent even if it equals an earlier one.
+            if ((w, h) != _lastAsked) _lastAsked = default;
             Build();
             _view.SetStatus(_current.W > 0
                 ? $"Remote screen: {_current.W}×{_current.H}"
                 : "Remote screen: original resolution");
-        } catch (Exception e) { _view.SetStatus($"Resolution: {e.Message}"); }
+        } catch (Exception e) { _lastAsked = default; _view.SetStatus($"Resolution: {e.Message}"); }
     }
 
     internal static string Size((int W, int H) m) => $"{m.W}×{m.H}";

@@ -70,8 +70,8 @@ public sealed class DrawOverlay
             mon, d["color"]?.GetValue<int>() ?? 0, pts, d["end"]?.GetValue<bool>() ?? false,
             DateTimeOffset.UtcNow);
         // Screen mapping needs host.monitors; it is fetched once, only when a mark targets a
-        // monitor without a window yet. While the call is pending, Refresh maps with an empty
-        // list, so marks go to the primary screen.
+        // monitor without a window yet. While the call is pending, Refresh opens no window, so a
+        // mark is not put on the wrong screen; the load's own Refresh opens it.
         if (_marks.Monitors.Any(m => !_windows.ContainsKey(m)) && _monitors is null)
             _ = LoadMonitors();
         Refresh();
@@ -139,9 +139,9 @@ public sealed class DrawOverlay
         {
             if (!_windows.TryGetValue(mon, out var w))
             {
-                var screen = screens is null ? null : ScreenFor(mon, screens.All, _monitors ?? new());
-                // With no screens available the mark keeps its state and is retried on the next
-                // Refresh.
+                var screen = screens is null || _monitors is null ? null : ScreenFor(mon, screens.All, _monitors);
+                // With no screens available, or the monitor list not loaded yet, the mark keeps its
+                // state and is retried on the next Refresh.
                 if (screen is null) continue;
                 w = new DrawWindow(screen, _marks, mon);
                 _windows[mon] = w;

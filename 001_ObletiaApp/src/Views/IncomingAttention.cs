@@ -200,10 +200,9 @@ public sealed class IncomingCard : Window
         // Already here: reposition only, and do not steal focus.
         else Current.Place();
 
-        // This subscribes again on every Show, so a reused card adds another handler each time.
-        // Closing the owner then runs CloseCurrent once per handler. After the first, Current is
-        // null and nothing more happens.
-        owner.Closed += (_, _) => CloseCurrent();
+        // One close handler per owner, however often the card is shown or reused.
+        owner.Closed -= OwnerClosed;
+        owner.Closed += OwnerClosed;
         return Current;
     }
 
@@ -217,4 +216,6 @@ public sealed class IncomingCard : Window
     }
 
     public static void CloseCurrent() => Current?.CloseCard();
+
+    static void OwnerClosed(object? sender, EventArgs e) => CloseCurrent();
 }

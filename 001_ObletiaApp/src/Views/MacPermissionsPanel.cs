@@ -228,8 +228,9 @@ public sealed class MacPermissionsPanel : StackPanel
         if (Reopening) return;
         // Off the UI thread: the daemon needs a moment to answer.
         var q = FreshCheckOverride is { } fc ? fc() : await Task.Run(FreshCheck);
-        // Only continue when both values are known.
-        if (q is not ({ } fs, { } fi)) return;
+        // Only continue when both values are known, and when no poll that overlapped this one has
+        // started the reopen while the daemon was being asked.
+        if (q is not ({ } fs, { } fi) || Reopening) return;
         // Act only when the OS grants something the running daemon does not yet report. That gap
         // is what a relaunch closes.
         if ((fs && !st.ScreenPermission) || (fi && !st.InputPermission))
@@ -238,17 +239,18 @@ public sealed class MacPermissionsPanel : StackPanel
             var holder = st.Sessions;
             if (holder is { Count: > 0 })
             {
-                foreach (var r in new[] { _screen, _input })
-                    if (r.State.Text != "✓ Allowed")
+                // Only a row the OS now grants says so; one still denied keeps its state.
+                foreach (var (r, granted) in new[] { (_screen, fs), (_input, fi) })
+                    if (granted && r.State.Text != "✓ Allowed")
                         r.State.Text = "Allowed: reopen Obletia after this session to apply it";
                 ReopenNeeded?.Invoke();
                 return;
             }
             // No session: reopen once, and say so first.
             Reopening = true;
-            foreach (var r in new[] {_screen, _input})
+            foreach (var (r, granted) in new[] { (_screen, fs), (_input, fi) })
             {
-                if (r.State.Text == "✓ Allowed") continue;
+                if (!granted || r.State.Text == "✓ Allowed") continue;
                 r.State.Text = "✓ Allowed: reopening Obletia to apply it…";
                 r.State.Foreground = Ui.Brush("Good");
             }

@@ -417,6 +417,8 @@ public sealed class PasswordAccessCard : Border
         // written out for the approved helper.
         JsonNode? verifier;
         string file;
+        // Busy while the verifier is derived too, so a second click starts no second store.
+        _busy = true;
         try
         {
             // The engine gets up to 30 s to derive the verifier, because a deliberately slow hash
@@ -429,6 +431,7 @@ public sealed class PasswordAccessCard : Border
             Say(ex.Message, bad: true);
             return;
         }
+        finally { _busy = false; }
         if (verifier == null)
         {
             Say("Obletia's engine didn't answer.", bad: true);

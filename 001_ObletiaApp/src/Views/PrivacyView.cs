@@ -662,8 +662,10 @@ public sealed class PrivacyView : Grid
         }
         catch (EngineException e)
         {
-            // Apply rewrites _sub right after this, so this message is overwritten.
+            // The switch goes back to the status it had, and the engine's reason stays under it.
+            Apply();
             _sub.Text = e.Message;
+            return;
         }
         Apply();
     }
@@ -957,10 +959,10 @@ public sealed class PrivacyView : Grid
         // Does nothing while toggles are being loaded or with no session.
         if (_updatingPerms || _st.Sessions.FirstOrDefault() is not { } s) return;
         var p = s.Granted with { Control = _pControl!.On, Files = _pFiles!.On, Clipboard = _pClip!.On, Blank = _pBlank?.On ?? false };
-        // The cached grant is updated only after the engine accepts it; a rejected change is
-        // ignored without a message and the switch keeps the new position.
+        // The cached grant is updated only after the engine accepts it; a rejected change puts
+        // the switches back to the grant that stands.
         try { await _engine.CallAsync("host.set_perms", new { session = s.Id, perms = p }); s.Granted = p; }
-        catch (EngineException) { }
+        catch (EngineException) { ShowSession(s); }
     }
 
     async Task EndSession()

@@ -29,6 +29,7 @@ public sealed class RecordingPlayer : Control
     readonly object _bmu = new();
     WriteableBitmap? _bmp;
     CancellationTokenSource? _run;
+    CancellationTokenSource? _step;   // a single-frame seek still running while paused
     bool _seeking;
     // The last picture it shows is the one left on screen when it is paused.
     public (byte[] BGRA, int W, int H)? LastPicture { get; private set; }
@@ -130,16 +131,17 @@ public sealed class RecordingPlayer : Control
     /// is not awaited, and SeekAsync reports its own errors in the title.
     /// </summary>
     public void Play() { if (Opened == null || _run != null) return; if (Position >= Duration) SeekAsync(0, true); else SeekAsync(Position, true); }
-    public void Pause() { _run?.Cancel(); _run = null; _play.Content = "▶ Play"; }
+    public void Pause() { _run?.Cancel(); _step?.Cancel(); _run = null; _play.Content = "▶ Play"; }
 
     public async Task SeekAsync(long t, bool resume)
     {
         var o = Opened; if (o == null) return;
-        _run?.Cancel();
+        _run?.Cancel(); _step?.Cancel();
         var cts = new CancellationTokenSource();
         // A single-frame seek leaves _run null, so Playing stays false and a seek while paused
-        // does not start playback.
+        // does not start playback; it is kept in _step, so the next seek or a close cancels it.
         _run = resume ? cts : null;
+        _step = resume ? null : cts;
         _play.Content = resume ? "⏸ Pause" : "▶ Play";
         t = Math.Clamp(t, 0, o.Index.Duration);
         try { await Task.Run(() => Run(o, t, resume, cts.Token)); }
@@ -181,10 +183,11 @@ public sealed class RecordingPlayer : Control
                 // Speed 2, a frame 4,000,000 µs past the target is due 2000 ms after the run
                 // started.
                 double wait = (r.T - target) / Speed / 1000.0 - clock.Elapsed.TotalMilliseconds;
-                // The wait is capped at 2 s, so a long gap with no frames still lets cancellation
-                // be checked at least that often. A wait of 1 ms or less is skipped, and the frame
-                // is shown right away.
-                if (wait > 1) await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(wait, 2000)), ct);
+                // Each wait is capped at 2 s, so a long gap with no frames still lets cancellation
+                // be checked at least that often, and the rest of the gap is waited out after it. A
+                // wait of 1 ms or less is skipped, and the frame is shown right away.
+                for (; wait > 1; wait = (r.T - target) / Speed / 1000.0 - clock.Elapsed.TotalMilliseconds)
+                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(wait, 2000)), ct);
                 Show(p.Value, r.T);
             }
         }

@@ -17,7 +17,7 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
     readonly EngineClient _engine;
     readonly string _session;
     readonly string _codec;
-    WriteableBitmap[] _bufs = new WriteableBitmap[3];
+    WriteableBitmap[] _bufs = new WriteableBitmap[4];
     WriteableBitmap? _front, _shown;
     long _frontAt;
     PixelSize _bufSize;
@@ -97,8 +97,7 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
                 if (r is null) break;
                 if (r.Value.IsCursor)
                 {
-                    _cursor = r.Value.Cursor;
-                    _cursorIn = r.Value.Cursor;
+                    lock (_bmu) { _cursor = r.Value.Cursor; _cursorIn = r.Value.Cursor; }
                     // Only one handoff is queued at a time: later cursor updates overwrite
                     // _cursorIn, and the queued ApplyRemoteCursor picks up whichever is latest
                     // when it runs.
@@ -138,18 +137,18 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
     }
 
     /// <summary>
-    /// Picks a buffer that is neither the latest decoded frame (_front) nor the one Render last
-    /// drew (_shown). With three buffers one is always free, so the throw below is reached only if
-    /// that rule is broken.
+    /// Picks a buffer that is neither the latest decoded frame (_front), the one Render last drew
+    /// (_shown), nor <paramref name="busy"/>, a picture still being copied from. With four buffers
+    /// one is always free, so the throw below is reached only if that rule is broken.
     /// </summary>
-    WriteableBitmap Back()
+    WriteableBitmap Back(WriteableBitmap? busy = null)
     {
         lock (_bmu)
         {
             for (int i = 0; i < _bufs.Length; i++)
             {
                 var cand = _bufs[i];
-                if (cand is null || !ReferenceEquals(cand, _front) && !ReferenceEquals(cand, _shown))
+                if (cand is null || !ReferenceEquals(cand, _front) && !ReferenceEquals(cand, _shown) && !ReferenceEquals(cand, busy))
                 {
                     // A slot is lazily (re)allocated when it is empty or sized for an old picture
                     // size. The bitmap it replaces is disposed on the UI thread, because Render
@@ -188,16 +187,17 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
         if (r != 1) return false;
         // When the decoder still reports a size different from the buffer, the rows are copied
         // into a buffer of the new size so that _front always matches _bufSize. Each row copies
-        // only w*4 bytes, because the two buffers may have different strides.
+        // only the width both buffers hold, times 4 bytes, because the two may have different
+        // strides, and only the rows both hold; prev stays out of Back's choice until it is copied.
         if (w != bmp.PixelSize.Width || h != bmp.PixelSize.Height)
         {
             var prev = bmp;
             lock (_bmu) _bufSize = new PixelSize(w, h);
-            bmp = Back();
+            bmp = Back(prev);
             using (var src = prev.Lock()) using (var dst = bmp.Lock())
             {
-                var row = new byte[w * 4];
-                for (int y = 0; y < h; y++)
+                var row = new byte[Math.Min(w, prev.PixelSize.Width) * 4];
+                for (int y = 0; y < Math.Min(h, prev.PixelSize.Height); y++)
                 { Marshal.Copy(src.Address + y * src.RowBytes, row, 0, row.Length); Marshal.Copy(row, 0, dst.Address + y * dst.RowBytes, row.Length); }
             }
         }
@@ -292,7 +292,9 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
         // Cleared first, so that a cursor update arriving while this runs queues a new handoff
         // rather than being lost.
         Volatile.Write(ref _cursorPosted, 0);
-        if (_cursorIn is not var (rx, ry, rv)) return;
+        (float, float, bool)? cursorIn;
+        lock (_bmu) cursorIn = _cursorIn;
+        if (cursorIn is not var (rx, ry, rv)) return;
         HostCursor(rx, ry, rv);
     }
 
@@ -326,8 +328,10 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
     {
         ctx.FillRectangle(_screenBg ??= Ui.Brush("ScreenBg"), new Rect(Bounds.Size));
         WriteableBitmap? bmp;
+        (float x, float y, bool visible) cursor;
         lock (_bmu)
         {
+            cursor = _cursor;
             bmp = _front;
             if (bmp is not null && !ReferenceEquals(bmp, _shown))
             {
@@ -353,7 +357,7 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
         ctx.DrawImage(bmp, new Rect(src), _dest);
         // Cursor coordinates are fractions of the picture (0..1), so they scale with _dest just as
         // Norm's output does.
-        var (cx, cy, vis) = LocalCursor ? (_cm.X, _cm.Y, RemotePointerDrawn) : ((double)_cursor.x, (double)_cursor.y, _cursor.visible);
+        var (cx, cy, vis) = LocalCursor ? (_cm.X, _cm.Y, RemotePointerDrawn) : ((double)cursor.x, (double)cursor.y, cursor.visible);
         if (vis)
         {
             var p = new Point(_dest.X + cx * _dest.Width, _dest.Y + cy * _dest.Height);

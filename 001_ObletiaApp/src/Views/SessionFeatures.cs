@@ -19,6 +19,7 @@ public sealed class SessionFeatures
     public event Action<string>? Status;
 
     public MonitorsView? All { get; private set; }
+    private bool _starting;
 
     public bool Blanked { get; private set; }
 
@@ -62,7 +63,9 @@ public sealed class SessionFeatures
 
     public async Task ShowAll()
     {
-        if (All != null) return;
+        // A combined view still starting counts as shown, so a second click starts no other.
+        if (All != null || _starting) return;
+        _starting = true;
         // Control in the combined view follows the current grant and is updated again by
         // SetGranted.
         var all = new MonitorsView(_engine, _info) { ControlAllowed = _info.Granted.Control };
@@ -71,10 +74,12 @@ public sealed class SessionFeatures
         {
             // A view that failed to start is stopped before being dropped so nothing it began
             // keeps running; All stays null and the single screen stays in place.
+            _starting = false;
             await all.Stop();
             Status?.Invoke(ex.Message);
             return;
         }
+        _starting = false;
         All = all;
         _view.ScreenHost.Children.Remove(_view.Screen);
         _view.ScreenHost.Children.Add(all);

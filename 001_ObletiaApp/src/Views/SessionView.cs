@@ -30,6 +30,8 @@ public sealed class SessionView : Grid
     public readonly RemoteScreen Screen;
     public readonly SessionFeatures Features;
     public readonly ScreenWaitOverlay ScreenWait;
+    /// <summary>The recording chip's engine handler; TechView takes it off when the session closes.</summary>
+    internal readonly Action<string, JsonNode?> OnRecording;
     public readonly ChatPanel Chat = new("Message the customer…");
     public readonly Avalonia.Controls.Panel ScreenHost = new();
     private readonly EngineClient _engine;
@@ -209,10 +211,10 @@ public sealed class SessionView : Grid
         _recChip = new Border { Background = Ui.Brush("FloatBg"), BorderBrush = Ui.Brush("FloatLine"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(8, 3), Child = new TextBlock { Text = "● Recording", Foreground = Ui.Brush("StatBad"), FontSize = 12, FontWeight = FontWeight.SemiBold }, IsVisible = info.Recording };
         ToolTip.SetTip(_recChip, "This session is being recorded, encrypted for your company.");
         _chips.Children.Add(_recChip);
-        engine.Event += (n, d) =>
+        engine.Event += OnRecording = (n, d) =>
         {
-            // Every session's view receives every engine event. Only recording changes for this
-            // session id are acted on, and a missing "on" value counts as off.
+            // Every open session's view receives every engine event. Only recording changes for
+            // this session id are acted on, and a missing "on" value counts as off.
             if (n != "view.recording" || d?["session"]?.ToString() != info.Id) return;
             var on = d["on"]?.GetValue<bool>() ?? false;
             // Engine events can arrive off the UI thread, so the chip change is posted to the

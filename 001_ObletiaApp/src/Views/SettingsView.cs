@@ -316,9 +316,16 @@ public sealed class SettingsView : Grid
 
     public async Task Forget(string key)
     {
-        // Whether forgetting succeeds or fails, the list is reloaded so the rows match the engine.
+        // Whether forgetting succeeds or fails, the list is reloaded so the rows match the engine;
+        // a failure's message is shown after the reload, which would otherwise overwrite it.
         try { await _engine.CallAsync("host.forget", new { key }); }
-        catch (EngineException ex) { _allowStatus.Text = ex.Message; }
+        catch (EngineException ex)
+        {
+            await RefreshAllowList();
+            _allowStatus.Text = ex.Message;
+            _allowStatus.IsVisible = true;
+            return;
+        }
         await RefreshAllowList();
     }
 

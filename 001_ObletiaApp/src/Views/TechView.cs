@@ -666,8 +666,9 @@ public sealed class TechView : Grid
         return row;
     }
 
-    /// <summary>The row's Connect button: a direct LAN connect with the computer's key pinned.</summary>
-    public Task<ViewSession?> ConnectLan(LanComputer c) => Connect(new { direct = c.Addr, hostKey = c.Pub, name = c.Name });
+    /// <summary>The row's Connect button: a direct LAN connect with the computer's key pinned,
+    /// its name as the tab's label; the technician's own name comes from the form.</summary>
+    public Task<ViewSession?> ConnectLan(LanComputer c) => Connect(new { direct = c.Addr, hostKey = c.Pub, label = c.Name });
     private Control BuildLanCard()
     {
         // "Computers on this network", with the Remote Desktop difference as a tooltip.
@@ -1233,6 +1234,7 @@ public sealed class TechView : Grid
         if (_recentOf.Remove(id, out var rec)) RecentThumbs.Capture(v.Screen, rec.kind, rec.value);
         v.Screen.Stop();
         v.Features.Stop();                     // mic, audio player, recorder: never orphan them
+        _engine.Event -= v.OnRecording;
         var item = _tabs.Items.OfType<TabItem>().FirstOrDefault(t => (string?)t.Tag == id);
         if (item is not null) _tabs.Items.Remove(item);
         UpdateRemoteBadge();
