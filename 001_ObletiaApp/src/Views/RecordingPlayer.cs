@@ -182,11 +182,11 @@ public sealed class RecordingPlayer : Control
                 // wall-clock milliseconds. The time already spent decoding is then taken off. At
                 // Speed 2, a frame 4,000,000 µs past the target is due 2000 ms after the run
                 // started.
-                double wait = (r.T - target) / Speed / 1000.0 - clock.Elapsed.TotalMilliseconds;
                 // Each wait is capped at 2 s, so a long gap with no frames still lets cancellation
-                // be checked at least that often, and the rest of the gap is waited out after it. A
+                // be checked at least that often, and what is left is worked out again after it. A
                 // wait of 1 ms or less is skipped, and the frame is shown right away.
-                for (; wait > 1; wait = (r.T - target) / Speed / 1000.0 - clock.Elapsed.TotalMilliseconds)
+                double wait;
+                while ((wait = (r.T - target) / Speed / 1000.0 - clock.Elapsed.TotalMilliseconds) > 1)
                     await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(wait, 2000)), ct);
                 Show(p.Value, r.T);
             }
