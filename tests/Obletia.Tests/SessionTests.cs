@@ -134,9 +134,9 @@ public class SessionTests {
         v.Toolbar.GetLogicalDescendants().OfType<Button>().Select(b => b.Flyout).OfType<MenuFlyout>()
             .SelectMany(f => f.Items.OfType<MenuItem>()).First(m => (m.Header as string)?.StartsWith("Display 2") == true).Press();
         await AppWindow.Until(() => screen.PictureSize == new PixelSize(1024, 768));
-        // A second click while the combined view starts starts no other, and one click takes it away.
+        // A second start while the combined view starts starts no other, and one click takes it away.
         v.Features.AllButton.Press();
-        v.Features.AllButton.Press();
+        _ = v.Features.ShowAll();
         await AppWindow.Until(() => v.Features.All is { Screens.Count: 2 } all && all.Screens.All(s => s.Frames > 0));
         v.Features.AllButton.Press();
         await AppWindow.Until(() => !v.Features.AllShown);
