@@ -74,12 +74,11 @@ public sealed class SessionFeatures
         {
             // A view that failed to start is stopped before being dropped so nothing it began
             // keeps running; All stays null and the single screen stays in place.
-            _starting = false;
             await all.Stop();
             Status?.Invoke(ex.Message);
             return;
         }
-        _starting = false;
+        finally { _starting = false; }
         All = all;
         _view.ScreenHost.Children.Remove(_view.Screen);
         _view.ScreenHost.Children.Add(all);
