@@ -104,7 +104,7 @@ public class PagesTests {
         Assert.Equal("The company recording key was removed from this computer.", page.Status);
 
         // The session's Record badge stays hidden, and a start is refused.
-        var badge = (Button)RecordingsView.SessionBadge(engine, new ViewSession { Id = "s-1" });
+        var badge = (Button)RecordingsView.SessionBadge(engine, new ViewSession { Id = "s-1" }, out _);
         DateTime settled = DateTime.UtcNow.AddMilliseconds(300);
         await AppWindow.Until(() => DateTime.UtcNow > settled);
         Assert.False(badge.IsVisible);

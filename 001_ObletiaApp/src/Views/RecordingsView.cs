@@ -232,8 +232,9 @@ public sealed class RecordingsView : DockPanel
     }
 
     // The Record badge inside a session window: reflects the SESSION's state and
-    // starts/stops through the engine.
-    public static Control SessionBadge(EngineClient engine, ViewSession info, bool floating = false)
+    // starts/stops through the engine. Its engine handler is handed back, for the
+    // session's close to take off.
+    public static Control SessionBadge(EngineClient engine, ViewSession info, out Action<string, JsonNode?> handler, bool floating = false)
     {
         var btn = new Button { Classes = { floating ? "float" : "tb" }, VerticalAlignment = VerticalAlignment.Center };
         bool on = info.Recording, mandatory = false;
@@ -257,10 +258,10 @@ public sealed class RecordingsView : DockPanel
             try { await engine.CallAsync(on ? "rec.stop" : "rec.start", new { session = info.Id }); }
             catch (EngineException ex) { ToolTip.SetTip(btn, ex.Message); }
         };
-        engine.Event += (notif, d) =>
+        engine.Event += handler = (notif, d) =>
         {
-            // Every badge sees every engine notification, so only events for this session's id are
-            // handled.
+            // Every open session's badge sees every engine notification, so only events for this
+            // session's id are handled.
             if (notif != "view.recording" || d?["session"]?.ToString() != info.Id) return;
             bool o = d["on"]?.GetValue<bool>() ?? false, m = d["mandatory"]?.GetValue<bool>() ?? false;
             // Events may be raised off the UI thread. Missing on or mandatory fields count as

@@ -30,8 +30,9 @@ public sealed class SessionView : Grid
     public readonly RemoteScreen Screen;
     public readonly SessionFeatures Features;
     public readonly ScreenWaitOverlay ScreenWait;
-    /// <summary>The recording chip's engine handler; TechView takes it off when the session closes.</summary>
-    internal readonly Action<string, JsonNode?> OnRecording;
+    /// <summary>The recording chip's and the Record badge's engine handlers; TechView takes them
+    /// off when the session closes.</summary>
+    internal readonly Action<string, JsonNode?> OnRecording, OnBadge;
     public readonly ChatPanel Chat = new("Message the customer…");
     public readonly Avalonia.Controls.Panel ScreenHost = new();
     private readonly EngineClient _engine;
@@ -127,7 +128,7 @@ public sealed class SessionView : Grid
         Add(Ui.IconBtn("IconKeyboard", "Ctrl+Alt+Del", "float", Screen.SendCtrlAltDel));
 
         // Recording is wired up by the owner; this returns a badge to add to the bar.
-        Add(RecordingsView.SessionBadge(engine, info, floating: true));
+        Add(RecordingsView.SessionBadge(engine, info, out OnBadge, floating: true));
         Add(Ui.IconBtn("IconRestart", "Restart & reconnect", "float", () => _ = Restart()));
         Space(bar);
 

@@ -1235,6 +1235,7 @@ public sealed class TechView : Grid
         v.Screen.Stop();
         v.Features.Stop();                     // mic, audio player, recorder: never orphan them
         _engine.Event -= v.OnRecording;
+        _engine.Event -= v.OnBadge;
         var item = _tabs.Items.OfType<TabItem>().FirstOrDefault(t => (string?)t.Tag == id);
         if (item is not null) _tabs.Items.Remove(item);
         UpdateRemoteBadge();
