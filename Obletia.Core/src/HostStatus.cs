@@ -93,7 +93,7 @@ public sealed class Prompt
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     /// <summary>What this viewer carries as ITS last session's, so the customer
-    /// remark and the name prompt read about the right session (task #164).</summary>
+    /// remark and the name prompt read about the right session.</summary>
     public string Path { get; set; } = "";
     public string Key { get; set; } = "";
     public Perms Want { get; set; } = new();
@@ -109,15 +109,15 @@ public sealed class Prompt
     public bool SupportCode { get; set; }
     public bool OnSite { get; set; }
     /// <summary>The presented receptionist card's expiry (unix seconds) when a card was
-    /// presented. 0 when the viewer presented nothing (task #18).</summary>
+    /// presented. 0 when the viewer presented nothing.</summary>
     public long Expires { get; set; }
     /// <summary>Who recorded this viewer's current password: NAMES.md style, "name (device)".
     /// Null when the viewer doesn't say, or has no password.</summary>
     public string? RecordedBy { get; set; }
-    /// <summary>Don't start the free-test countdown on this connection (task #23, freetest.md).</summary>
+    /// <summary>Don't start the free-test countdown on this connection (freetest.md).</summary>
     public bool Guest { get; set; }
     /// <summary>The guest countdown, carried so the prompt can SAY the time before anybody
-    /// clicks yes (task #28, freetest.md).</summary>
+    /// clicks yes (freetest.md).</summary>
     public int LimitSeconds { get; set; }
     public bool GuestTicket { get; set; }
     /// <summary>What that countdown says under the device name.</summary>
@@ -133,7 +133,7 @@ public sealed class Prompt
     /// <summary>The host's words for the receptionist about THIS connection's limitation.
     /// Null means nothing to say.</summary>
     public string? Notice { get; set; }
-    /// <summary>A guest connection may not park itself forever (task #148): when the
+    /// <summary>A guest connection may not park itself forever: when the
     /// notice is on, no Always allow option is offered. Only means anything with Guest.</summary>
     public bool NoAlwaysAllow { get; set; }
 }
@@ -159,12 +159,12 @@ public sealed class ViewSession
     /// <summary>The safety words in force this session, if any (business/safety-words.md).</summary>
     public string[] SafetyWords { get; set; } = Array.Empty<string>();
     public bool Guest { get; set; }
-    /// <summary>The host's ConnectionFeature ids in force (task #204). Empty on a host that sent none.</summary>
+    /// <summary>The host's ConnectionFeature ids in force. Empty on a host that sent none.</summary>
     public string[] Features { get; set; } = Array.Empty<string>();
     public int LimitSeconds { get; set; }
     /// <summary>Unix seconds when the free allowance ends.</summary>
     public long EndsAt { get; set; }
-    /// <summary>The client's free allowance (task #207). Null on business or non-client sessions.</summary>
+    /// <summary>The client's free allowance. Null on business or non-client sessions.</summary>
     public FreeTime? FreeTime { get; set; }
 }
 
@@ -183,7 +183,7 @@ public sealed class FreeTime
     public int Week { get; set; }
 }
 
-/// <summary>One listed item on a session's side channel (task #204). Mod is last-modified.</summary>
+/// <summary>One listed item on a session's side channel. Mod is last-modified.</summary>
 public sealed class RemoteEntry
 {
     public string Name { get; set; } = "";
@@ -192,11 +192,11 @@ public sealed class RemoteEntry
     public DateTime Mod { get; set; }
 }
 
-/// <summary>One input event off the client's pipe (task #205). X/Y are ratios (0-1) of the
+/// <summary>One input event off the client's pipe. X/Y are ratios (0-1) of the
 /// monitor named by Mon.</summary>
 public sealed record InputEvent
 {
-    // Shared C# <-> Rust/Swift fixture contract (task #196): unknown evolved keys are ignored
+    // Shared C# <-> Rust/Swift fixture contract: unknown evolved keys are ignored
     // rather than making old hosts reject a newer frame.
     public string T { get; init; } = "";
     public double? X { get; init; }
@@ -343,7 +343,7 @@ public sealed class Branding
     public long Version { get; set; }
 }
 
-/// <summary>What the client learns at LOGIN (task #19): the short code to read to the
+/// <summary>What the client learns at LOGIN: the short code to read to the
 /// receptionist, when it stops being valid, and the identifier the client puts in the
 /// card for the dashboard to find again.</summary>
 public sealed class CodeInfo
@@ -356,7 +356,7 @@ public sealed class CodeInfo
     public string CodeId { get; set; } = "";
 }
 
-/// <summary>One company's connect surface (task #20): what the client needs to take a
+/// <summary>One company's connect surface: what the client needs to take a
 /// code - whether it's real, what company it stands for, how the client should look
 /// while doing it - plus the host's own status, which carries the machine's ENDPOINT id.</summary>
 public sealed class JoinInfo
@@ -385,7 +385,7 @@ public sealed class BusinessStatus
     public int Hosts { get; set; }
     public long Expires { get; set; }
     public long GraceUntil { get; set; }
-    /// <summary>The signer's prepared line for this state (task #220).</summary>
+    /// <summary>The signer's prepared line for this state.</summary>
     public string? Message { get; set; }
 
     /// <summary>
