@@ -109,8 +109,7 @@ public sealed class MediaClient : IAsyncDisposable {
         BinaryPrimitives.WriteUInt16BigEndian(m.AsSpan(6), (ushort)txt.Length);
         BinaryPrimitives.WriteSingleBigEndian(m.AsSpan(8), (float)(ev.X ?? 0));
         BinaryPrimitives.WriteSingleBigEndian(m.AsSpan(12), (float)(ev.Y ?? 0));
-        // Header equals 16, the dx offset within the input record.
-        BinaryPrimitives.WriteSingleBigEndian(m.AsSpan(Header), (float)(ev.Dx ?? 0));
+        BinaryPrimitives.WriteSingleBigEndian(m.AsSpan(16), (float)(ev.Dx ?? 0));
         BinaryPrimitives.WriteSingleBigEndian(m.AsSpan(20), (float)(ev.Dy ?? 0));
         BinaryPrimitives.WriteUInt32BigEndian(m.AsSpan(24), ev.Code ?? 0);
         BinaryPrimitives.WriteUInt32BigEndian(m.AsSpan(28), ev.Mods ?? 0);
