@@ -74,7 +74,7 @@ public sealed class SessionView : Grid
     private readonly Panel _overlay = new(), _barFloat;
     private readonly StackPanel _chips;
     private readonly Border _recChip;
-    private readonly TextBlock _toastText, _path;
+    private readonly TextBlock _toastText, _statusLine;
     private readonly ListBox _files = new() { Height = 300 };
     private readonly TextBlock _filesStatus = new() { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
     private readonly StatsOverlay _stats;
@@ -109,7 +109,7 @@ public sealed class SessionView : Grid
         SetRow(ScreenHost, 1);
         Children.Add(ScreenHost);
 
-        _path = new TextBlock { Text = $"● {info.Path} · {info.Codec.ToUpperInvariant()} · end-to-end encrypted", VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
+        _statusLine = new TextBlock { Text = $"● {info.Path} · {info.Codec.ToUpperInvariant()} · end-to-end encrypted", VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
 
         // ——— Floating toolbar: glass pill, blue active buttons, no red band ———
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -165,7 +165,7 @@ public sealed class SessionView : Grid
         ToolTip.SetTip(end, "End this session");
         Add(end);
 
-        var toolbarPill = new Border
+        _toolbar = new Border
         {
             Background = Ui.Brush("FloatBg"),
             BorderBrush = Ui.Brush("FloatLine"), BorderThickness = new Thickness(1),
@@ -174,7 +174,6 @@ public sealed class SessionView : Grid
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(12, 8, 12, 0),
         };
-        _toolbar = toolbarPill;
         // A click in the menu hands the keys back to the picture if it had them.
         _toolbar.AddHandler(Button.ClickEvent, (_, _) =>
         {
@@ -523,7 +522,7 @@ public sealed class SessionView : Grid
 
     public void SetStatus(string s)
     {
-        _path.Text = s;
+        _statusLine.Text = s;
         UpdateTabState();
         _toastText.Text = s.TrimStart('●', ' ');
         _toast.IsVisible = true;
@@ -536,12 +535,12 @@ public sealed class SessionView : Grid
     }
 
     /// <summary>The status line, with its state mark: «● path · codec · control allowed».</summary>
-    public string StatusText => _path.Text ?? "";
+    public string StatusText => _statusLine.Text ?? "";
 
     private void UpdateTabState()
     {
         var line = $"{Info.Label}\n{PrivacyView.PlainPath(Info.Path)} · {Info.Codec.ToUpperInvariant()} · end-to-end encrypted";
-        var s = _path.Text;
+        var s = _statusLine.Text;
         // The default line starts with «● path · CODEC». In that case the tab shows no extra note.
         // Any other status, such as "control allowed" or a restart message, is shown on the tab
         // without its leading mark.
@@ -640,17 +639,17 @@ public sealed class SessionView : Grid
     {
         // The panel takes its own column only when it is both visible and pinned. A hidden pinned
         // panel, or an unpinned one, gives the full width back to the picture and the overlay.
-        var private_ = _sidePanel.IsVisible && _sidePinned;
-        Grid.SetColumnSpan(ScreenHost, private_ ? 1 : 2);
-        Grid.SetColumnSpan(_overlay, private_ ? 1 : 2);
-        // A drawer comes back from wherever it left off; a private panel takes no animation with it.
-        if (private_)
+        var docked = _sidePanel.IsVisible && _sidePinned;
+        Grid.SetColumnSpan(ScreenHost, docked ? 1 : 2);
+        Grid.SetColumnSpan(_overlay, docked ? 1 : 2);
+        // A drawer comes back from wherever it left off; a docked panel takes no animation with it.
+        if (docked)
         {
             // A pinned panel must not keep a leftover slide offset from an earlier drawer opening,
             // or it would sit shifted beside the picture.
             _sidePanel.RenderTransform = null;
         }
-        _sidePanel.BoxShadow = private_ ? default : Ui.Shadow("ShadowFloat");
+        _sidePanel.BoxShadow = docked ? default : Ui.Shadow("ShadowFloat");
         _sideHandleBox.IsVisible = !_sidePanel.IsVisible;
         _panelBtn.Classes.Set("on", _sidePanel.IsVisible);
         _sidePin.Content = Ui.Icon(_sidePinned ? "IconPinOff" : "IconPin", 14);

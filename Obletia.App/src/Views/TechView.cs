@@ -41,7 +41,6 @@ public sealed class TechView : Grid
     /// <summary>The menu's width when open, and as an icon rail.</summary>
     public const double MenuWidth = 220, RailWidth = 56;
     private readonly Button _menuBtn;
-    private readonly Control _brandText;
     /// <summary>The Remote button's badge, counting unread session messages (SessionView.Unread).</summary>
     private readonly Badge _remoteBadge;
     /// <summary>Rail item → (button, its text label) for the collapse to hide.</summary>
@@ -154,7 +153,7 @@ public sealed class TechView : Grid
         var navPanel = new StackPanel { Spacing = 2, Margin = new Thickness(8, 10) };
         _menuBtn = new Button
         {
-            Content = (Control?)Ui.Icon("IconMenu", 20),
+            Content = Ui.Icon("IconMenu", 20),
             Classes = { "nav" },
             Width = 40, Height = 36, Padding = new Thickness(0),
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -179,8 +178,6 @@ public sealed class TechView : Grid
         DockPanel.SetDock(_menuBtn, Dock.Left);
         topBar.Children.Add(_menuBtn);
         topBar.Children.Add(_menuPin);
-        // _brandText refers to the pin button.
-        _brandText = _menuPin;
         navPanel.Children.Add(topBar);
         _navHelp = NavBtn("IconHelp", "Help someone", ShowHelp);
         _navRemote = NavBtn("IconRemote", "Remote", ShowRemote, _remoteBadge = new Badge("BadgeBg"));
@@ -201,9 +198,8 @@ public sealed class TechView : Grid
         _navAccount.Margin = new Thickness(0, 14, 0, 0);
         navPanel.Children.Add(_navAccount);
 
-        var menuArea = new Border { Background = Ui.Brush("BrandNight"), Child = navPanel, ClipToBounds = true,
+        _side = new Border { Background = Ui.Brush("BrandNight"), Child = navPanel, ClipToBounds = true,
             BorderBrush = Ui.Brush("ChromeLine"), BorderThickness = new Thickness(0, 0, 1, 0) };
-        _side = menuArea;
         // Slides in when revealed (inside the reduced-motion gate).
         _side.RenderTransform = _sideSlide = new TranslateTransform();
         // The Settings button for the title bar.
@@ -512,9 +508,9 @@ public sealed class TechView : Grid
         if (st.Tech is { } t)
         {
             _signedInStrip.Children.Add(new TextBlock { Text = $"Signed in as {t.Name}{(string.IsNullOrEmpty(t.Company) ? "" : " · " + t.Company)}", Classes = { "muted" }, VerticalAlignment = VerticalAlignment.Center });
-            var vwt = AccountPanel.VerifiedLine(t.Verified);
-            vwt.VerticalAlignment = VerticalAlignment.Center;
-            _signedInStrip.Children.Add(vwt);
+            var verified = AccountPanel.VerifiedLine(t.Verified);
+            verified.VerticalAlignment = VerticalAlignment.Center;
+            _signedInStrip.Children.Add(verified);
             if (t.Plan is { } pl)
             {
                 var l = new TextBlock { Text = $"· {pl.Summary(DateTimeOffset.Now)}", VerticalAlignment = VerticalAlignment.Center, Classes = { "muted" } };
@@ -813,12 +809,12 @@ public sealed class TechView : Grid
 
         // Connect by address and key, collapsed by default, above the status line.
         var section = new StackPanel { Spacing = 14, Margin = new Thickness(0, 8, 0, 0) };
-        var youEng = new StackPanel { Spacing = 6 };
-        youEng.Children.Add(Ui.Text("You (when not signed in)", 15, FontWeight.SemiBold, Ui.Brush("Heading")));
-        youEng.Children.Add(new TextBlock { Text = "Shown on the other computer's prompt as \"Not verified\". Signed in, the prompt shows your verified card instead.", Classes = { "muted" }, TextWrapping = TextWrapping.Wrap });
-        youEng.Children.Add(Row("Name", _name));
-        youEng.Children.Add(Row("Company", _company));
-        section.Children.Add(Ui.Card(youEng));
+        var you = new StackPanel { Spacing = 6 };
+        you.Children.Add(Ui.Text("You (when not signed in)", 15, FontWeight.SemiBold, Ui.Brush("Heading")));
+        you.Children.Add(new TextBlock { Text = "Shown on the other computer's prompt as \"Not verified\". Signed in, the prompt shows your verified card instead.", Classes = { "muted" }, TextWrapping = TextWrapping.Wrap });
+        you.Children.Add(Row("Name", _name));
+        you.Children.Add(Row("Company", _company));
+        section.Children.Add(Ui.Card(you));
 
         var lan = new StackPanel { Spacing = 6 };
         lan.Children.Add(Ui.Text("Connect on the local network", 15, FontWeight.SemiBold, Ui.Brush("Heading")));
