@@ -10,7 +10,7 @@ public static class EngineHost
     /// Which engine this window works off — the state every page reads.
     public static EngineMode Mode { get; private set; } = EngineMode.Own;
 
-    /// Viewing-only mode (M91): why this window isn't managing the host.
+    /// Viewing-only mode: why this window isn't managing the host.
     /// null when the service's engine or the app's own engine is in use.
     public static string? ModeReason { get; private set; }
 
@@ -20,7 +20,7 @@ public static class EngineHost
 
     /// A started remotyd's pid (the app started it), null when this window
     /// attached to an engine somebody else started — the state the handover
-    /// picks between (M90).
+    /// picks between.
     private static Process? _child;
     /// <summary>
     /// HasExited can throw, for instance on a process object that can't be queried. The catch turns
@@ -37,7 +37,7 @@ public static class EngineHost
     /// Test override of the background service's pipe name.
     public static string? ServicePipeOverride { get; set; }
 
-    /// Viewing-only mode mounted into the running window (in-window, M97): given
+    /// Viewing-only mode mounted into the running window (in-window): given
     /// the "why I'm not managing" text, it swaps the page host for a viewer-only
     /// home (no restart) and returns its engine. When unset, the caller falls
     /// back to a small own-core engine. Set by MainWindow; tests replace it with
@@ -84,7 +84,7 @@ public static class EngineHost
         return await StartOwn(address, OperatingSystem.IsWindows() ? "\\\\.\\pipe\\" + address : address, true, null);
     }
 
-    /// Windows with the service configured (M83): the service's engine when it
+    /// Windows with the service configured: the service's engine when it
     /// answers; otherwise viewing-only mode with the reason, either mounted in
     /// the window or on a small engine of this session's own.
     private static async Task<EngineClient> ConnectWindowsService()
@@ -109,7 +109,7 @@ public static class EngineHost
         try
         {
             // Any failure while diagnosing leaves the reason empty. The generic "isn't answering"
-            // text at line 108 then takes over.
+            // text below then takes over.
             var (diag, _) = await ServiceDiag.Collect();
             // The mode is set before Reason runs, so the explanation is worded for a window that
             // reached no engine. This happens even though Mode is only assigned below.
@@ -139,7 +139,7 @@ public static class EngineHost
     }
 
     /// The one remotyd startup behind both the own-core mode and the
-    /// Windows-service fallback (M82/M87): the engine binary next to the app,
+    /// Windows-service fallback: the engine binary next to the app,
     /// its files and draw-through, then a bounded connect.
     private static async Task<EngineClient> StartOwn(string address, string listen, bool lan, string? hostOff)
     {
@@ -159,7 +159,7 @@ public static class EngineHost
         if (lan) { psi.ArgumentList.Add("-lan"); psi.ArgumentList.Add(":7365"); }
         if (hostOff is not null) { psi.ArgumentList.Add("-host-off"); psi.ArgumentList.Add(hostOff); }
 
-        // The received-files folder (M70): prepared and passed to the engine.
+        // The received-files folder: prepared and passed to the engine.
         try
         {
             Views.SharedFolder.Prepare(Views.SharedFolder.Default);
@@ -193,7 +193,7 @@ public static class EngineHost
             // that, the connect error propagates unchanged unless the child exited with code 3.
             try { return await EngineClient.ConnectAsync(address); }
             catch when (DateTime.UtcNow < until) { await Task.Delay(150); }
-            // Exit code 3 = another remotyd already serves this address (M103):
+            // Exit code 3 = another remotyd already serves this address:
             // tell the truth instead of "won't start".
             catch when (_child is { HasExited: true, ExitCode: 3 })
             {

@@ -431,7 +431,7 @@ public sealed class PrivacyView : Grid
         };
         center.Children.Add(_idCard);
 
-        _lock.Opacity = 0.78; // on the hero's dark background, Muted was faint (#113)
+        _lock.Opacity = 0.78; // on the hero's dark background, Muted was faint
         _lock.Margin = new Thickness(0, 18, 0, 0);
         center.Children.Add(_lock);
         _bizLine.Foreground = Ui.Brush("OnDark");
@@ -501,7 +501,7 @@ public sealed class PrivacyView : Grid
 
         _session = new Grid
         {
-            // The second column is the support chat panel, hidden with its own toggle (#153 review).
+            // The second column is the support chat panel, hidden with its own toggle.
             ColumnDefinitions = new ColumnDefinitions("*,300"),
             Background = Ui.Brush("PageBg"),
             IsVisible = false
@@ -646,7 +646,7 @@ public sealed class PrivacyView : Grid
     }
 
     /// True while policy keeps remote access off on this computer: the engine refuses it
-    /// anyway, and the reason should read "your organisation says no" (#153 review).
+    /// anyway, and the reason should read "your organisation says no".
     public bool SwitchLocked => !string.IsNullOrEmpty(_st.HostOff);
 
     public async Task SetAllow(bool on)
@@ -718,10 +718,10 @@ public sealed class PrivacyView : Grid
             : "Nobody can connect to this computer. Not even a request can reach it.";
         // The lock reason appears on the big switch only while access is off.
         _switch.SetLocked(SwitchLocked && !on ? _st.HostOff : null);
-        // ON stays clickable while locked: clicking it is what reports WHY it cannot (#235).
+        // ON stays clickable while locked: clicking it is what reports WHY it cannot.
         _miniSwitch.IsEnabled = !SwitchLocked || on;
         _lock.Text = !string.IsNullOrEmpty(_st.HostOff) ? _st.HostOff
-            // This window cannot switch it on, by design (#153 review).
+            // This window cannot switch it on, by design.
             : (_st.Managed != null ? _st.Managed + " — remote access is kept on by your organisation's policy."
             : unattended && on ? "Access with a password is set up: anyone with the password can connect, even when nobody is here. Turn it off to refuse them — it stays OFF until you turn it back on."
             : unattended ? "Access with a password is set up, but refused while this is OFF. It stays OFF until you turn it back on."
@@ -739,7 +739,7 @@ public sealed class PrivacyView : Grid
         }
         else if (_st.Business is { } biz && string.IsNullOrEmpty(_st.Registration) && _st.LanAddr is { } lan)
         {
-            // No Dorbenor ID to wait for: the network address is the way in (#248).
+            // No Dorbenor ID to wait for: the network address is the way in.
             _idHint.Text = "This computer on your network";
             _idValue.Text = LanDisplay(lan);
             _idValue.FontSize = 22;
@@ -776,7 +776,7 @@ public sealed class PrivacyView : Grid
         _idLan.Text = _st.LanAddr is { } svc ? "On your network: " + LanDisplay(svc)
             + (_st.DorbenorId == null && !string.IsNullOrEmpty(_st.Registration) ? "." : "") : "";
         _bizLine.Text = _st.Business?.Line ?? "";
-        _bizLine.IsVisible = _st.Business != null;  // centred (#226)
+        _bizLine.IsVisible = _st.Business != null;  // centred
         // Not shown when the main value is already the network address, or when IDs are off and
         // there is no ID, since the address is then shown above.
         _idLan.IsVisible = _st.LanAddr != null && _idHint.Text != "This computer on your network"
@@ -816,7 +816,7 @@ public sealed class PrivacyView : Grid
         if (_guestEndsAt is { } gEnd)
         {
             _guestEndsAt = null;
-            // A stale bar on a finished session reads as still running (#162).
+            // A stale bar on a finished session reads as still running.
             _guestTimer.EndsAt = null;
             // Allows 2 seconds of slack: a session ending at gEnd-2 or later counts as time up,
             // e.g. gEnd 1000 and now 998 says the time is up.
@@ -829,7 +829,7 @@ public sealed class PrivacyView : Grid
     }
 
     /// What the copy button puts on the clipboard: the same id the screen shows, spaced into
-    /// its three groups (#527). Null while there is nothing to copy, which hides the button.
+    /// its three groups. Null while there is nothing to copy, which hides the button.
     public string? CopyText()
     {
         if (_st.DorbenorId is not { Length: 9 } id)
@@ -881,7 +881,7 @@ public sealed class PrivacyView : Grid
         return ip is null ? lan : $"{ip}:{port}";
     }
 
-    /// The connection path in plain words, not wire output (#164 review). One table so the
+    /// The connection path in plain words, not wire output. One table so the
     /// screens cannot drift.
     public static string PlainPath(string path) => (path ?? "").ToLowerInvariant() switch
     {
@@ -903,7 +903,7 @@ public sealed class PrivacyView : Grid
 
     void ShowSession(HostSession s)
     {
-        // One decision (#239) about whether this connection has a clock on it.
+        // One decision about whether this connection has a clock on it.
         _guestEndsAt = Guest.EndsAt(s);
         _guestTimer.EndsAt = _guestEndsAt;
         if (_guestEndsAt.HasValue) _guestTimer.Render();
@@ -950,7 +950,7 @@ public sealed class PrivacyView : Grid
         BlankNotice = text;
         _blankLine.Text = _blankBannerText.Text = text;
         _blankLine.IsVisible = true;
-        // The same notice, over the screen (#153 review).
+        // The same notice, over the screen.
         if (_blankBanner != null) _blankBanner.IsVisible = true;
     }
 
@@ -975,7 +975,7 @@ public sealed class PrivacyView : Grid
             catch (EngineException) { }
         }
 
-        // Drop the cached toggles (#277): otherwise the next session receives the PREVIOUS
+        // Drop the cached toggles: otherwise the next session receives the PREVIOUS
         // one's granted permissions onto a panel built once and never rebuilt.
         _pControl = null;
     }
@@ -996,7 +996,7 @@ public sealed class PrivacyView : Grid
         _promptBody.Children.Add(new TextBlock { Text = "INCOMING CONNECTION", Classes = { "muted" }, FontSize = 11.5 });
         var box = new StackPanel { Spacing = 2 };
         var named = !string.IsNullOrEmpty(p.Company);
-        // The seal belongs to the line that makes the claim (#278).
+        // The seal belongs to the line that makes the claim.
         if (p.Verified)
         {
             var who = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -1028,7 +1028,7 @@ public sealed class PrivacyView : Grid
             box.Children.Add(new TextBlock { Text = char.ToUpperInvariant(PromptBadge[b + 2]) + PromptBadge[(b + 3)..] + ".", Classes = { "muted" }, TextWrapping = TextWrapping.Wrap });
         if (p.OnSite)
             box.Children.Add(new TextBlock { Text = "Your company's own IT team, checked against this computer's site policy.", Classes = { "muted" }, TextWrapping = TextWrapping.Wrap });
-        // The identity card was asked for but did not open (#218).
+        // The identity card was asked for but did not open.
         if (!string.IsNullOrEmpty(p.CardError))
             box.Children.Add(new TextBlock { Text = "Identity card: " + p.CardError, Classes = { "muted" }, FontSize = 11, TextWrapping = TextWrapping.Wrap });
         if (p.SupportCode)
@@ -1126,7 +1126,7 @@ public sealed class PrivacyView : Grid
             left.Text = $"Declines in {Math.Max(0, remaining)} s";
         };
         _promptTimer.Start();
-        // Enter must not accept an unverified request (#174): focus follows PromptDefaults.
+        // Enter must not accept an unverified request: focus follows PromptDefaults.
         if (nameFrom) accept.Focus(); else decline.Focus();
     }
 
@@ -1153,7 +1153,7 @@ public sealed class PrivacyView : Grid
         catch (EngineException) { }
         // Closes even if the engine call failed, so the overlay never stays stuck open.
         ClosePrompt();
-        _pControl = null; // rebuilt for the next session (#277)
+        _pControl = null; // rebuilt for the next session
     }
 
     void ClosePrompt()

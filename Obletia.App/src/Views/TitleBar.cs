@@ -10,7 +10,7 @@ using Avalonia.Media;
 namespace Obletia.App.Views;
 
 /// <summary>
-/// The app-owned top bar (#73): logo + tabs playing the address-bar role (HOME / NEW first), and the OS
+/// The app-owned top bar: logo + tabs playing the address-bar role (HOME / NEW first), and the OS
 /// caption buttons on the right. Native traffic lights / title stay hidden (ExtendClientAreaTitleBarHeightHint),
 /// so this bar is the whole chrome: tab clicks + ✕ (Avalonia-level handling), a 1px bottom border, and
 /// explicit drag + double-click-maximise on the empty strip. Left inset reserves space for the macOS traffic
@@ -18,7 +18,7 @@ namespace Obletia.App.Views;
 /// </summary>
 public sealed class TitleBar : Border
 {
-    /// <summary>QA escape hatch (#8): force "mac" / "windows" insets so the look can be tested off-OS.</summary>
+    /// <summary>QA escape hatch: force "mac" / "windows" insets so the look can be tested off-OS.</summary>
     public static string? PreviewSystemButtons { get; set; }
     public Button NewTabButton { get; }
     public Button OverflowButton => _strip.Overflow;
@@ -54,14 +54,14 @@ public sealed class TitleBar : Border
         if (tabs) ToolTip.SetTip(_home, "Home");
         // The logo stays in layout but ignores the pointer, so presses fall through to what lies
         // underneath.
-        _home.IsHitTestVisible = tabs;    // inert while we're home (#195): the logo must not overlay the page
+        _home.IsHitTestVisible = tabs;    // inert while we're home: the logo must not overlay the page
         _home.Click += (_, _) => HomeRequested?.Invoke();
 
         NewTabButton = new Button { Classes = { "chrome" }, Content = Ui.Icon("IconPlus", 16), Width = 30, Height = 28, Padding = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) };
         AutomationProperties.SetName(NewTabButton, "New connection");
         ToolTip.SetTip(NewTabButton, "Connect to another computer");
         NewTabButton.Click += (_, _) => NewTabRequested?.Invoke();
-        NewTabButton.IsVisible = tabs;    // hidden while we're home — nothing to connect new from (#195 "NEW BLANK")
+        NewTabButton.IsVisible = tabs;    // hidden while we're home — nothing to connect new from
 
         _strip = new TabStrip(NewTabButton) { VerticalAlignment = VerticalAlignment.Bottom, Height = 34 };
 
@@ -80,7 +80,7 @@ public sealed class TitleBar : Border
         DockPanel.SetDock(_leftInset, Dock.Left);      dock.Children.Add(_leftInset);
         DockPanel.SetDock(_home, Dock.Left);           dock.Children.Add(_home);       // fixed HOME/NEW group
         DockPanel.SetDock(_rightInset, Dock.Right);    dock.Children.Add(_rightInset);
-        DockPanel.SetDock(_trailing, Dock.Right);      dock.Children.Add(_trailing);   // fullscreen switcher (#59)
+        DockPanel.SetDock(_trailing, Dock.Right);      dock.Children.Add(_trailing);   // fullscreen switcher
         DockPanel.SetDock(_strip, Dock.Left);          dock.Children.Add(_strip);      // tabs fill the middle
         dock.Children.Add(_drag);                                                       // drag last (under the rest)
         Child = dock;
