@@ -285,7 +285,7 @@ public sealed class PrivacyView : Grid
     readonly BadgedHeader _toggleHeader = new("IconChat", "Chat", "BrandRed");
     readonly GuestCountdown _guestTimer = new();
     long? _guestEndsAt;
-    int _guestLimit = 900;
+    int _guestLimit = Guest.DefaultLimitSeconds;
     readonly TextBlock _guestEndedText = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Foreground = Ui.Brush("Ink") };
     Border? _guestEndedBanner;
     public bool InHome { get; private set; }
@@ -638,10 +638,9 @@ public sealed class PrivacyView : Grid
 
     public async Task StartAsync()
     {
-        var st = await _engine.CallAsync<HostStatus?>("subscribe");
         // A null reply from subscribe starts with an empty status instead of leaving the view with
         // nothing.
-        _st = st ?? new HostStatus();
+        _st = await _engine.CallAsync<HostStatus?>("subscribe") ?? new HostStatus();
         Apply();
     }
 
@@ -656,9 +655,8 @@ public sealed class PrivacyView : Grid
         if (on && SwitchLocked) { Apply(); return; }
         try
         {
-            var st = await _engine.CallAsync<HostStatus?>("host.set_allow", new { on });
             // A null reply keeps the previous status.
-            _st = st ?? _st;
+            _st = await _engine.CallAsync<HostStatus?>("host.set_allow", new { on }) ?? _st;
         }
         catch (EngineException e)
         {
@@ -737,7 +735,7 @@ public sealed class PrivacyView : Grid
             _idValue.FontSize = 30;
             _idError.IsVisible = false;
         }
-        else if (_st.Business is { } biz && string.IsNullOrEmpty(_st.Registration) && _st.LanAddr is { } lan)
+        else if (_st.Business != null && string.IsNullOrEmpty(_st.Registration) && _st.LanAddr is { } lan)
         {
             // No Dorbenor ID to wait for: the network address is the way in.
             _idHint.Text = "This computer on your network";
@@ -750,7 +748,7 @@ public sealed class PrivacyView : Grid
             _idHint.Text = _st.LanAddr == null
                 ? "Dorbenor IDs are off on this computer"
                 : "Dorbenor IDs are off on this computer — your technician can connect on your network:";
-            _idValue.Text = _st.LanAddr is { } lan2 ? LanDisplay(lan2) : "";
+            _idValue.Text = _st.LanAddr is { } addr ? LanDisplay(addr) : "";
             _idValue.FontSize = 22;
             _idError.IsVisible = false;
         }
@@ -773,7 +771,7 @@ public sealed class PrivacyView : Grid
         // diagnostics window never get an out-of-date reason.
         if (!_idError.IsVisible) ToolTip.SetTip(_idError, null);
         _copyId.IsVisible = CopyText() != null;
-        _idLan.Text = _st.LanAddr is { } svc ? "On your network: " + LanDisplay(svc)
+        _idLan.Text = _st.LanAddr is { } lanAddr ? "On your network: " + LanDisplay(lanAddr)
             + (_st.DorbenorId == null && !string.IsNullOrEmpty(_st.Registration) ? "." : "") : "";
         _bizLine.Text = _st.Business?.Line ?? "";
         _bizLine.IsVisible = _st.Business != null;  // centred
@@ -1072,8 +1070,8 @@ public sealed class PrivacyView : Grid
         _promptBody.Children.Add(new PermToggle("See your screen", null, true, true));
         // A toggle the technician did not ask for is disabled.
         var tControl = new PermToggle("Use your mouse and keyboard", "You can take control back any time", p.Want.Control, !p.Want.Control);
-        var (firstStart, offerAlways, nameFrom) = PromptDefaults(p, isGuest);
-        var tFiles = new PermToggle("Send and receive files", null, firstStart, !p.Want.Files);
+        var (filesOn, offerAlways, focusAccept) = PromptDefaults(p, isGuest);
+        var tFiles = new PermToggle("Send and receive files", null, filesOn, !p.Want.Files);
         // Clipboard always starts off, even when asked for.
         var tClip = new PermToggle("Share the clipboard", null, false, !p.Want.Clipboard);  // always off until asked
         var tBlank = new PermToggle("Blank your screen while they work", "Your screen goes black and your keyboard and mouse pause; you're told when and by whom", false, !p.Want.Blank);
@@ -1127,7 +1125,7 @@ public sealed class PrivacyView : Grid
         };
         _promptTimer.Start();
         // Enter must not accept an unverified request: focus follows PromptDefaults.
-        if (nameFrom) accept.Focus(); else decline.Focus();
+        if (focusAccept) accept.Focus(); else decline.Focus();
     }
 
     /// Whether the last prompt offered the "Always allow" box.
@@ -1135,13 +1133,13 @@ public sealed class PrivacyView : Grid
 
     /// What the prompt offers by default: files pre-ticked, the "Always allow" box, and
     /// whether Accept takes the focus.
-    public static (bool firstStart, bool offerAlways, bool nameFrom) PromptDefaults(Prompt p, bool guest)
+    public static (bool filesOn, bool offerAlways, bool focusAccept) PromptDefaults(Prompt p, bool guest)
     {
         var verified = p.Verified;
         return (
-            firstStart: p.Want.Files && verified,
+            filesOn: p.Want.Files && verified,
             offerAlways: !p.NoAlwaysAllow && (!guest || p.Path == "lan"),
-            nameFrom: verified);
+            focusAccept: verified);
     }
 
     public async Task Answer(bool accept, Perms perms)
