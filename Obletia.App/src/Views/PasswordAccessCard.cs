@@ -335,7 +335,7 @@ public sealed class PasswordAccessCard : Border
     {
         var pw = _pw.Text ?? "";
         // The engine's minimum only raises the floor; it can never go under 10 characters.
-        var need = Math.Max(Info.MinLength, 10);
+        var need = Math.Max(Info.MinLength, PasswordStrength.MinLength);
         // Length is counted in Unicode scalars, so an emoji or other surrogate pair counts as one
         // character and not two UTF-16 units.
         if (pw.EnumerateRunes().Count() < need)
@@ -443,7 +443,7 @@ public sealed class PasswordAccessCard : Border
         {
             // The verifier file is written before this try so the finally deletes it on every
             // path, including an elevation that throws or a restart that never returns.
-            var enable = OperatingSystem.IsMacOS()
+            var elevation = OperatingSystem.IsMacOS()
                 ? (change
                     ? PersonalSetup.MacChange(file, app)
                     : PersonalSetup.MacEnable(file, app, PersonalSetup.AppHostKey()))
@@ -452,7 +452,7 @@ public sealed class PasswordAccessCard : Border
                     : PersonalSetup.WinEnable(file, app, null, PersonalSetup.AppHostKey()));
             // The hand-over to the background service is marked before the elevation.
             if (!change) EngineHost.HandingOver = true;
-            if (!await RunElevated(enable, change
+            if (!await RunElevated(elevation, change
                 ? "The new password is saved. The old one no longer works."
                 : "Access with a password is on. Obletia reopens now to use it; remote access stays ON."))
             {
@@ -586,7 +586,7 @@ public sealed class PasswordAccessCard : Border
 
         var ok = false;
         if (r.Cancelled) Say("Cancelled. Nothing was changed.");
-        else if (r.Code == 3)
+        else if (r.Code == PersonalSetup.VerifierRefused)
             // The password store refused the write; nothing was changed.
             Say("The password couldn't be stored" +
                 (r.Output.Length > 0 ? ": " + r.Output : ".") + " Nothing was changed.", bad: true);

@@ -257,7 +257,7 @@ mkdir -p "$SUP" && chown root:wheel "$SUP" && chmod 755 "$SUP" || exit 2
             $"(if not exist \"{data}\\logs\" mkdir \"{data}\\logs\")",
             // Built-in SIDs, so the grants don't depend on the system language.
             $"icacls \"{data}\" /inheritance:r /grant:r *S-1-5-18:(OI)(CI)F *S-1-5-32-544:(OI)(CI)F *S-1-5-32-545:(OI)(CI)RX >nul",
-            $"({exe} personal enable -verifier-file {vf}{(hostKey == null ? "" : " -host-key " + WinQuote(hostKey))}{OwnerArg()} -dir \"{data}\" >{log} 2>&1 || exit 3)",
+            $"({exe} personal enable -verifier-file {vf}{(hostKey == null ? "" : " -host-key " + WinQuote(hostKey))}{OwnerArg()} -dir \"{data}\" >{log} 2>&1 || exit {VerifierRefused})",
             // Software Ctrl+Alt+Del, only when not set yet; the marker lets disable remove
             // only what setup added.
             "(reg query \"HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System\" /v SoftwareSASGeneration >nul 2>&1 || (reg add \"HKLM\\Software\\RalsaTro\\Obletia\" /v SASSetBySetup /t REG_DWORD /d 1 /f >nul & reg add \"HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System\" /v SoftwareSASGeneration /t REG_DWORD /d 1 /f >nul))",
