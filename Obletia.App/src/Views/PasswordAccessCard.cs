@@ -101,16 +101,16 @@ public sealed class PasswordAccessCard : Border
         var head = Ui.Stack(2, _state, _detail);
 
         // The password.
-        _pw = Ui.Entry(inner: "Password (at least 10 characters)");
+        _pw = Ui.Entry(watermark: "Password (at least 10 characters)");
         _pw.PasswordChar = '•';
-        _confirm = Ui.Entry(inner: "Type it again");
+        _confirm = Ui.Entry(watermark: "Type it again");
         _confirm.PasswordChar = '•';
         _pw.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) Meter(); };
         var meterRow = Ui.StackH(6);
         meterRow.Children.Add(_meter);
         meterRow.Children.Add(_meterLabel);
 
-        _form = Ui.Stack(system: true);
+        _form = Ui.Stack(sectionGap: true);
         _form.Children.Add(Ui.Stack(2, Ui.Lbl("New password", muted: true), _pw));
         _form.Children.Add(meterRow);
         _form.Children.Add(Ui.Stack(2, Ui.Lbl("Again", muted: true), _confirm));
@@ -138,7 +138,7 @@ public sealed class PasswordAccessCard : Border
         // Devices trusted instead of the password.
         _trusted = Ui.Stack(4);
 
-        var panel = Ui.Stack(system: true);
+        var panel = Ui.Stack(sectionGap: true);
         panel.Children.Add(head);
         panel.Children.Add(_form);
         panel.Children.Add(Ui.StackH(8, _enable, _save, _change, _disable));

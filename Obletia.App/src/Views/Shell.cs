@@ -92,8 +92,8 @@ public static class Ui
         return c;
     }
 
-    /// <summary>A text box; inner is the hint shown while it is empty.</summary>
-    public static TextBox Entry(string? text = null, string? inner = null) => new() { Text = text, Watermark = inner };
+    /// <summary>A text box; watermark is the hint shown while it is empty.</summary>
+    public static TextBox Entry(string? text = null, string? watermark = null) => new() { Text = text, Watermark = watermark };
 
     public static TextBlock Lbl(string text, bool muted = false)
     {
@@ -109,8 +109,8 @@ public static class Ui
         return sp;
     }
 
-    /// <summary>system = the gap between the sections of a card.</summary>
-    public static StackPanel Stack(bool system, params Control[] children) => Stack(system ? 12 : 8, children);
+    /// <summary>sectionGap = the gap between the sections of a card.</summary>
+    public static StackPanel Stack(bool sectionGap, params Control[] children) => Stack(sectionGap ? 12 : 8, children);
 
     public static StackPanel StackH(double spacing = 8, params Control[] children)
     {
