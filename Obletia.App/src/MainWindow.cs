@@ -106,7 +106,7 @@ public sealed class MainWindow : Window
             _page.Content = privacy;
             // After the view is in the window: Apply titles the window through it.
             if (QuickSupport.Baked is { } b) QuickSupport.Apply(privacy, b);
-            privacy.BrandingReceived += b2 => QuickSupport.Apply(privacy, b2);
+            privacy.BrandingReceived += branding => QuickSupport.Apply(privacy, branding);
         }
         else
         {

@@ -127,13 +127,12 @@ public sealed class DisplayMenu {
         if (_modes.Count == 0)
             res.Items.Add(new MenuItem { Header = "Loading…", IsEnabled = false });
         foreach (var mode in _modes) {
-            var m = mode;
             var item = new MenuItem {
                 Header = $"{mode.W}×{mode.H}",
                 ToggleType = MenuItemToggleType.Radio,
                 IsChecked = mode.W == _current.W && mode.H == _current.H,
             };
-            item.Click += (_, _) => Set(m.W, m.H);
+            item.Click += (_, _) => Set(mode.W, mode.H);
             res.Items.Add(item);
         }
         _menu.Items.Add(res);

@@ -192,8 +192,8 @@ public sealed class HistoryView : ScrollViewer
         Grid.SetColumn(body, 1);
         grid.Children.Add(body);
 
-        var you = s.Confirmed == "both" ? "✓ both sides" : s.Confirmed == "computer" ? "computer only" : "this app only";
-        var stamp = Ui.Text(you, 12, FontWeight.SemiBold, Ui.Brush(s.Confirmed == "both" ? "Good" : "Muted"));
+        var confirmedBy = s.Confirmed == "both" ? "✓ both sides" : s.Confirmed == "computer" ? "computer only" : "this app only";
+        var stamp = Ui.Text(confirmedBy, 12, FontWeight.SemiBold, Ui.Brush(s.Confirmed == "both" ? "Good" : "Muted"));
         ToolTip.SetTip(stamp, s.Confirmed == "both"
             ? "Reported by this app and by the computer, each signed with its own key."
             : "Only one side has reported this session so far.");

@@ -193,10 +193,10 @@ public sealed class RecordingPlayer : Control
         }
         // No frame at or after the target: the last one before it is shown
         // instead of leaving the picture as it was.
-        if (!play && shown >= 0 && _pending is { } p2) Show(p2, shown);
+        if (!play && shown >= 0 && _pending is { } last) Show(last, shown);
     }
 
-    void Keep((byte[] px, int w, int h, int s) p) => _pending = ((byte[] px, int w, int h, int s))((byte[])p.px.Clone(), p.w, p.h, p.s);
+    void Keep((byte[] px, int w, int h, int s) p) => _pending = ((byte[])p.px.Clone(), p.w, p.h, p.s);
 
     void Show((byte[] px, int w, int h, int s) p, long t)
     {
