@@ -66,7 +66,7 @@ public sealed class DrawOverlay
                 if (node is JsonArray xy && xy.Count == 2)
                     pts.Add(new Point(DrawMarks.Clamp(xy[0].GetValue<double>()), DrawMarks.Clamp(xy[1].GetValue<double>())));
         // An id of 0 or an unknown tool is dropped inside DrawMarks.Apply.
-        _marks.Apply(sid, (uint)(d["id"]?.GetValue<uint>() ?? 0), d["tool"]?.ToString() ?? "",
+        _marks.Apply(sid, d["id"]?.GetValue<uint>() ?? 0, d["tool"]?.ToString() ?? "",
             mon, d["color"]?.GetValue<int>() ?? 0, pts, d["end"]?.GetValue<bool>() ?? false,
             DateTimeOffset.UtcNow);
         // Screen mapping needs host.monitors; it is fetched once, only when a mark targets a
@@ -344,9 +344,9 @@ sealed class DrawCanvas : Control
                     // Only when both sides are tiny; a thin but long box still draws as a flat
                     // ellipse.
                     if (box.Width < 8 * unit && box.Height < 8 * unit) box = box.Inflate(12 * unit);
-                    var geo2 = new EllipseGeometry(box);
-                    ctx.DrawGeometry(null, back, geo2);
-                    ctx.DrawGeometry(null, pen, geo2);
+                    var ellipse = new EllipseGeometry(box);
+                    ctx.DrawGeometry(null, back, ellipse);
+                    ctx.DrawGeometry(null, pen, ellipse);
                     break;
                 }
                 case "arrow":
@@ -361,15 +361,15 @@ sealed class DrawCanvas : Control
                         var a = Math.Atan2(dy, dx);
                         // The head spans 2π/7 (about 51°), split evenly either side of the shaft.
                         var head = 18 * unit; var spread = 2 * Math.PI / 7;
-                        var head_geo = new StreamGeometry();
-                        using (var gc = head_geo.Open())
+                        var headGeo = new StreamGeometry();
+                        using (var gc = headGeo.Open())
                         {
                             gc.BeginFigure(end, true);
                             gc.LineTo(new Point(end.X - head * Math.Cos(a - spread / 2), end.Y - head * Math.Sin(a - spread / 2)));
                             gc.LineTo(new Point(end.X - head * Math.Cos(a + spread / 2), end.Y - head * Math.Sin(a + spread / 2)));
                             gc.EndFigure(true);
                         }
-                        ctx.DrawGeometry(new SolidColorBrush(color, op), null, head_geo);
+                        ctx.DrawGeometry(new SolidColorBrush(color, op), null, headGeo);
                     }
                     break;
                 }

@@ -180,7 +180,7 @@ public sealed class HomeView : Grid
             // test uses == true so a null Tech counts as not verified.
             var dot = st.Tech?.Verified == true
                 ? (Control)new VerifiedSeal(14, onDark: false) { Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center }
-                : (Control)new TextBlock { Text = "✓ ", Foreground = Ui.Brush("Good"), FontWeight = FontWeight.Bold, FontSize = 12.5 };
+                : new TextBlock { Text = "✓ ", Foreground = Ui.Brush("Good"), FontWeight = FontWeight.Bold, FontSize = 12.5 };
             DockPanel.SetDock(dot, Dock.Left);
             if (st.Tech?.Verified == true)
                 ToolTip.SetTip(dot, "Verified by RalsaTro: this technician's identity and company have been checked.");

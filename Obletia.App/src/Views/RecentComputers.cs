@@ -379,14 +379,14 @@ public sealed class RecentComputers : Border
         var info = _presence.GetValueOrDefault(key);
         // Keys begin with the kind, so this picks out "lan" entries, which are told apart by their
         // "online" wording.
-        var onDemand = key.StartsWith("lan\n");
+        var onNetwork = key.StartsWith("lan\n");
 
         // Any state other than "online" or "offline", including none yet, falls to the warning
         // colour; "Checking…" only shows while no answer has arrived for this key.
         var (dot, text, tip) = info?.State switch
         {
             "online" => ("Good", "Online",
-                onDemand
+                onNetwork
                     ? "Online: it answers on this network and its remote access is ON. "
                         + "Click to connect; the person there still decides."
                     : "Online: its remote access is ON and it's reachable through the Harborline "

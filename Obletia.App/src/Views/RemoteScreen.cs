@@ -472,8 +472,7 @@ public sealed class RemoteScreen : Avalonia.Controls.Control
             return;
         }
         // On a Mac ⌘ stands in for Ctrl.
-        var mapped = KeyMap.ToHid(physical, CommandIsCtrl);
-        if (mapped is not { } m) return;
+        if (KeyMap.ToHid(physical, CommandIsCtrl) is not { } m) return;
         Queue(new InputEvent { T = "key", Code = m, Down = down });
     }
     protected override void OnKeyDown(KeyEventArgs e) { SendKey(e.PhysicalKey.ToString()!, true); e.Handled = true; }
