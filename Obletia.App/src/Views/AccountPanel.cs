@@ -130,10 +130,10 @@ public sealed class AccountPanel : Border
         var tech = _st.Tech ?? new Tech();
         // A monogram avatar beside the name, company and verification line.
         var who = new DockPanel();
-        var out_ = Ui.Btn("Sign out", "", () => _ = SignOut());
-        out_.VerticalAlignment = VerticalAlignment.Center;
-        DockPanel.SetDock(out_, Dock.Right);
-        who.Children.Add(out_);
+        var signOut = Ui.Btn("Sign out", "", () => _ = SignOut());
+        signOut.VerticalAlignment = VerticalAlignment.Center;
+        DockPanel.SetDock(signOut, Dock.Right);
+        who.Children.Add(signOut);
         var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         // Up to two initials from the first words of the name, e.g. "ada lovelace king" gives
         // "AL". An empty name gives no initials.
@@ -216,7 +216,7 @@ public sealed class AccountPanel : Border
         // the warning colours agree.
         bool soon = p.EndingSoon(now);
         inner.Children.Add(Ui.Text(p.Summary(now), 13.5, FontWeight.SemiBold,
-            soon ? Ui.Brush("WarnInk") : (IBrush?)null));
+            soon ? Ui.Brush("WarnInk") : null));
         // The compact window shows only the summary line, with no limits or button.
         if (!compact)
         {
@@ -289,7 +289,7 @@ public sealed class AccountPanel : Border
         }
         // Spaces and other non-digits are stripped, so "123 456" in the seven-character box
         // becomes the six-character "123456".
-        string code = new(((Otp.Text ?? "")).Where(char.IsDigit).ToArray());
+        string code = new((Otp.Text ?? "").Where(char.IsDigit).ToArray());
         // The code length is only enforced on the code step; on the first step the code is sent as
         // null whatever the box holds.
         if (Current == Step.Code && code.Length != 6)

@@ -236,8 +236,7 @@ public sealed class MacPermissionsPanel : StackPanel
         if ((fs && !st.ScreenPermission) || (fi && !st.InputPermission))
         {
             // In a session: do not reopen. The grant applies after it.
-            var holder = st.Sessions;
-            if (holder is { Count: > 0 })
+            if (st.Sessions is { Count: > 0 })
             {
                 // Only a row the OS now grants says so; one still denied keeps its state.
                 foreach (var (r, granted) in new[] { (_screen, fs), (_input, fi) })

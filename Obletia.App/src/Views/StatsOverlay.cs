@@ -43,14 +43,14 @@ public sealed class StatsSample
     /// Values nested under "overlay" win. Without that object, the top level of the reply is read
     /// with the same keys.
     /// </summary>
-    JsonNode? O => Raw?["overlay"] as JsonObject ?? Raw;
+    JsonNode? Overlay => Raw?["overlay"] as JsonObject ?? Raw;
     static string? Str(JsonNode? n) { try { return n?.GetValue<string>(); } catch { return null; } }
 
-    public double? LossPct => Num(O?["lossPct"]) ?? Host?.LossPct;
-    public double? LatencyP50Ms => Num(O?["latencyP50Ms"]) ?? (Stats.LatencyMs > 0 ? Stats.LatencyMs : null);
-    public double? LatencyP95Ms => Num(O?["latencyP95Ms"]) ?? (Stats.LatencyP95Ms > 0 ? Stats.LatencyP95Ms : null);
+    public double? LossPct => Num(Overlay?["lossPct"]) ?? Host?.LossPct;
+    public double? LatencyP50Ms => Num(Overlay?["latencyP50Ms"]) ?? (Stats.LatencyMs > 0 ? Stats.LatencyMs : null);
+    public double? LatencyP95Ms => Num(Overlay?["latencyP95Ms"]) ?? (Stats.LatencyP95Ms > 0 ? Stats.LatencyP95Ms : null);
     /// The longest time the picture stopped, as the engine measured it.
-    public double? FreezeMaxMs => Num(O?["freezeMaxMs"]) ?? (Stats.Recoveries > 0 ? (double?)Stats.RecoverMaxMs : 0);
+    public double? FreezeMaxMs => Num(Overlay?["freezeMaxMs"]) ?? (Stats.Recoveries > 0 ? Stats.RecoverMaxMs : 0);
 
     /// True for hardware encoding, false for software, null when unknown.
     public bool? HardwareEncoder
@@ -59,7 +59,7 @@ public sealed class StatsSample
         {
             // An explicit "hw"/"sw" tag takes precedence over boolean flags, and both take
             // precedence over guessing from the encoder name.
-            bool? from = Str(O?["encoderHw"]) switch { "hw" => true, "sw" => false, _ => null };
+            bool? from = Str(Overlay?["encoderHw"]) switch { "hw" => true, "sw" => false, _ => null };
             if (from != null) return from;
             return Bool(Raw?["host"]?["hw"]) ?? Bool(Raw?["host"]?["hardware"]) ?? GuessHw(Host?.Encoder);
         }
@@ -69,11 +69,11 @@ public sealed class StatsSample
     {
         get
         {
-            double? w = Num(O?["width"]), h = Num(O?["height"]);
+            double? w = Num(Overlay?["width"]), h = Num(Overlay?["height"]);
             // Both sides must be positive; a zero or missing side falls back to the decoded
             // picture size.
             if (w is > 0 && h is > 0)
-                return new Avalonia.PixelSize((int)(double)w, (int)(double)h);
+                return new Avalonia.PixelSize((int)w, (int)h);
             return Picture;
         }
     }
@@ -283,50 +283,50 @@ public sealed class StatsOverlay : Border
             Level.Good => Ui.Brush("StatGood"),
             Level.Warn => Ui.Brush("StatWarn"),
             Level.Bad => Ui.Brush("StatBad"),
-            _ => (IBrush)Brushes.White
+            _ => Brushes.White
         };
     }
 
-    public void Apply(StatsSample x)
+    public void Apply(StatsSample sample)
     {
-        ViewStats s = x.Stats;
-        HostVideoStats? h = x.Host;
-        string kind = x.PathKind.ToLowerInvariant();
+        ViewStats s = sample.Stats;
+        HostVideoStats? h = sample.Host;
+        string kind = sample.PathKind.ToLowerInvariant();
         string path = (kind switch
             {
                 "lan" => "Direct · local network",
                 "direct" => "Direct",
                 "relay" => "Relay (Sydney)",
                 "tcp" or "relay-tcp" => "Relay over TCP 443",
-                _ => x.PathKind
+                _ => sample.PathKind
             }) + (s.Protocol > 0 ? $" · v{s.Protocol}" : "");
         Set("Path", path, kind switch { "lan" or "direct" => Level.Good, "tcp" or "relay-tcp" => Level.Warn, _ => Level.None });
 
         // A zero or negative round trip means no measurement and stays ungraded rather than
         // counting as Good.
         Set("Round trip", s.RttMs > 0 ? $"{s.RttMs:0} ms" : "—", s.RttMs > 0 ? Grade(s.RttMs, 60, 150) : Level.None);
-        Set("Packet loss", x.LossPct is { } l ? $"{l:0.0} %" : "—", Grade(x.LossPct, 1, 5));
-        Set("Frame rate", $"{x.FpsDecoded:0} fps" + (h != null && h.Fps > 0 ? $" (cap {h.Fps})" : ""), Level.None);
+        Set("Packet loss", sample.LossPct is { } l ? $"{l:0.0} %" : "—", Grade(sample.LossPct, 1, 5));
+        Set("Frame rate", $"{sample.FpsDecoded:0} fps" + (h != null && h.Fps > 0 ? $" (cap {h.Fps})" : ""), Level.None);
         // Both figures are kbps divided by 1000. For example, 12500 in and 15000 target show as
         // "12.5 / 15.0 Mbit/s".
         Set("Bitrate", $"{s.KbpsIn / 1000.0:0.0}" + (h != null && h.Kbps > 0 ? $" / {h.Kbps / 1000.0:0.0}" : "")
                        + " Mbit/s", Level.None);
-        string? hw = x.HardwareEncoder is { } v ? (v ? "hardware" : "software") : null;
+        string? hw = sample.HardwareEncoder is { } v ? (v ? "hardware" : "software") : null;
         Set("Codec", s.Codec.ToUpperInvariant() + (hw == null ? "" : " · " + hw)
                                                 + (string.IsNullOrEmpty(h?.Encoder) ? "" : " (" + h!.Encoder + ")"),
-            x.HardwareEncoder == false ? Level.Warn : Level.None);
-        Set("Resolution", x.Resolution.Width > 0 ? $"{x.Resolution.Width}×{x.Resolution.Height}" : "—", Level.None);
-        Set("Latency", x.LatencyP50Ms is { } p50
-            ? $"p50 {Math.Max(0, p50):0} · p95 {Math.Max(0, x.LatencyP95Ms ?? p50):0} ms"
-            : "—", Grade(x.LatencyP95Ms ?? x.LatencyP50Ms, 80, 200));
+            sample.HardwareEncoder == false ? Level.Warn : Level.None);
+        Set("Resolution", sample.Resolution.Width > 0 ? $"{sample.Resolution.Width}×{sample.Resolution.Height}" : "—", Level.None);
+        Set("Latency", sample.LatencyP50Ms is { } p50
+            ? $"p50 {Math.Max(0, p50):0} · p95 {Math.Max(0, sample.LatencyP95Ms ?? p50):0} ms"
+            : "—", Grade(sample.LatencyP95Ms ?? sample.LatencyP50Ms, 80, 200));
         // Decode time is only graded while pictures are arriving, so a stale figure on a still
         // stream does not colour the row.
-        Set("Decode", $"{x.DecodeMs:0.0} ms", x.FpsDecoded > 0 ? Grade(x.DecodeMs, 8, 16) : Level.None);
+        Set("Decode", $"{sample.DecodeMs:0.0} ms", sample.FpsDecoded > 0 ? Grade(sample.DecodeMs, 8, 16) : Level.None);
         Set("Keyframes", $"{s.Keyframes} ({s.KeyRequests} asked)" + (s.WaitingKey ? " · waiting" : ""),
             s.WaitingKey ? Level.Warn : Level.None);
-        Set("Longest freeze", x.FreezeMaxMs is { } f ? $"{f:0} ms" : "—", Grade(x.FreezeMaxMs, 250, 1000));
-        Set("Drops", $"{x.Drops}" + (x.DropsDelta > 0 ? $" (+{x.DropsDelta})" : ""),
-            x.DropsDelta == 0 ? Level.Good : x.DropsDelta < 3 ? Level.Warn : Level.Bad);
+        Set("Longest freeze", sample.FreezeMaxMs is { } f ? $"{f:0} ms" : "—", Grade(sample.FreezeMaxMs, 250, 1000));
+        Set("Drops", $"{sample.Drops}" + (sample.DropsDelta > 0 ? $" (+{sample.DropsDelta})" : ""),
+            sample.DropsDelta == 0 ? Level.Good : sample.DropsDelta < 3 ? Level.Warn : Level.Bad);
 
         // Level values are ordered None < Good < Warn < Bad, so the worst graded row decides the
         // headline. Rows graded None never lower it.

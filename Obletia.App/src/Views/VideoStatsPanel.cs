@@ -55,9 +55,9 @@ public sealed class VideoStatsPanel : StackPanel
     /// Host kbit/s are shown as Mbit/s, so a target of 2500 reads "2.5 Mbit/s". A MaxWidth of 0 or
     /// less means no width cap is shown.
     /// </summary>
-    private string Format(StatsSample x)
+    private string Format(StatsSample sample)
     {
-        var s = x.Stats;
+        var s = sample.Stats;
         // With no host figures h is null, and every host part below is left out rather than shown
         // as zeros.
         var h = s.Host;
@@ -66,13 +66,13 @@ public sealed class VideoStatsPanel : StackPanel
         // between the two is what a user calls a bad connection.
         var lines = new List<string>
         {
-            $"Frames      {s.FpsIn:0} fps in · {x.FpsDecoded:0} fps decoded",
+            $"Frames      {s.FpsIn:0} fps in · {sample.FpsDecoded:0} fps decoded",
             $"Bitrate     {s.KbpsIn / 1000:0.0} Mbit/s" + (h == null ? "" : $" (target {h.Kbps / 1000.0:0.0} Mbit/s, {h.Fps} fps cap{(h.MaxWidth > 0 ? $", width ≤ {h.MaxWidth}" : "")})"),
 
             // Latency only with the capable side: an older computer sends no time base, and computing one from its
             // zeros would report an absurd figure for a reason the user could not act on.
-            $"RTT         {s.RttMs:0} ms" + (s.LatencyMs > 0 ? $" · latency {s.LatencyMs:0} ms (p95 {s.LatencyP95Ms:0})" : "") + $" · decode {x.DecodeMs:0.0} ms",
-            $"Dropped     {x.Drops} frames" + (h == null ? "" : $" (host {h.Dropped}, cancelled {h.Cancelled})") + $" · gaps {s.Gaps}",
+            $"RTT         {s.RttMs:0} ms" + (s.LatencyMs > 0 ? $" · latency {s.LatencyMs:0} ms (p95 {s.LatencyP95Ms:0})" : "") + $" · decode {sample.DecodeMs:0.0} ms",
+            $"Dropped     {sample.Drops} frames" + (h == null ? "" : $" (host {h.Dropped}, cancelled {h.Cancelled})") + $" · gaps {s.Gaps}",
             $"Keyframes   {s.Keyframes} received · {s.KeyRequests} asked" + (s.Recoveries > 0 ? $" · longest recovery {s.RecoverMaxMs:0} ms" : ""),
             $"Codec       {s.Codec.ToUpperInvariant()}" + (string.IsNullOrEmpty(h?.Encoder) ? "" : " · " + h!.Encoder),
 
