@@ -93,8 +93,8 @@ public static class QuickSupport
         // is created by the engine, not here.
         _stateDir = Path.Combine(Path.GetTempPath(), "dorbenor-qs-" + Guid.NewGuid().ToString("N")[..8]);
         var arg0 = Environment.ProcessPath!;
-        var engine = EngineLauncher.EnginePath(arg0);
-        var psi = new ProcessStartInfo(engine)
+        var enginePath = EngineLauncher.EnginePath(arg0);
+        var psi = new ProcessStartInfo(enginePath)
         {
             UseShellExecute = false,
             CreateNoWindow = true,

@@ -26,11 +26,11 @@ public static class CustomerFiles
         foreach (var p in paths)
         {
             // Trailing separators are trimmed, so "C:\Docs\" gives "Docs", not an empty name.
-            var name = Path.GetFileName(p.TrimEnd('/', '\\')); long size;
+            var name = Path.GetFileName(p.TrimEnd('/', '\\'));
             // A folder is not a file: it would have to be zipped first.
             if (Directory.Exists(p)) { chat.Note(name + ": folders can't be shared. Zip it first (right-click › Compress), then share the .zip."); continue; }
             if (!File.Exists(p))    { chat.Note(name + ": that file isn't there any more."); continue; }
-            size = new FileInfo(p).Length;
+            var size = new FileInfo(p).Length;
             // The card is added before the name check, so a rejected name still shows as a failed
             // card.
             var item = chat.AddFile(name, size, mine: true);

@@ -61,7 +61,7 @@ public sealed class DisplayMenu {
 
     /// Needs the agent's resolution feature and control of the computer.
     public bool CanResize =>
-        _info.Features.Contains("resolution") && _info.Granted.Control;
+        _info.Features.Contains(Feature.Resolution) && _info.Granted.Control;
 
     /// The window's size in device pixels.
     public (int W, int H) WindowPixels() {

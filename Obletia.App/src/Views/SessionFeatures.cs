@@ -30,12 +30,12 @@ public sealed class SessionFeatures
         _view = view;
         _engine = engine;
         _info = info;
-        if (info.Monitors.Count > 1 && info.Features.Contains("monitors"))
+        if (info.Monitors.Count > 1 && info.Features.Contains(Feature.Monitors))
         {
             AllButton = Ui.Btn("All monitors", "tb", () => { _ = ToggleAll(); });
             ToolTip.SetTip(AllButton, "Show every monitor side by side");
         }
-        if (info.Features.Contains("blank"))
+        if (info.Features.Contains(Feature.Blank))
         {
             BlankButton = Ui.Btn("Blank screen", "tb", () => { _ = ToggleBlank(); });
             _blankLabel = new TextBlock { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
