@@ -216,7 +216,7 @@ public sealed class AccountPanel : Border
         // the warning colours agree.
         bool soon = p.EndingSoon(now);
         inner.Children.Add(Ui.Text(p.Summary(now), 13.5, FontWeight.SemiBold,
-            soon ? Ui.Brush("WarnInk") : null));
+            soon ? Ui.Brush("WarnInk") : (IBrush?)null));
         // The compact window shows only the summary line, with no limits or button.
         if (!compact)
         {

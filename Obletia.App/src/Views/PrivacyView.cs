@@ -285,7 +285,7 @@ public sealed class PrivacyView : Grid
     readonly BadgedHeader _toggleHeader = new("IconChat", "Chat", "BrandRed");
     readonly GuestCountdown _guestTimer = new();
     long? _guestEndsAt;
-    int _guestLimit = Guest.DefaultLimitSeconds;
+    int _guestLimit = 900;
     readonly TextBlock _guestEndedText = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Foreground = Ui.Brush("Ink") };
     Border? _guestEndedBanner;
     public bool InHome { get; private set; }
