@@ -89,7 +89,7 @@ public static class EngineHost
     /// the window or on a small engine of this session's own.
     private static async Task<EngineClient> ConnectWindowsService()
     {
-        var addr = ServicePipeOverride ?? "Obletia";
+        var addr = ServicePipeOverride ?? BackgroundService.Pipe;
         // Keep asking within ServiceWait (the engine may just be starting);
         // a refusal ends the wait at once.
         var until = DateTime.UtcNow + ServiceWait;
@@ -120,7 +120,7 @@ public static class EngineHost
         // For these two refusals the service saw this caller and declined. Its fixed text replaces
         // the collected diagnosis, and the message is used without the "can't reach it" preface.
         var opaque = probe.RefusedReason is "not_owner" or "unknown_peer";
-        if (opaque) reason = "Remote access on this computer is managed by its background service, which runs on the computer's own screen. Only the computer's owner or an administrator can switch it from another session. Sign in at the computer, or ask its owner.";
+        if (opaque) reason = BackgroundService.NotOwnerText;
         // This becomes, for example, "The background service's engine isn't answering (timeout)."
         // when the probe carries an error.
         if (reason.Length == 0) reason = "The background service's engine isn't answering" + (probe.Error is { } e ? $" ({e})" : "") + ".";
